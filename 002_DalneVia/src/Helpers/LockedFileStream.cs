@@ -1,0 +1,46 @@
+using System.IO;
+using DalneVia.Common;
+
+namespace DalneVia.Helpers
+{
+    /// <summary>
+    /// A FileStream that holds a lock in AgentGlobal.FileLocker for its whole lifetime.
+    /// </summary>
+    public class LockedFileStream : FileStream
+    {
+        private LockedFileStream(string path, FileMode mode, FileAccess access)
+            : base(path, mode, access)
+        {
+
+        }
+        private LockedFileStream(string path, FileMode mode, FileAccess access, FileShare share)
+            : base(path, mode, access, share)
+        {
+
+        }
+        public static LockedFileStream Create(string path, FileMode mode, FileAccess access, string comment)
+        {
+            // The lock is taken before the file is opened. If the open throws, the lock is not
+            // released here.
+            AgentGlobal.FileLocker.Lock(path, access, comment);
+            return new LockedFileStream(path, mode, access);
+        }
+        public static LockedFileStream Create(string path, FileMode mode, FileAccess access, FileShare share, string comment)
+        {
+            AgentGlobal.FileLocker.Lock(path, access, comment);
+            return new LockedFileStream(path, mode, access, share);
+        }
+        /// <summary>
+        /// Unlock is called after base disposal, and only when disposing, so a finalizer never
+        /// touches FileLocker.
+        /// </summary>
+        protected override void Dispose(bool disposing)
+        {
+            base.Dispose(disposing);
+            if (disposing)
+            {
+                AgentGlobal.FileLocker.Unlock(Name);
+            }
+        }
+    }
+}

@@ -1,0 +1,137 @@
+using DalneVia.Common;
+using Entities;
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Management;
+
+namespace DalneVia.Helpers
+{
+    /// <summary>
+    /// One row of Win32_MappedLogicalDisk, i.e. a network drive mapped in some logon session.
+    /// </summary>
+    [DebuggerDisplay("Name={Name}, ProviderName={ProviderName}, SessionId={SessionId}")]
+    public class WMIMappedLogicalDisk
+    {
+        public string Name { get; set; }
+        public int SessionId { get; set; }
+        public string FileSystem { get; set; }
+        public string ProviderName { get; set; }
+        public string SystemName { get; set; }
+        public UInt64 Size { get; set; }
+        public UInt64 FreeSpace { get; set; }
+    }
+
+    [DebuggerDisplay("ChassisTypes={ChassisTypes}, Manufacturer={Manufacturer}, DeviceType={DeviceType}")]
+    public class WMISystemEnclosure
+    {
+        public WMIEnclosureChassisTypes ChassisTypes { get; set; }
+        public string Manufacturer { get; set; }
+        public string SerialNumber { get; set; }
+        public string Version { get; set; }
+
+        /// <summary>
+        /// Maps the SMBIOS chassis type to the agent's device category; any value not listed,
+        /// including unknown ones, counts as Desktop.
+        /// </summary>
+        public EDeviceType DeviceType
+        {
+            get
+            {
+                switch (this.ChassisTypes)
+                {
+                    case WMIEnclosureChassisTypes.MainSystemChassis:
+                    case WMIEnclosureChassisTypes.RackMountChassis:
+                        return EDeviceType.Server;
+                    case WMIEnclosureChassisTypes.Portable:
+                    case WMIEnclosureChassisTypes.Laptop:
+                    case WMIEnclosureChassisTypes.Notebook:
+                    case WMIEnclosureChassisTypes.HandHeld:
+                    case WMIEnclosureChassisTypes.DockingStation:
+                    case WMIEnclosureChassisTypes.SubNotebook:
+                    case WMIEnclosureChassisTypes.ExpansionChassis:
+                    case WMIEnclosureChassisTypes.PeripheralChassis:
+                        return EDeviceType.Laptop;
+                    default:
+                        return EDeviceType.Desktop;
+                }
+            }
+        }
+    }
+
+    public class WMIHelper
+    {
+        private static ManagementObjectSearcher CreateManagementObjectSearcher(string query)
+        {
+            return new ManagementObjectSearcher(@"root\CIMV2", query);
+        }
+
+        /// <summary>
+        /// Returns the first result or null when the query yields nothing; further results are
+        /// ignored.
+        /// </summary>
+        private static ManagementObject GetSingleObject(ManagementObjectSearcher searcher)
+        {
+            using (var collection = searcher.Get().GetEnumerator())
+            {
+                if (collection.MoveNext())
+                {
+                    return collection.Current as ManagementObject;
+                }
+                return null;
+            }
+        }
+
+        /// <summary>
+        /// Keys are lower-cased drive names, so a name repeated across sessions makes Add throw.
+        /// </summary>
+        public static Dictionary<string, WMIMappedLogicalDisk> GetMappedLogicalDisks()
+        {
+            var dict = new Dictionary<string, WMIMappedLogicalDisk>();
+            using (var searcher = CreateManagementObjectSearcher("SELECT Name,SessionId,FileSystem,ProviderName,SystemName,Size,FreeSpace FROM Win32_MappedLogicalDisk"))
+            {
+
+                var collection = searcher.Get();
+                foreach (var managementObj in collection)
+                {
+                    var rec = new WMIMappedLogicalDisk();
+                    rec.Name = (string)managementObj["Name"];
+                    // SessionId is read as a string and parsed, so a null or non-numeric value
+                    // throws.
+                    rec.SessionId = int.Parse((string)managementObj["SessionId"]);
+                    rec.FileSystem = (string)managementObj["FileSystem"];
+                    rec.ProviderName = (string)managementObj["ProviderName"];
+                    rec.SystemName = (string)managementObj["SystemName"];
+                    // A null Size or FreeSpace, as for a disconnected drive, throws on unboxing.
+                    rec.Size = (UInt64)managementObj["Size"];
+                    rec.FreeSpace = (UInt64)managementObj["FreeSpace"];
+                    dict.Add(rec.Name.ToLower(), rec);
+                }
+            }
+            return dict;
+        }
+
+
+        public static WMISystemEnclosure GetSystemEnclosure()
+        {
+            using (var searcher = CreateManagementObjectSearcher("SELECT ChassisTypes,Manufacturer,SerialNumber,Version FROM Win32_SystemEnclosure"))
+            {
+                var managementObj = GetSingleObject(searcher);
+                if (managementObj != null)
+                {
+                    // Only the first entry of the ChassisTypes array is used; an empty or null
+                    // array throws.
+                    var rec = new WMISystemEnclosure { 
+                        ChassisTypes = (WMIEnclosureChassisTypes)(((UInt16[])managementObj["ChassisTypes"])[0]),
+                        Manufacturer = (string)managementObj["Manufacturer"],
+                        SerialNumber = (string)managementObj["SerialNumber"],
+                        Version = (string)managementObj["Version"]
+                    };
+                    return rec;
+                }
+                return null;
+            }
+        }
+
+      }
+}

@@ -1,0 +1,13 @@
+namespace Entities
+{
+    /// <summary>
+    /// Carries only the inherited credential fields.
+    /// </summary>
+    public class AgentGetLogNeed : AgentCredentialsRequest
+    {
+        public AgentGetLogNeed()
+            : base()
+        {
+        }
+    }
+}

@@ -1,0 +1,9 @@
+namespace Entities
+{
+	public enum EAccessType
+	{
+		Public = 0,
+		Personal = 1,
+		ADGroupe = 2
+	};
+    }

@@ -1,0 +1,11 @@
+namespace Entities
+{
+    public enum EPaymentPlan
+    {
+        /// <summary>
+        /// Values are 1 and 12, not consecutive; PerYear is 12.
+        /// </summary>
+        PerMonth = 1,
+        PerYear = 12,
+    }
+}

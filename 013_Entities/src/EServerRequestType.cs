@@ -1,0 +1,11 @@
+namespace Entities
+{
+    public enum EServerRequestType
+    {
+        /// <summary>
+        /// SQL is 0 and therefore the default request type.
+        /// </summary>
+        SQL = 0,
+        EncryptionState
+    }
+}
