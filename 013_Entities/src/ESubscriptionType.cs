@@ -12,6 +12,8 @@ namespace Entities
         Packet1,
         Packet2,
         Packet3,
-        Packet4
+        Packet4,
+        OneTimeScan,
+        PreScan
     }
 }

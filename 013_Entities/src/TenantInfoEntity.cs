@@ -1,5 +1,3 @@
-using Entities.Security;
-
 namespace Entities
 {
     /// <summary>

@@ -6,7 +6,7 @@ namespace UpdateKernel
     /// <summary>
     /// Agent type
     /// </summary>
-    [DataContract, ExcludeFromCodeCoverage]
+    [DataContract]
     public enum EAgentType
     {
         /// <summary>
@@ -31,7 +31,7 @@ namespace UpdateKernel
     /// <summary>
     /// Subscription status
     /// </summary>
-    [DataContract, ExcludeFromCodeCoverage]
+    [DataContract]
     public enum ESubscriptionStatus
     {
         /// <summary>
