@@ -6,8 +6,8 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
-using LanveVanServiceCommon.Exchange;
-using LanveVanServiceCommon.Classes;
+using AFAgentServiceCommon.Exchange;
+using AFAgentServiceCommon.Classes;
 
 namespace FenvoRa
 {

@@ -4,7 +4,7 @@ using DalneVia.Helpers;
 using DalneVia.Queues;
 using DalneVia.Timers;
 using TaldaLin;
-using LanveVanServiceCommon.Classes;
+using AFAgentServiceCommon.Classes;
 using Entities;
 using Newtonsoft.Json;
 using System;
@@ -333,7 +333,7 @@ namespace DalneVia
                 // never replaced.
                 if (String.IsNullOrEmpty(configFile.MacAddress))
                 {
-                    configFile.MacAddress = LanveVanServiceCommon.Classes.SystemUtils.GetMacAddress();
+                    configFile.MacAddress = AFAgentServiceCommon.Classes.SystemUtils.GetMacAddress();
                 }
                 AgentGlobal.Log.AddLine(
                     String.Format("Device: {0}, Server: {1}, DeviceType: {2}, Mode: {3}",

@@ -1,4 +1,4 @@
-using DalneVia;
+using System.Collections;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels.Ipc;
 using System.Runtime.Remoting.Channels;
@@ -15,7 +15,7 @@ namespace AFAgentServiceCommon.Exchange
             IChannel channel = ChannelServices.GetChannel(channelName);
             if (channel == null)
             {
-                channel = new IpcClientChannel(channelName, null);
+                channel = new IpcClientChannel(new Hashtable { { "name", channelName } }, null);
                 ChannelServices.RegisterChannel(channel, false);
             }
         }

@@ -4,7 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using LanveVanClient;
 using DalneVia.Common;
-using LanveVanServiceCommon.Exchange;
+using AFAgentServiceCommon.Exchange;
 
 namespace PriviMex
 {
@@ -43,7 +43,7 @@ namespace PriviMex
 
             // The password is written as a mask so it never reaches the log.
             AgentGlobal.Log.AddLine($"Run. userName: {configFile.UserName}, password: ***, " +
-                                    $"aseAgentKey: {configFile.UseAgentkey}, installKey: {configFile.Agentkey}", "main");
+                                    $"aseAgentKey: {configFile.UseAgentkey}, installKey: {configFile.AgentKey}", "main");
             LoadControlValuesFromConfig();
             SetControlState();
 
@@ -111,7 +111,7 @@ namespace PriviMex
                 {
                     UserName     = userName,
                     Password     = password,
-                    Agentkey     = installKey,
+                    AgentKey     = installKey,
                     UseAgentkey = !String.IsNullOrEmpty(installKey)
                 };
 

@@ -1,4 +1,4 @@
-using LanveVanServiceCommon.Exchange;
+using AFAgentServiceCommon.Exchange;
 using Entities;
 using Entities.Encryption;
 using DalneVia.Common;

@@ -1,4 +1,4 @@
-using LanveVanServiceCommon.Classes;
+using AFAgentServiceCommon.Classes;
 using Microsoft.Win32;
 using System;
 using System.IO;

@@ -1,6 +1,6 @@
 using DalneVia.Common;
-using LanveVanServiceCommon;
-using LanveVanServiceCommon.Exchange;
+using AFAgentServiceCommon;
+using AFAgentServiceCommon.Exchange;
 using Entities;
 using ICSharpCode.SharpZipLib.Zip;
 using Newtonsoft.Json;

@@ -1500,13 +1500,6 @@ namespace DalneVia.Helpers
 
     
 
-        public static DateTime TruncDateTime(DateTime date)
-        {
-            // Drops the sub-second ticks and keeps Kind. For example, 12:00:05.730 becomes
-            // 12:00:05.000.
-            return new DateTime(date.Ticks - (date.Ticks % TimeSpan.TicksPerSecond), date.Kind);
-        }
-
         private static bool IsFileNameCorrect(string fileName)
         {
             if (string.IsNullOrEmpty(fileName)) return true;
@@ -1644,24 +1637,6 @@ namespace DalneVia.Helpers
 
 
 
-        public static bool IsListEquals<T>(List<T> list1, List<T> list2)
-        {
-            if (list1.Count != list2.Count)
-                return false;
-
-            // Both lists are sorted before comparing, so order does not matter but duplicates do.
-            // T must be comparable, or OrderBy throws.
-            var list1Ordered = list1.OrderBy(r => r).ToList();
-            var list2Ordered = list2.OrderBy(r => r).ToList();
-
-            for (int i = 0; i < list1Ordered.Count; i++)
-            {
-                if (!list1Ordered[i].Equals(list2Ordered[i]))
-                    return false;
-            }
-
-            return true;
-        }
 
 
 

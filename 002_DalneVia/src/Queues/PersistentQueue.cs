@@ -2,7 +2,7 @@ using DalneVia.Common;
 using DalneVia.EaseFilter;
 using DalneVia.Helpers;
 using TaldaLin;
-using LanveVanServiceCommon.Classes;
+using AFAgentServiceCommon.Classes;
 using Entities;
 using System;
 using System.Collections.Generic;

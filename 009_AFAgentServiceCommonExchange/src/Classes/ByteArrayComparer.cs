@@ -1,0 +1,26 @@
+using System.Collections.Generic;
+using System.Linq;
+
+namespace AFAgentServiceCommon.Classes
+{
+    /// <summary>
+    /// Compares byte arrays by content, for dictionaries keyed by byte arrays.
+    /// </summary>
+    public class ByteArrayComparer : IEqualityComparer<byte[]>
+    {
+        public bool Equals(byte[] x, byte[] y)
+        {
+            if (x == null || y == null)
+                return x == y;
+            return x.SequenceEqual(y);
+        }
+
+        public int GetHashCode(byte[] obj)
+        {
+            int hash = 17;
+            foreach (byte b in obj)
+                hash = hash * 31 + b;
+            return hash;
+        }
+    }
+}
