@@ -147,6 +147,12 @@ namespace DalneVia.EaseFilter
         {
             return "-";
         }
+
+        public void FirstApplyDriveRules(Dictionary<string, DriveDictionaryItem> driveDictionary)
+        {
+            foreach (var drive in driveDictionary)
+                AddDriveRules(drive.Key, drive.Value.DriveInfo);
+        }
         #endregion
 
         #region FilSystemWatching
