@@ -17,6 +17,8 @@ using TaldaLin;
 
 namespace WelsaTix
 {
+    using EaseFilterApi = global::EaseFilterApi.EaseFilterApi;
+
     public partial class MainForm : Form
     {
         private Thread decryptThread;

@@ -7,6 +7,8 @@ using System.Text;
 
 namespace DalneVia.EaseFilter
 {
+    using EaseFilterApi = global::EaseFilterApi.EaseFilterApi;
+
     [DebuggerDisplay("ModuleName={ModuleName}, StartAddress={StartAddress}, IsMain={IsMain}")]
     public class EaseFilterMainThreadCacheItem
     {
