@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using DalneVia.Helpers;
 using Entities.Encryption;
 
 namespace DalneVia.Queues
@@ -16,5 +18,117 @@ namespace DalneVia.Queues
         public delegate void OnDecryptFileDelegate(string fileName);
         public delegate void OnEncryptFileDelegate(string fileName, List<int> filters);
         public delegate void OnNotifyFileChangedDelegate(string fileName);
+
+        public OnIsFileEncryptedDelegate OnIsFileEncrypted { get; set; }
+        public OnLoadFooterDelegate OnLoadFooter { get; set; }
+        public OnIsFileExistDelegate OnIsFileExist { get; set; }
+        public OnDecryptFileDelegate OnDecryptFile { get; set; }
+        public OnEncryptFileDelegate OnEncryptFile { get; set; }
+        public OnNotifyFileChangedDelegate OnNotifyFileChanged { get; set; }
+        public Func<string, DriveType> OnGetDriveType { get; set; }
+
+        public bool IsActive
+        {
+            get { throw new NotImplementedException("see issue 9"); }
+        }
+
+        public int PendingCount
+        {
+            get { throw new NotImplementedException("see issue 9"); }
+        }
+
+        public void Prepare(int tenantId)
+        {
+            throw new NotImplementedException("see issue 9");
+        }
+
+        public void ApplyEncryptionChangeBuilder()
+        {
+            throw new NotImplementedException("see issue 9");
+        }
+
+        public void StartFileChanged()
+        {
+            throw new NotImplementedException("see issue 9");
+        }
+
+        public void FileChanged(SqlCePooledConnection connection, SqlCePooledTransaction transaction, int fileId)
+        {
+            throw new NotImplementedException("see issue 9");
+        }
+
+        public void FinishFileChanged()
+        {
+            throw new NotImplementedException("see issue 9");
+        }
+
+        public void ClearProcessErrors()
+        {
+            throw new NotImplementedException("see issue 9");
+        }
+
+        public List<EncryptionQueueFile> GetFilesToProcess()
+        {
+            throw new NotImplementedException("see issue 9");
+        }
+
+        public void ProcessFiles(List<EncryptionQueueFile> files, Dictionary<string, string> errorFiles,
+            Dictionary<int, bool> successFilesState, out int successEncrypted, out int successDecrypted)
+        {
+            throw new NotImplementedException("see issue 9");
+        }
+
+        public void ProcessFilesFinish(List<EncryptionQueueFile> files, Dictionary<string, string> errorFiles,
+            Dictionary<int, bool> successFilesState)
+        {
+            throw new NotImplementedException("see issue 9");
+        }
+
+        public bool IsFileEncrypted(string fileName)
+        {
+            throw new NotImplementedException("see issue 9");
+        }
+
+        public bool IsFileEncrypted(string fileName, ref List<int> filters)
+        {
+            throw new NotImplementedException("see issue 9");
+        }
+
+        public bool CheckIsFileEncryptedByFooter(string fileName, int sessionId)
+        {
+            throw new NotImplementedException("see issue 9");
+        }
+
+        public int GetAllowedDecryptCount()
+        {
+            throw new NotImplementedException("see issue 9");
+        }
+
+        public void DecryptForTime(string fileName, int seconds, int sessionId)
+        {
+            throw new NotImplementedException("see issue 9");
+        }
+
+        public void ExtractFiltersFromNewFile(string fileName, DriveType driveType)
+        {
+            throw new NotImplementedException("see issue 9");
+        }
+
+        public void BeforeFileOpen(string fileName, string processName, int sessionId, DriveType driveType)
+        {
+            throw new NotImplementedException("see issue 9");
+        }
+
+        public bool IsFileBusy(string fileName)
+        {
+            throw new NotImplementedException("see issue 9");
+        }
+    }
+
+    /// <summary>
+    /// A file waiting in the encryption queue.
+    /// </summary>
+    public class EncryptionQueueFile : DeviceFile
+    {
     }
 }

@@ -1,0 +1,25 @@
+using System;
+
+namespace DalneVia.Timers
+{
+    /// <summary>
+    /// Uploads the statistic files written by FileStatisticLogger.
+    /// </summary>
+    public class StatisticTimerService : TimerServiceBase
+    {
+        public StatisticTimerService(string folder)
+        {
+            throw new NotImplementedException("see issue 6");
+        }
+
+        protected override string LogProcessName
+        {
+            get { return "stat"; }
+        }
+
+        protected override void InternalDo()
+        {
+            throw new NotImplementedException("see issue 6");
+        }
+    }
+}
