@@ -49,7 +49,7 @@ namespace FenvoRa
          mode = WorkMode.Unknown;
          partnerKey = "";
          customerName = "";
-         subscriptionType = ESubscriptionType.ePrivacyILPolicyAction;
+         subscriptionType = ESubscriptionType.PreScan;
          key = "";
          SilentMode = false;
          ConfigFile = new ConfigFile();
@@ -127,9 +127,9 @@ namespace FenvoRa
                   case "subscriptiontype":
                      // An empty value keeps the monitoring default set in the constructor.
                      if (sl[1].ToLower() == "onetimescan")
-                        subscriptionType = ESubscriptionType.ePrivacyILPolicyActionOneTime;
+                        subscriptionType = ESubscriptionType.OneTimeScan;
                      else if (sl[1].ToLower() == "monitoring" || string.IsNullOrEmpty(sl[1]))
-                        subscriptionType = ESubscriptionType.ePrivacyILPolicyAction;
+                        subscriptionType = ESubscriptionType.PreScan;
                      else
                         throw new Exception($"Invalid arg value {sl[1]}");
                      break;

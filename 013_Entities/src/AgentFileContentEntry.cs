@@ -20,6 +20,8 @@ namespace Entities
             UniqueEntryCount = 0;
             MatchedData = null;
             ProcessDuration = 0;
+            InvalidateEntryCount = 0;
+            ValidationDuration = 0;
         }
 
         public Int32 Id { get; set; }
@@ -29,5 +31,7 @@ namespace Entities
         public Int32 UniqueEntryCount { get; set; }        
         public List<String> MatchedData { get; set; }
         public Int64 ProcessDuration { get; set; }
+        public Int32 InvalidateEntryCount { get; set; }
+        public Int64 ValidationDuration { get; set; }
     }
 }

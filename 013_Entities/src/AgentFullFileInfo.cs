@@ -23,6 +23,7 @@ namespace Entities
             DeviceId = -1;
             PendingCount = 0;
             IsEncrypted = false;
+            LastAccess = DateTime.MinValue;
         }
 
         /// <summary>
@@ -39,5 +40,6 @@ namespace Entities
         public Int32 DeviceId { get; set; }
         public Int32 PendingCount { get; set; }
         public bool IsEncrypted { get; set; }
+        public DateTime LastAccess { get; set; }
     }
 }

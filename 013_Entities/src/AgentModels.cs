@@ -354,6 +354,7 @@ namespace Entities
             this.RulesMatch = null;
             this.FileSourceType = null;
             this.Process = "";
+            this.ProcessObject = null;
             this.CompoundRootLogicalOperator = null;
             this.Rules = new List<AgentClassifierRule>();
             this.Extensions = new List<string>();
@@ -362,6 +363,8 @@ namespace Entities
             this.CountUniqueEntries = false;
             this.CostUSD = decimal.Zero;
             this.CompoundGroups = new List<AgentClassifierCompoundGroup>();
+            this.ParseResultSelection = null;
+            this.ParseResults = new List<EFileParseResult>();
             // The cache starts empty and is filled by the first ContainsExtension call.
             this.extensionSet = null;
         }
@@ -375,14 +378,17 @@ namespace Entities
         public EMonitorFilterMatch? RulesMatch { get; set; }
         public EFileSourceType? FileSourceType { get; set; }
         public string Process { get; set; }
+        public AgentChannelKey ProcessObject { get; set; }
         public ECompoundLogicalOperator? CompoundRootLogicalOperator { get; set; }
         public List<AgentClassifierRule> Rules { get; set; }
         public List<string> Extensions { get; set; }
-        public List<string> FolderPath { get; set; }
+        public string[] FolderPath { get; set; }
         public string FolderName { get; set; }
         public bool CountUniqueEntries { get; set; }
         public decimal CostUSD { get; set; }
         public List<AgentClassifierCompoundGroup> CompoundGroups { get; set; }
+        public EIncludeType? ParseResultSelection { get; set; }
+        public List<EFileParseResult> ParseResults { get; set; }
         private HashSet<string> extensionSet;
         public bool ContainsExtension(string value)
         {
@@ -717,6 +723,7 @@ namespace Entities
             this.UploadFileProcessesSelection = null;
             this.Actions = new List<ERuleTriggerAction>();
             this.UploadFileProcesses = new List<string>();
+            this.UploadFileProcessObjects = new List<AgentChannelKey>();
             this.DevicesSelection = null;
             this.Devices = new List<int>();
             this.Active = false;
@@ -726,6 +733,7 @@ namespace Entities
         public EIncludeType? UploadFileProcessesSelection { get; set; }
         public List<ERuleTriggerAction> Actions { get; set; }
         public List<string> UploadFileProcesses { get; set; }
+        public List<AgentChannelKey> UploadFileProcessObjects { get; set; }
         public EIncludeType? DevicesSelection { get; set; }
         public List<int> Devices { get; set; }
         public bool Active { get; set; }
@@ -742,10 +750,12 @@ namespace Entities
         {
             this.DelayDays = 0;
             this.DecryptProcesses = new List<string>();
+            this.DecryptProcessObjects = new List<AgentChannelKey>();
             decryptProcessSet = null;
         }
         public int DelayDays { get; set; }
         public List<string> DecryptProcesses { get; set; }
+        public List<AgentChannelKey> DecryptProcessObjects { get; set; }
         private HashSet<string> decryptProcessSet;
         public bool ContainsDecryptProcess(string value)
         {

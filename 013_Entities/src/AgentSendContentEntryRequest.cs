@@ -34,6 +34,7 @@ namespace Entities
             Version = 0;            
             Data = null;
             DeviceId = -1;
+            Files = new List<AgentContentEntryFile>();
         }
 
         /// <summary>
@@ -112,5 +113,6 @@ namespace Entities
         public Int32 DeviceId { get; set; }
         
         public byte[] Data { get; set; }
+        public List<AgentContentEntryFile> Files { get; set; }
     }
 }

@@ -20,6 +20,7 @@ namespace Entities
             IsSharedService = false;
             DecryptPattern = EAppDecryptPattern.PerPolicy;
             DataUploadPermission = ApplicationDataUploadPermission.Custom;
+            IgnoreEvents = false;
         }
 
         public bool IsSubService { get; set; }
@@ -30,5 +31,6 @@ namespace Entities
         public bool IsSharedService { get; set; }
         public EAppDecryptPattern DecryptPattern { get; set; }
         public ApplicationDataUploadPermission DataUploadPermission { get; set; }
+        public bool IgnoreEvents { get; set; }
     }
 }

@@ -17,6 +17,8 @@ namespace Entities
             this.resyncKey = String.Empty;
             this.backendVersion = String.Empty;
             this.backendV2Url = String.Empty;
+            this.Token = String.Empty;
+            this.AccessToken = String.Empty;
         }
         public String access_token { get; set; }
         public String installKey { get; set; }
@@ -26,5 +28,7 @@ namespace Entities
         public string resyncKey { get; set; }        
         public string backendVersion { get; set; }
         public string backendV2Url { get; set; }
+        public String Token { get; set; }
+        public String AccessToken { get; set; }
     }
 }

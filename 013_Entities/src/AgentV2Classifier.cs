@@ -70,7 +70,7 @@ namespace Entities
 
         public List<string> Extensions { get; set; }
 
-        public List<string> FolderPath { get; set; }
+        public string[] FolderPath { get; set; }
 
         public string FolderName { get; set; }
 

@@ -9,6 +9,10 @@ namespace Entities
 
 		ContentSearch = 2,
 
-		ScanTask = 3
+		ScanTask = 3,
+
+		Backup = ContentSearch,
+
+		EsetScan = ScanTask
 	}
 }

@@ -8,6 +8,7 @@ namespace Entities
         One = 1,
         Quarter,
         Half,
-        All
+        All,
+        Normal = Quarter
     }
 }

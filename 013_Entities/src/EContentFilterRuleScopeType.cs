@@ -6,6 +6,7 @@ namespace Entities
         /// Text is 1 and Formula is 2; zero is undefined.
         /// </summary>
         Text = 1,
-        Formula
+        Formula,
+        Form
     }
 }

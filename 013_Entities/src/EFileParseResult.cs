@@ -9,5 +9,7 @@ namespace Entities
         EncryptedDiffCustomer,
         ParsingError,
         CantOpenFile,
+        AccessDenied,
+        Unknown,
     }
 }

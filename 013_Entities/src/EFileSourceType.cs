@@ -8,6 +8,8 @@ namespace Entities
         OneDrive = 1,
         DropBox,
         SharePoint,
-        GoogleDrive
+        GoogleDrive,
+        OneDriveConsumer = OneDrive,
+        OneDriveTeams = SharePoint
     }
 }

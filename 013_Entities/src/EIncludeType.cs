@@ -7,6 +7,8 @@ namespace Entities
         /// </summary>
         All = 1,
         Selected,
-        ExceptSelected
+        ExceptSelected,
+        Any = All,
+        NotSpecific = All
     }
 }

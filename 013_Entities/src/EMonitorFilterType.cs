@@ -11,6 +11,9 @@ namespace Entities
         ByChannels,
         ByRemovableDevice,
         ByFileSource,
-        Compound
+        Compound,
+        FileParseResult,
+        Extension = ByExtensions,
+        Folder = ByFolder
     }
 }

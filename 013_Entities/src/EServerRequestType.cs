@@ -6,6 +6,8 @@ namespace Entities
         /// SQL is 0 and therefore the default request type.
         /// </summary>
         SQL = 0,
-        EncryptionState
+        EncryptionState,
+        Registry,
+        ActiveDirectory
     }
 }

@@ -12,6 +12,11 @@ namespace Entities
         ChangeExtension,
         FolderAccessControl,
         ProtectFolderContentFromDeletion,
-        EncryptFiles
+        EncryptFiles,
+        RemovableDeviceRead = Upload,
+        RemovableDeviceWrite = Download,
+        SaveAsCtrlS = CopyMoveSaveAsTo,
+        SaveAs = CopyMoveSaveAsFrom,
+        ModifyExtension = ChangeExtension
     }
 }

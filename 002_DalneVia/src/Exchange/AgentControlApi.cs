@@ -50,7 +50,7 @@ namespace DalneVia.Exchange
 
 		List<AgentClassifier> IAgentContentApi.GetFilters()
 		{
-			return AgentGlobal.ContentFilters.Values.Where(f => f.Type == EMonitorFilterType.TextExpression || f.Type == EMonitorFilterType.Regex).ToList<AgentClassifier>();
+			return AgentGlobal.ContentFilters.Values.Where(f => f.Type == EMonitorFilterType.ByContent || f.Type == EMonitorFilterType.Compound).ToList<AgentClassifier>();
 		}
 		
 		List<AgentFileContentEntry> IAgentContentApi.ScanFile(string fileName, List<AgentClassifier> filters, bool allResults, out EFileParseResult parseResult, out string brokenDescription, out long extractDuration, out int extractedTextSize)

@@ -79,11 +79,11 @@ namespace DalneVia.Helpers
         {
             switch (filter.Type)
             {
-                case EMonitorFilterType.Source:
+                case EMonitorFilterType.ByFileSource:
                     // A filter without a source type never matches.
                     return IsFileInCloud(fileName, filter.FileSourceType);
 
-                case EMonitorFilterType.Extensions:
+                case EMonitorFilterType.Extension:
                     string fileExt = System.IO.Path.GetExtension(fileName);
                     return filter.ContainsExtension(fileExt);
 
@@ -93,7 +93,7 @@ namespace DalneVia.Helpers
                     // matches sibling names that share the prefix.
                     return string.IsNullOrEmpty(filter.FolderName) || fileName.ToLower().StartsWith(filter.FolderName.ToLower());
 
-                case EMonitorFilterType.FileProperty:
+                case EMonitorFilterType.FileParseResult:
                     return OtherFunc.IsParseResultFilterMatched(filter, parseResult);
             }
             return false;
@@ -104,9 +104,9 @@ namespace DalneVia.Helpers
             entryCount = 0;
             switch (filter.Type)
             {
-                case EMonitorFilterType.Keyword:
-                case EMonitorFilterType.RegularExpression:
-                case EMonitorFilterType.KeywordAsFile:
+                case EMonitorFilterType.ByContent:
+                case EMonitorFilterType.ByChannels:
+                case EMonitorFilterType.ByRemovableDevice:
                     // Any entry row counts as a match, whatever its count. Only the first row for
                     // the filter is used.
                     AgentFileContentEntry contentEntry = allEntries.Where(e => e.FilterId == filter.Id).FirstOrDefault();
@@ -128,10 +128,10 @@ namespace DalneVia.Helpers
                         return false;
                     }
 
-                case EMonitorFilterType.Source:
-                case EMonitorFilterType.Extensions:
+                case EMonitorFilterType.ByFileSource:
+                case EMonitorFilterType.Extension:
                 case EMonitorFilterType.Folder:
-                case EMonitorFilterType.FileProperty:
+                case EMonitorFilterType.FileParseResult:
                     if (IsSimpleFilterAppropriateForFile(filter, file.FileName, parseResult))
                     {
                         // Non-content filters have no hit count, so a match counts as one hit.

@@ -532,7 +532,7 @@ namespace DalneVia.Helpers
                 // compare. For other types, nothing beyond the common fields is compared.
                 if (!filterChanged)
                 {
-                    if (filter.Type == EMonitorFilterType.Content)
+                    if (filter.Type == EMonitorFilterType.ByContent)
                     {
                         if (modifiedFilter.RulesMatch != filter.RulesMatch ||
                             modifiedFilter.CountUniqueEntries != filter.CountUniqueEntries ||
@@ -544,17 +544,17 @@ namespace DalneVia.Helpers
                         if (modifiedFilter.FolderName != filter.FolderName)
                             filterChanged = true;
                     }
-                    else if (filter.Type == EMonitorFilterType.FileExtenstion)
+                    else if (filter.Type == EMonitorFilterType.Extension)
                     {
                         if (!CompareExtensions(modifiedFilter.Extensions, filter.Extensions))
                             filterChanged = true;
                     }
-                    else if (filter.Type == EMonitorFilterType.Keylogger)
+                    else if (filter.Type == EMonitorFilterType.ByChannels)
                     {
                         if (modifiedFilter.ProcessObject != filter.ProcessObject)
                             filterChanged = true;
                     }
-                    else if (filter.Type == EMonitorFilterType.FileSource)
+                    else if (filter.Type == EMonitorFilterType.ByFileSource)
                     {
                         if (modifiedFilter.FileSourceType != filter.FileSourceType)
                             filterChanged = true;
@@ -664,7 +664,7 @@ namespace DalneVia.Helpers
                 {
                     switch (filter.Type)
                     {
-                        case EMonitorFilterType.Content:
+                        case EMonitorFilterType.ByContent:
                             if (loadMode == ContentFilterLoadMode.Full)
                             {
                                 FillFilterRules(connection, transaction, filter);
@@ -676,7 +676,7 @@ namespace DalneVia.Helpers
                                 FillFilterCompoundGroups(connection, transaction, filter);
                             }
                             break;
-                        case EMonitorFilterType.FileExtenstion:
+                        case EMonitorFilterType.Extension:
                             if (loadMode == ContentFilterLoadMode.Full || loadMode == ContentFilterLoadMode.WithOnFly)
                             {
                                 FillFilterExtensions(connection, transaction, filter);

@@ -57,21 +57,21 @@ namespace DalneVia.Helpers
             {
                 switch (filter.Type)
                 {
-                    case EMonitorFilterType.ByContents:
-                    case EMonitorFilterType.ByStructuredContents:
-                    case EMonitorFilterType.ByExactData:
+                    case EMonitorFilterType.ByContent:
+                    case EMonitorFilterType.ByChannels:
+                    case EMonitorFilterType.ByRemovableDevice:
                         byContentFilters.Add(filter.Id);
                         break;
-                    case EMonitorFilterType.ByFileExtension:
+                    case EMonitorFilterType.Extension:
                         foreach (string ext in filter.Extensions)
                         {
                             extensions.Add(ext.ToLower());
                         }
                         break;
-                    case EMonitorFilterType.ByFolderName:
+                    case EMonitorFilterType.Folder:
                         folders.Add(filter.FolderName.ToLower());
                         break;
-                    case EMonitorFilterType.ByCloudSource:
+                    case EMonitorFilterType.ByFileSource:
                         string[] fldr = AgentGlobal.CloudSourcesCache.GetCloudFolders(filter.FileSourceType);
                         foreach (string f in fldr) folders.Add(f.ToLower());
                         break;

@@ -15,7 +15,7 @@ namespace DalneVia.Helpers
         /// </summary>
         public EventsFilterRule()
         {
-            this.RuleType = EMonitorRuleFilterType.Unknown;
+            this.RuleType = EMonitorRuleFilterType.ContainText;
             this.MinRepeat = 0;
             this.Text = "";
             this.NearbyWords = "";
@@ -60,9 +60,9 @@ namespace DalneVia.Helpers
         {
             this.Id = -1;
             this.Name = "";
-            this.FilterType = EMonitorFilterType.File;
+            this.FilterType = EMonitorFilterType.ByContent;
             // Match decides how the Rules list combines; the default is All.
-            this.Match = EMonitorFilterMatch.All;
+            this.Match = EMonitorFilterMatch.AllRules;
             this.Active = false;
             this.CountUniqueEntries = false;
             // Rules starts as an empty list, so callers can add without a null check.

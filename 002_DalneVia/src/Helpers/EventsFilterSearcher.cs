@@ -44,8 +44,8 @@ namespace DalneVia.Helpers
                 {
                     // Decryption-license failures and access-denied errors get their own parse
                     // codes; any other failure is reported as a WinApi error.
-                    var errCode = (e is EEncrDyDiffCustomerException) ? EFileParseResult.ReadLicenseProblem :
-                        OtherFunc.IsAccessDeniedException(e) ? EFileParseResult.AccessDenied : EFileParseResult.WinApiError;
+                    var errCode = (e is EEncrDyDiffCustomerException) ? EFileParseResult.EncryptedDiffCustomer :
+                        OtherFunc.IsAccessDeniedException(e) ? EFileParseResult.AccessDenied : EFileParseResult.CantOpenFile;
                     setErrorMsg(errorCtx, e.Message, (int)errCode);
                     AgentGlobal.Log.AddLine("OpenStream EXCEPTION : " + path + " " + e.Message);
                     // A zero descriptor is the failure return; the error text and code have
@@ -183,7 +183,7 @@ namespace DalneVia.Helpers
                     case EContentFilterRuleScopeType.Formula:
                         result.Add("formula");
                         break;
-                    case EContentFilterRuleScopeType.File:
+                    case EContentFilterRuleScopeType.Text:
                         result.Add("file");
                         break;
                     case EContentFilterRuleScopeType.Form:
@@ -694,7 +694,7 @@ namespace DalneVia.Helpers
                         // to keep the countdown correct.
                         if (err == 1)
                         {
-                            callCtx.Touch(EFileParseResult.WinApiError, "FileProcHandle2 returned code " + err.ToString(), 0, 0);
+                            callCtx.Touch(EFileParseResult.CantOpenFile, "FileProcHandle2 returned code " + err.ToString(), 0, 0);
                         }
                     }
                     try

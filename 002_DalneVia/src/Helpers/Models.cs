@@ -14,7 +14,7 @@ namespace DalneVia.Helpers
         {
             this.Id = -1;
             this.Name = "";
-            this.FilterType = EMonitorFilterType.InheritFromSensitiveLevel;
+            this.FilterType = EMonitorFilterType.ByContent;
             // Extensions and Folder stay null until assigned, so readers must check for null.
             this.Extensions = null;
             this.Folder = null;

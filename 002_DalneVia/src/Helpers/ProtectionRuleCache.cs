@@ -118,12 +118,12 @@ namespace DalneVia.Helpers
                 {
                     case EIncludeType.All:
                         foreach (var item in channelDictionary)
-                            if (item.Value.ProcessType == EProcessType.Default)
+                            if (item.Value.ProcessType == EProcessType.Transport)
                                 AddChannelToProcessesAndSubservice(item.Value, processes, ref subserviceExist);
                         break;
                     // Names not present in the channel dictionary are ignored, and the comparison
                     // is case-insensitive.
-                    case EIncludeType.Inlude:
+                    case EIncludeType.Selected:
                         foreach (string channelProcessName in channels)
                         {
                             var c = channelProcessName.ToLower();
@@ -134,13 +134,13 @@ namespace DalneVia.Helpers
                             }                                
                         }
                         break;
-                    case EIncludeType.Exclude:
+                    case EIncludeType.ExceptSelected:
                         // Keys are already lower-case, so only the excluded names need
                         // lower-casing before the comparison.
                         foreach (var item in channelDictionary)
                         {
                             string processName = item.Key;
-                            if (item.Value.ProcessType == EProcessType.Default &&
+                            if (item.Value.ProcessType == EProcessType.Transport &&
                                 !channels.Any(c => c.ToLower() == processName))
                                 AddChannelToProcessesAndSubservice(item.Value, processes, ref subserviceExist);
                         }                            
@@ -206,7 +206,7 @@ namespace DalneVia.Helpers
             // A single channel with BlockAll is enough to require prevention, even when no rule
             // trigger prevents.
             foreach (AgentStatisticChannel channel in Channels)
-                if (channel.DataUploadPermission == ApplicationDataUploadPermission.BlockAll)
+                if (channel.DataUploadPermission == ApplicationDataUploadPermission.Blocked)
                 {
                     preventionNeed = true;
                     break;
@@ -230,7 +230,7 @@ namespace DalneVia.Helpers
                         // This is added to handle undefined processes
                         item.Processes.Add("!undefined!");
                         break;
-                    case EIncludeType.Inlude:
+                    case EIncludeType.Selected:
                         foreach (string channelProcessName in trigger.UploadFileProcesses)
                         {
                             var c = channelProcessName.ToLower();
@@ -238,7 +238,7 @@ namespace DalneVia.Helpers
                                 item.Processes.Add(c);
                         }
                         break;
-                    case EIncludeType.Exclude:
+                    case EIncludeType.ExceptSelected:
                         // The marker goes into a HashSet, so adding it once per loop pass still
                         // leaves a single entry.
                         foreach (var item1 in channelDictionary)
@@ -299,10 +299,10 @@ namespace DalneVia.Helpers
                         string folderName = (string)(SQLLiteHelper.GetFieldNullableValue(reader["FolderName"]));
                         switch (filterType)
                         {
-                            case EMonitorFilterType.DigitalSignature:
-                            case EMonitorFilterType.Fingerprint:
-                            case EMonitorFilterType.FormalCriterion:
-                            case EMonitorFilterType.HowNet:
+                            case EMonitorFilterType.ByRemovableDevice:
+                            case EMonitorFilterType.Compound:
+                            case EMonitorFilterType.ByChannels:
+                            case EMonitorFilterType.ByContent:
                                 item.ContentFilters.Add(rule.ClassifierId);
                                 break;
                             case EMonitorFilterType.Folder:
@@ -459,8 +459,8 @@ namespace DalneVia.Helpers
             // int.
             systemProcesses = new HashSet<string>(
                                 Channels
-                                    .Where(c => c.ProcessType == (int)EProcessType.Undefined ||
-                                                c.ProcessType == (int)EProcessType.Special)
+                                    .Where(c => c.ProcessType == (int)EProcessType.System ||
+                                                c.ProcessType == (int)EProcessType.Antivirus)
                                     .Select(c => c.ProcessName.ToLower()));
             BuildChannelDictionary();
             BuildAllUserActions();
@@ -546,7 +546,7 @@ namespace DalneVia.Helpers
                     }
                     break;
                 case EaseFilterEventKind.Delete:
-                    if (info.DriveType == DriveType.Fixed && userActions.Contains(EUserActionType.Delete))
+                    if (info.DriveType == DriveType.Fixed && userActions.Contains(EUserActionType.ProtectFolderContentFromDeletion))
                         return true;
                     break;
                 case EaseFilterEventKind.Rename:
@@ -645,7 +645,7 @@ namespace DalneVia.Helpers
                         return true;
                     break;
                 case EaseFilterEventKind.Delete:
-                    if (info.DriveType == DriveType.Fixed && rule.UserActionType == EUserActionType.Delete)
+                    if (info.DriveType == DriveType.Fixed && rule.UserActionType == EUserActionType.ProtectFolderContentFromDeletion)
                         return true;
                     break;
                 case EaseFilterEventKind.Rename:
@@ -915,9 +915,9 @@ namespace DalneVia.Helpers
             if (channelDictionary.ContainsKey(processName))
             {
                 ProtectionRuleChannelInfo channelInfo = channelDictionary[processName];
-                if (channelInfo.DataUploadPermission == ApplicationDataUploadPermission.BlockAll)
+                if (channelInfo.DataUploadPermission == ApplicationDataUploadPermission.Blocked)
                     return CreateProtectionRuleInformation(info, "By Process");
-                else if (channelInfo.DataUploadPermission == ApplicationDataUploadPermission.AllowAll)
+                else if (channelInfo.DataUploadPermission == ApplicationDataUploadPermission.Unblocked)
                     return null;
             }
             
@@ -963,7 +963,7 @@ namespace DalneVia.Helpers
                     (String.IsNullOrEmpty(filter.Folder.FolderName) || fileName.StartsWith(filter.Folder.FolderName)))
                     return true;
             }
-            else if (filter.FilterType == EMonitorFilterType.HowNet || filter.FilterType == EMonitorFilterType.Fingerprint)
+            else if (filter.FilterType == EMonitorFilterType.ByContent || filter.FilterType == EMonitorFilterType.Compound)
             {
                 string fileName = IsOldFileNeed(info) ? info.OldFileName.ToLower() : info.FileName.ToLower();
                 if (CheckFileOnContentFilter(fileName, filter.Id))
@@ -981,7 +981,7 @@ namespace DalneVia.Helpers
             foreach (ProtectionRuleSensitiveFilter filter in sensitiveFilters)
                 if (CheckEventForFilter(info, filter))
                     return EMonitorFilterSensitiveType.Sensitive;
-            return EMonitorFilterSensitiveType.Unsensitive;
+            return EMonitorFilterSensitiveType.NoSensitive;
         }
 
         #endregion

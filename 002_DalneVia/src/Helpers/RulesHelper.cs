@@ -48,7 +48,7 @@ namespace DalneVia.Helpers
                         // SubServicePattern is selected but not read back, so a change in it alone
                         // never makes UpdateChannel rewrite the row.
                         result.HumanName = (string)reader["HumanName"];
-                        result.ProcessType = (EProcessType)reader["ProcessType"];
+                        result.ProcessType = (int)reader["ProcessType"];
                         result.DecryptPattern = (EAppDecryptPattern)reader["DecryptPattern"];
                         result.DataUploadPermission = (ApplicationDataUploadPermission)reader["DataUploadPermission"];
                         result.IgnoreEvents = (bool)reader["IgnoreEvents"];
@@ -200,7 +200,7 @@ namespace DalneVia.Helpers
 
                         channel.IsSubService = (bool)reader["IsSubservice"];
                         channel.HumanName = (string)reader["HumanName"];
-                        channel.ProcessType = (EProcessType)reader["ProcessType"];
+                        channel.ProcessType = (int)reader["ProcessType"];
                         channel.ProcessName = (string)reader["ProcessName"];
                         channel.DecryptPattern = (EAppDecryptPattern)reader["DecryptPattern"];
                         channel.DataUploadPermission = (ApplicationDataUploadPermission)reader["DataUploadPermission"];

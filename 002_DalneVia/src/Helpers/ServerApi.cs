@@ -529,14 +529,14 @@ namespace DalneVia.Helpers
             var response = serverExchange.SendJsonRequest<List<AgentClassifier>>("api/Agent/getClassifiers", agentDeviceRequest);
             foreach (AgentClassifier classifier in response)
             {
-                if (classifier.Type == EMonitorFilterType.FolderLocation)
+                if (classifier.Type == EMonitorFilterType.Folder)
                     classifier.FolderName = classifier.FolderPath != null ? string.Join("\\", classifier.FolderPath.Reverse()) + "\\" : null;
 
                 if (classifier.FileSourceType == null)
-                    classifier.FileSourceType = EFileSourceType.Automation;
+                    classifier.FileSourceType = EFileSourceType.DropBox;
 
                 if (classifier.RulesMatch == null)
-                    classifier.RulesMatch = EMonitorFilterMatch.All;
+                    classifier.RulesMatch = EMonitorFilterMatch.AllRules;
 
                 if (classifier.Rules == null)
                     classifier.Rules = new List<AgentClassifierRule>();
@@ -642,8 +642,8 @@ namespace DalneVia.Helpers
                     // Devices [3, 7] is active on device 7 and inactive on device 5; ExceptList
                     // with the same list gives the opposite.
                     trigger.Active = trigger.DevicesSelection == EIncludeType.Any
-                                     || trigger.DevicesSelection == EIncludeType.OnlyList && trigger.Devices.Contains(DeviceId)
-                                     || trigger.DevicesSelection == EIncludeType.ExceptList && !trigger.Devices.Contains(DeviceId);
+                                     || trigger.DevicesSelection == EIncludeType.Selected && trigger.Devices.Contains(DeviceId)
+                                     || trigger.DevicesSelection == EIncludeType.ExceptSelected && !trigger.Devices.Contains(DeviceId);
                 }
             }
             return response;

@@ -20,8 +20,8 @@ namespace DalneVia.Helpers
             BaseServerRequestExecutor executor = null;
             switch (request.RequestType)
             {
-                case EServerRequestType.SQLSelect: executor = new SQLRequestExecutor(); break;
-                case EServerRequestType.LocalFile: executor = new FileInfoRequestExecutor(); break;
+                case EServerRequestType.SQL: executor = new SQLRequestExecutor(); break;
+                case EServerRequestType.EncryptionState: executor = new FileInfoRequestExecutor(); break;
                 case EServerRequestType.Registry: executor = new RegistryRequestExecutor(); break;
                 case EServerRequestType.ActiveDirectory: executor = new ActiveDirectoryRequestExecutor(); break;
             }

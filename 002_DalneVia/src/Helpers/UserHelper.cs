@@ -2002,10 +2002,10 @@ namespace DalneVia.Helpers
                 // Fields the server left null are given defaults here, so later code can iterate
                 // the collections without null checks.
                 if (filter.FileSourceType == null)
-                    filter.FileSourceType = EFileSourceType.OriginalExternal;
+                    filter.FileSourceType = EFileSourceType.DropBox;
                 
                 if (filter.RulesMatch == null)
-                    filter.RulesMatch = EMonitorFilterMatch.Any;
+                    filter.RulesMatch = EMonitorFilterMatch.AnyRule;
 
                 if (filter.Rules == null)
                     filter.Rules = new List<AgentV2ClassifierRule>();
@@ -2100,8 +2100,8 @@ namespace DalneVia.Helpers
                     // not read and may stay null.
                     trigger.Active =
                         trigger.DevicesSelection == EIncludeType.NotSpecific ||
-                        (trigger.DevicesSelection == EIncludeType.Including && trigger.Devices.Contains(DeviceId)) ||
-                        (trigger.DevicesSelection == EIncludeType.Excluding && !trigger.Devices.Contains(DeviceId));
+                        (trigger.DevicesSelection == EIncludeType.Selected && trigger.Devices.Contains(DeviceId)) ||
+                        (trigger.DevicesSelection == EIncludeType.ExceptSelected && !trigger.Devices.Contains(DeviceId));
                 }
             }
 

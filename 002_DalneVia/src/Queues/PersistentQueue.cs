@@ -1180,7 +1180,7 @@ where FileId=@FileId"
               DeleteFileFromUploadQueue(connection, transaction, queueFile.Id);
               if (!processed)
               {
-                AgentSendFailedCommitOperation type = queueFile.Deleted ? AgentSendFailedCommitOperation.DeleteFile : AgentSendFailedCommitOperation.UploadFile;
+                AgentSendFailedCommitOperation type = queueFile.Deleted ? AgentSendFailedCommitOperation.DeleteFiles : AgentSendFailedCommitOperation.StoreFiles;
                 AgentGlobal.FailedCommitUploadQueue.AddFileToQueue(connection, transaction, 
                   type, queueFile.FileName, queueFile.AmazonId, queueFile.SendTime);
               }
