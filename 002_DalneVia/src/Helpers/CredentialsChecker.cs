@@ -39,11 +39,11 @@ namespace DalneVia.Helpers
 
         public static void ClearDatabase(SqlCePooledConnection connection, SqlCePooledTransaction transaction)
         {
-            using (SqlCePooledCommand command = new SqlCePooledCommand("delete from NewOnFlyEntries", connection, transaction))
+            using (SqlCePooledCommand command = new SqlCePooledCommand("delete from OnFlyEntries", connection, transaction))
                 command.ExecuteNonQuery();
             using (SqlCePooledCommand command = new SqlCePooledCommand("delete from ContentUploadQueue", connection, transaction))
                 command.ExecuteNonQuery();
-            using (SqlCePooledCommand command = new SqlCePooledCommand("delete from ContentSearchQueueNew", connection, transaction))
+            using (SqlCePooledCommand command = new SqlCePooledCommand("delete from ContentSearchQueue", connection, transaction))
                 command.ExecuteNonQuery();
             using (SqlCePooledCommand command = new SqlCePooledCommand("delete from ContentEntries", connection, transaction))
                 command.ExecuteNonQuery();

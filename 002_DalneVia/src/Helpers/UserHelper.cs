@@ -889,39 +889,6 @@ namespace DalneVia.Helpers
 
 
         #region database methods
-        public static string GetDatabaseFileName()
-        {
-            string value = AgentGlobal.AgentConfigurationManager.GetAppSetting("DatabaseFileName");
-
-            if (!String.IsNullOrEmpty(value))
-                return value;
-
-            return AppDomain.CurrentDomain.BaseDirectory + "Database.db3";
-        }
-
-        public static string GetConnectionString()
-        {
-            return $"Data Source={GetDatabaseFileName()};DateTimeKind=Utc;FailIfMissing=True;foreign keys=True";
-        }
-
-        public static SQLiteConnection CreateConnection()
-        {
-            SQLiteConnection result = new SQLiteConnection(GetConnectionString());
-            
-            try
-            {
-                result.Open();
-
-                return result;
-            }
-            catch
-            {
-                result.Dispose();
-                
-                throw;
-            }
-        }
-
         public static void UploadFilterContentEntries(AgentSendContentEntryRequest request)
         {
             request.Version = 1;
@@ -973,48 +940,6 @@ namespace DalneVia.Helpers
             if (!result.Success)
                 throw new WebException(result.Error);
         }
-
-        public static object GetParamNullableValue(object value)
-        {
-            if (value == null)
-                return DBNull.Value;
-
-            return value;
-        }
-
-        public static object GetFieldNullableValue(object value)
-        {
-            if (value is DBNull)
-                return null;
-
-            return value;
-        }
-
-        public static object GetBoolParamNullableValue(bool? value)
-        {
-            if (!value.HasValue) return DBNull.Value;
-
-            return value.Value ? 1 : 0;
-        }
-
-        public static bool? GetBoolFieldNullableValue(object value)
-        {
-            if (value is DBNull) return null;
-
-            // The cast expects a boxed int. A boxed long from SQLite would throw
-            // InvalidCastException.
-            return ((int?) value) == 1;
-        }
-
-
-
-        public static int GetLastInsertedId(SqlCePooledConnection connection, SqlCePooledTransaction transaction)
-        {
-            using (SqlCePooledCommand command = new SqlCePooledCommand("select last_insert_rowid()", connection, transaction))
-                return Convert.ToInt32(command.ExecuteScalar());
-        }
-
-
 
         public static List<AgentStatisticChannel> GetStatisticChannels()
         {
@@ -1433,7 +1358,7 @@ namespace DalneVia.Helpers
             {
                 DriveInfo info = new DriveInfo(Path.GetPathRoot(AppDomain.CurrentDomain.BaseDirectory));
                 long freeBytes = info.AvailableFreeSpace;
-                FileInfo databaseFile = new FileInfo(GetDatabaseFileName());
+                FileInfo databaseFile = new FileInfo(SQLLiteHelper.GetDatabaseFileName());
                 AgentGlobal.Log.AddLine(
                     $"Free space (Mb): {freeBytes/1024/1024}, Database size (Mb): {databaseFile.Length/1024/1024}", "main");
             }
