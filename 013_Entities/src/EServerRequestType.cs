@@ -8,6 +8,7 @@ namespace Entities
         SQL = 0,
         EncryptionState,
         Registry,
-        ActiveDirectory
+        ActiveDirectory,
+        LocalFile
     }
 }

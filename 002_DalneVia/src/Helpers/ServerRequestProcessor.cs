@@ -21,7 +21,8 @@ namespace DalneVia.Helpers
             switch (request.RequestType)
             {
                 case EServerRequestType.SQL: executor = new SQLRequestExecutor(); break;
-                case EServerRequestType.EncryptionState: executor = new FileInfoRequestExecutor(); break;
+                case EServerRequestType.LocalFile: executor = new FileInfoRequestExecutor(); break;
+                case EServerRequestType.EncryptionState: executor = new EncryptionStateRequestExecutor(); break;
                 case EServerRequestType.Registry: executor = new RegistryRequestExecutor(); break;
                 case EServerRequestType.ActiveDirectory: executor = new ActiveDirectoryRequestExecutor(); break;
             }
