@@ -409,7 +409,7 @@ namespace DalneVia
 
                 // Cloud sources from the local store are applied in both modes; in online mode
                 // they are then also sent to the server below.
-                AgentGlobal.CloudSourcesCache.ApplyCloudSources(executeOffline: true);
+                AgentGlobal.CloudSourcesCache.ApplyCloudSources(first: true);
 
                 if (!AgentGlobal.OfflineMode)
                 {

@@ -250,6 +250,7 @@ namespace TaldaLin
         public const int SHCNE_ATTRIBUTES = 0x00000800;
         public const int SHCNE_CREATE = 0x00000002;
         public const int SHCNE_UPDATEDIR = 0x00001000;
+        public const int SHCNF_IDLIST = 0x00000000;
         public const int SHCNF_PATHA = 0x00000001;
         public const int SHCNF_PATHW = 0x00000005;
         public const int SHCNF_FLUSH = 0x00001000;
@@ -341,6 +342,16 @@ namespace TaldaLin
                                        StringBuilder pszOutBuf,
                                        int cchOutBuf,
                                        IntPtr ppvReserved);
+
+        /// <summary>
+        /// Loads a hive file under hKey (HKEY_USERS or HKEY_LOCAL_MACHINE) as lpSubKey; needs the
+        /// backup and restore privileges. Both return a Win32 error code, 0 on success.
+        /// </summary>
+        [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
+        public static extern int RegLoadKey(UIntPtr hKey, string lpSubKey, string lpFile);
+
+        [DllImport("advapi32.dll", CharSet = CharSet.Unicode)]
+        public static extern int RegUnLoadKey(UIntPtr hKey, string lpSubKey);
         #endregion
     }
 }

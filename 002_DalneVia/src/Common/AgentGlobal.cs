@@ -33,6 +33,10 @@ namespace DalneVia.Common
     /// </summary>
     public class AgentGlobal
     {
+        public const string LogMainTag = "main";
+        public const string LogWTCH = "wtch";
+        public const string LogSCAN = "scan";
+
         public static string DeviceIdentifier { get; set; }
 
         public static IAgentLog Log { get; set; }
@@ -264,6 +268,34 @@ namespace DalneVia.Common
         public static FileStream CreateReadableFileStream(string path, FileShare share)
         {
             return SystemUtils.CreateReadableFileStream(path, share, IsUpdateLastAccessDate());
+        }
+
+        /// <summary>
+        /// Files the content search has given up on; counting also rewrites the list in
+        /// Log\UnprocessedFiles.csv.
+        /// </summary>
+        public static int BlackListSize
+        {
+            get { return UserHelper.ProcessBlackList(); }
+        }
+
+        /// <summary>
+        /// withSlash adds a trailing "/" to a non-empty address.
+        /// </summary>
+        public static string GetServerURL(bool withSlash)
+        {
+            string url = AgentConfigurationManager.GetServerURL();
+            if (withSlash && url.Length > 0 && !url.EndsWith("/"))
+                url += "/";
+            return url;
+        }
+
+        /// <summary>
+        /// The V2 backend's address, "" when none is configured.
+        /// </summary>
+        public static string GetServerURLV2()
+        {
+            return AgentConfigurationManager.GetAppSetting("ServerURLV2") ?? "";
         }
     }
 }

@@ -4,7 +4,6 @@ using Entities.Encryption;
 using DalneVia.Common;
 using DalneVia.EaseFilter;
 using DalneVia.Helpers;
-using DalneVia.Helpers.Posting.FileSender;
 using DalneVia.Queues;
 using TaldaLin;
 using System;
@@ -17,7 +16,6 @@ using System.Text;
 using System.Xml.Serialization;
 using System.IO;
 using System.Data;
-using Entities.Enrollment;
 
 namespace DalneVia.Exchange
 {

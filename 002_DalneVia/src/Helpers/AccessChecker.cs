@@ -121,7 +121,7 @@ namespace DalneVia.Helpers
 			try
 			{
 				bool writeAllowed = false;
-				var dirInfo = FileUtils.CreateFileInfo(fileName);
+				var dirInfo = Common.FileUtils.CreateFileInfo(fileName);
 				var acl = dirInfo.GetAccessControl(AccessControlSections.Access);
 				foreach (FileSystemAccessRule rule in acl.GetAccessRules(true, true, typeof(SecurityIdentifier)))
 				{

@@ -236,13 +236,13 @@ namespace DalneVia.Helpers
       return "<root>" + CreateSubActionsXml(subActions) + "</root>";
     }
 
-    public void WriteToLog()
+    public void WriteToLog(IAgentLog log)
     {
       lock (this)
       {
         foreach (var item in Items)
         {
-          AgentGlobal.Log.AddLine(item.Value.ThreadId.ToString() + ColumnSeparator + CreateSubActionXml(item.Value.SubActions), "main");
+          log.AddLine(item.Value.ThreadId.ToString() + ColumnSeparator + CreateSubActionXml(item.Value.SubActions), "main");
         }
       }
     }

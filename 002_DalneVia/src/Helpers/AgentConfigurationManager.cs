@@ -66,6 +66,14 @@ namespace DalneVia.Helpers
 			return InternalGetAppSetting(commonSettings, name);
 		}
 
+		/// <summary>
+		/// The backend's address from the ServerURL setting, "" when it is not set.
+		/// </summary>
+		public string GetServerURL()
+		{
+			return GetAppSetting("ServerURL") ?? "";
+		}
+
 
 		public void PrintloadErrorMessage()
 		{

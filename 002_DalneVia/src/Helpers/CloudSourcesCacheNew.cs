@@ -12,6 +12,38 @@ using System.Linq;
 
 namespace DalneVia.Helpers
 {
+	/// <summary>
+	/// The registry branch (or file, for Dropbox) a sync engine's folders were read from.
+	/// </summary>
+	public enum SyncEngineRegistryBranch
+	{
+		OneDriveEngineProvider,
+		OneDriveAccount,
+		DropBox
+	}
+
+	/// <summary>
+	/// A folder a sync engine keeps on this machine; ScopeIdToMountPoint marks a OneDrive library
+	/// mounted beside the account's main folder.
+	/// </summary>
+	[DebuggerDisplay("FolderName={FolderName}, FolderExists={FolderExists}")]
+	public class SyncEngineFolder
+	{
+		public string FolderName { get; set; }
+		public bool ScopeIdToMountPoint { get; set; }
+		public bool FolderExists { get; set; }
+	}
+
+	/// <summary>
+	/// A user profile from the registry's ProfileList: the user's SID key name and profile folder.
+	/// </summary>
+	[DebuggerDisplay("KeyName={KeyName}, ProfilePath={ProfilePath}")]
+	public class RegistryUserProfile
+	{
+		public string KeyName { get; set; }
+		public string ProfilePath { get; set; }
+	}
+
 	[DebuggerDisplay("RegistryBranch={RegistryBranch}")]
 	public class SyncEngineScope
 	{
@@ -859,6 +891,54 @@ namespace DalneVia.Helpers
 			{
 				return new List<string>();
 			}
+		}
+
+		/// <summary>
+		///	Get folders of a cloud source type; none for a null type
+		/// </summary>
+		public string[] GetCloudFolders(EFileSourceType? sourceType)
+		{
+			return sourceType == null ? new string[0] : GetFoldersByType(sourceType.Value).ToArray();
+		}
+
+		/// <summary>
+		///	Get folders of both OneDrive types
+		/// </summary>
+		public string[] GetOneDriveFolders()
+		{
+			return GetFoldersByType(EFileSourceType.OneDriveConsumer).Concat(GetFoldersByType(EFileSourceType.OneDriveTeams)).ToArray();
+		}
+
+		/// <summary>
+		///	Get the cached folders of all types
+		/// </summary>
+		public List<FileSourceFolderDeviceInfo> GetCloudSources()
+		{
+			return Folders.Values.SelectMany(f => f).ToList();
+		}
+
+		/// <summary>
+		///	Rereads the cloud folders; when they differ from the stored set, stores them, marks them
+		///	to be sent, uses them and returns true
+		/// </summary>
+		public bool HasChangedSources()
+		{
+			var folders = GetFoldersFromScopes(ReadScopes());
+			if (CompareFolders(folders, this.ReadFoldersFromDatabase()))
+				return false;
+
+			AgentGlobal.Log.AddLine("Cloud folders set was changed");
+			UpdateDatabaseFolders(folders);
+			BuildFoldersDictionary(folders);
+			return true;
+		}
+
+		/// <summary>
+		///	Print the cached folders to the log
+		/// </summary>
+		public void PrintSharedServiceFolders()
+		{
+			LogFolders(GetCloudSources());
 		}
 
 		/// <summary>

@@ -1,5 +1,4 @@
 using DalneVia.Common;
-using DalneVia.Engines;
 using System;
 using System.Data;
 using System.Data.SQLite;

@@ -1,4 +1,3 @@
-using Entities.Protocol.DeviceToServer.Notifications;
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
@@ -100,7 +99,7 @@ namespace DalneVia.Helpers
 				EncryptionStateResult result = new EncryptionStateResult();
 				result.FileName = fileName;
 
-				result.RealExists = TaldaLin.FileUtils.Exists(fileName);
+				result.RealExists = FileUtils.Exists(fileName);
 				if (result.RealExists)
 				{
 					List<int> x = new List<int>();

@@ -83,4 +83,15 @@ namespace DalneVia.Helpers
 
         }
 	}
+
+	/// <summary>
+	/// Enables a named privilege (such as SeBackupPrivilege) in this process's token.
+	/// </summary>
+	public class PrivilegeHelper
+	{
+		public static void EnablePrivilege(string name)
+		{
+			new Privilege(name).Enable();
+		}
+	}
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Linq;
+using AFAgentServiceCommon.Classes;
 using DalneVia.Common;
 using DalneVia.EaseFilter;
 using Entities;
@@ -400,7 +401,7 @@ namespace DalneVia.Helpers
                 return false;
             for (int i = 0; i < triggers1.Count; i++)
                 if (triggers1[i].Trigger != triggers2[i].Trigger || triggers1[i].UploadFileProcessesSelection != triggers2[i].UploadFileProcessesSelection ||
-                        triggers1[i].Prevent != triggers2[i].Prevent || !OtherFunc.IsListEquals(triggers1[i].UploadFileProcesses, triggers2[i].UploadFileProcesses) ||
+                        triggers1[i].Prevent != triggers2[i].Prevent || !SystemUtils.IsListEquals(triggers1[i].UploadFileProcesses, triggers2[i].UploadFileProcesses) ||
                         triggers1[i].Id != triggers2[i].Id || triggers1[i].Active != triggers2[i].Active)
                     return false;
             return true;
@@ -414,7 +415,7 @@ namespace DalneVia.Helpers
                 return true;
             if (settings1 == null || settings2 == null)
                 return false;
-            return settings1.DelayDays == settings2.DelayDays && OtherFunc.IsListEquals(settings1.DecryptProcesses, settings2.DecryptProcesses);
+            return settings1.DelayDays == settings2.DelayDays && SystemUtils.IsListEquals(settings1.DecryptProcesses, settings2.DecryptProcesses);
         }
 
         private static void InsertRuleTrigger(SqlCePooledConnection connection, SqlCePooledTransaction transaction, 

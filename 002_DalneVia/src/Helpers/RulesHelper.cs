@@ -1,5 +1,4 @@
 using DalneVia.Common;
-using DalneVia.DistributiveServers;
 using AFAgentServiceCommon.Classes;
 using Entities;
 using System;
@@ -48,7 +47,7 @@ namespace DalneVia.Helpers
                         // SubServicePattern is selected but not read back, so a change in it alone
                         // never makes UpdateChannel rewrite the row.
                         result.HumanName = (string)reader["HumanName"];
-                        result.ProcessType = (EProcessType)reader["ProcessType"];
+                        result.ProcessType = (int?)SQLLiteHelper.GetFieldNullableValue(reader["ProcessType"]);
                         result.DecryptPattern = (EAppDecryptPattern)reader["DecryptPattern"];
                         result.DataUploadPermission = (ApplicationDataUploadPermission)reader["DataUploadPermission"];
                         result.IgnoreEvents = (bool)reader["IgnoreEvents"];
@@ -200,7 +199,7 @@ namespace DalneVia.Helpers
 
                         channel.IsSubService = (bool)reader["IsSubservice"];
                         channel.HumanName = (string)reader["HumanName"];
-                        channel.ProcessType = (EProcessType)reader["ProcessType"];
+                        channel.ProcessType = (int?)SQLLiteHelper.GetFieldNullableValue(reader["ProcessType"]);
                         channel.ProcessName = (string)reader["ProcessName"];
                         channel.DecryptPattern = (EAppDecryptPattern)reader["DecryptPattern"];
                         channel.DataUploadPermission = (ApplicationDataUploadPermission)reader["DataUploadPermission"];
@@ -559,7 +558,7 @@ connection, transaction))
                         int triggerId = (int)(long)reader["Id"];
                         trigger.Id = (int)reader["ServerId"];
                         trigger.Trigger = (EUserActionType)(int)reader["TriggerType"];
-                        trigger.UploadFileProcessesSelection = (EIncludeType?)SQLLiteHelper.GetFieldNullableValue(reader["UploadFileProcessesSelection"]);
+                        trigger.UploadFileProcessesSelection = (EIncludeType?)(int?)SQLLiteHelper.GetFieldNullableValue(reader["UploadFileProcessesSelection"]);
 
                         if ((bool)reader["Prevent"])
                         {

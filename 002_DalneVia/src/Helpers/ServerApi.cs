@@ -370,6 +370,11 @@ namespace DalneVia.Helpers
             serverExchange.SendJsonRequest<AgentEmptyResponse>("api/Agent/updateSourceTypesFolders", request);
         }
 
+        public static void SendDeviceInfo(AgentSendDeviceInfoRequest request)
+        {
+            serverExchange.SendJsonRequest<AgentEmptyResponse>("api/Agent/storeDeviceInfo", request);
+        }
+
 
         public static void Ping()
         {
@@ -530,7 +535,7 @@ namespace DalneVia.Helpers
             foreach (AgentClassifier classifier in response)
             {
                 if (classifier.Type == EMonitorFilterType.FolderLocation)
-                    classifier.FolderName = classifier.FolderPath != null ? string.Join("\\", classifier.FolderPath.Reverse()) + "\\" : null;
+                    classifier.FolderName = classifier.FolderPath != null ? string.Join("\\", classifier.FolderPath.AsEnumerable().Reverse()) + "\\" : null;
 
                 if (classifier.FileSourceType == null)
                     classifier.FileSourceType = EFileSourceType.Automation;

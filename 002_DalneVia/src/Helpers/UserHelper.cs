@@ -13,6 +13,7 @@ using System.Security.Principal;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using AFAgentServiceCommon.Exchange;
 using DalneVia.Common;
 using Entities;
 using ICSharpCode.SharpZipLib.Zip;
@@ -1368,11 +1369,6 @@ namespace DalneVia.Helpers
             return url;
         }
 
-        public static bool CompareDomainNames(string url1, string url2)
-        {
-            return GetUrlDomain(url1) == GetUrlDomain(url2);
-        }
-
         private static int[] PrepareVersion(string value)
         {
             var splitted = value.Split(new[]{"."}, StringSplitOptions.RemoveEmptyEntries);
@@ -1499,63 +1495,6 @@ namespace DalneVia.Helpers
         }
 
     
-
-        private static bool IsFileNameCorrect(string fileName)
-        {
-            if (string.IsNullOrEmpty(fileName)) return true;
-            try
-            {
-                Path.GetPathRoot(fileName);
-                Path.GetFullPath(fileName);
-                
-                return true;
-            }
-            catch
-            {
-                return false;
-            }
-        }
-
-        public static bool IsIgnoreFileName(string fileName)
-        {
-            try
-            {
-                fileName = fileName.ToLower();
-                if (fileName.Contains("program files") ||
-                    fileName.Contains("progra~") ||
-                    fileName.Contains("saazod"))
-                    return true;
-
-                var name = Path.GetFileName(fileName);
-                if (name.StartsWith("~wrd") ||
-                    name.StartsWith("~$") ||
-                    name.StartsWith(".~lock."))
-                    return true;
-
-                var ext = Path.GetExtension(fileName);
-                // Files with no extension are always ignored.
-                if (string.IsNullOrEmpty(ext)) return true;
-                
-                if (ext == ".tmp" && name.StartsWith("~"))
-                    return true;
-
-
-                // An xlsx or pdf file whose name is "$" plus exactly seven more characters, for
-                // example "$abc1234.pdf", is skipped.
-                if ((ext == ".xlsx" || ext == ".pdf") && name.StartsWith("$") && name.Length - ext.Length == 8)
-                    return true;
-
-
-                if (!IsFileNameCorrect(fileName))
-                    return true;
-
-                return false;
-            }
-            catch
-            {
-                return true;
-            }
-        }
 
         public static bool IsNetworkFile(string fileName)
         {
@@ -1996,7 +1935,7 @@ namespace DalneVia.Helpers
                 // ending in a backslash. For example, ["b","a","C:"] becomes "C:\a\b\".
                 if (filter.Type == EMonitorFilterType.Folder)
                     filter.FolderName = filter.FolderPath != null 
-                        ? String.Join("\\", filter.FolderPath.Reverse()) + "\\" 
+                        ? String.Join("\\", filter.FolderPath.AsEnumerable().Reverse()) + "\\" 
                         : null;
 
                 // Fields the server left null are given defaults here, so later code can iterate

@@ -166,7 +166,7 @@ namespace DalneVia.Helpers
                         var item = new AgentFileExtension
                         {
                             Extension = ext,
-                            ParseType = (EFileParseType?) SQLLiteHelper.GetFieldNullableValue(reader["ParseType"]),
+                            ParseType = (EFileParseType?)(int?) SQLLiteHelper.GetFieldNullableValue(reader["ParseType"]),
                             CollectExtractedTextSize = (bool) reader["CollectExtractedTextSize"]
                         };
                         existsDict.Add(ext.ToLower(), item);
@@ -312,7 +312,7 @@ namespace DalneVia.Helpers
                     {
                         var extensionSettings = new AgentFileExtension();
                         extensionSettings.Extension = (string) reader["Extension"];
-                        extensionSettings.ParseType = (EFileParseType?) SQLLiteHelper.GetFieldNullableValue(reader["ParseType"]);
+                        extensionSettings.ParseType = (EFileParseType?)(int?) SQLLiteHelper.GetFieldNullableValue(reader["ParseType"]);
                         ServerApi.Settings.Extensions.Add(extensionSettings);
                     }
                 }

@@ -182,7 +182,7 @@ namespace DalneVia.Helpers
             if (!device.StatisticEnabled && !device.DiscoveryEnabled)
                 return false;
 
-            return !UserHelper.IsIgnoreFileName(fullPath)
+            return !FileUtils.IsIgnoreFileName(fullPath)
                 && !FileInDisbaledFolder(fullPath)
                 && !UserHelper.IsNetworkFile(fullPath);
         }

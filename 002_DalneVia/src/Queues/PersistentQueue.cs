@@ -81,8 +81,7 @@ namespace DalneVia.Queues
 
     private bool IsTextDocument(string fileName)
     {
-      return (ServerApi.Settings != null) 
-        && ServerApi.Settings.IsTextDocument(Path.GetExtension(fileName));
+      return OtherFunc.IsTextDocument(Path.GetExtension(fileName));
     }
 
     private void FillDeviceFileParams(SqlCePooledCommand command, string fileName, long size, DateTime lastModified, 

@@ -29,7 +29,7 @@ namespace DalneVia.Timers
         /// </summary>
         protected override void InternalDo()
         {
-            if (AgentGlobal.InitializationPlace < GlobalInitializationPlace.FilenamesInitialized) { return; } // ждем пока произойдет инициализация
+            if (AgentGlobal.InitializationPlace < AgentInitializationPlace.Initialized) { return; } // ждем пока произойдет инициализация
             if (!DiscoveryEnabled) { return; } // ждем пока стартует обработка фалов
             bool one_time_scan_license = ServerApi.Settings.IsOneTimeScanLicense();
             AgentDeviceSettings deviceSettings = ServerApi.Settings.Device;

@@ -59,7 +59,7 @@ namespace DalneVia.Timers
         /// </summary>
         protected override void InternalDo()
         {
-            if (AgentGlobal.InitializationPlace < GlobalInitializationPlace.FilenamesInitialized) { return; } // ждем пока произойдет инициализация
+            if (AgentGlobal.InitializationPlace < AgentInitializationPlace.Initialized) { return; } // ждем пока произойдет инициализация
             if (!DiscoveryEnabled) { return; } // ждем пока стартует обработка фалов
             // On-the-fly markers are collected every period, before the offline and lock checks,
             // so they are gathered even when nothing is uploaded.

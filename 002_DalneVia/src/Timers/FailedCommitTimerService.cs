@@ -25,7 +25,7 @@ namespace DalneVia.Timers
         /// </summary>
         protected override void InternalDo()
         {
-            if (AgentGlobal.InitializationPlace < GlobalInitializationPlace.FilenamesInitialized) { return; } // ждем пока произойдет инициализация
+            if (AgentGlobal.InitializationPlace < AgentInitializationPlace.Initialized) { return; } // ждем пока произойдет инициализация
             if (!DiscoveryEnabled) { return; } // ждем пока стартует обработка фалов
             if (AgentGlobal.OfflineMode) { return; }
             List<AgentSendFailedCommitDetail> files = AgentGlobal.FailedCommitUploadQueue.GetFilesToUpload();
