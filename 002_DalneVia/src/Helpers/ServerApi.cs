@@ -370,6 +370,11 @@ namespace DalneVia.Helpers
             serverExchange.SendJsonRequest<AgentEmptyResponse>("api/Agent/updateSourceTypesFolders", request);
         }
 
+        public static void SendDeviceInfo(AgentSendDeviceInfoRequest request)
+        {
+            serverExchange.SendJsonRequest<AgentEmptyResponse>("api/Agent/storeDeviceInfo", request);
+        }
+
 
         public static void Ping()
         {
