@@ -24,7 +24,7 @@ namespace DalneVia.EaseFilter
         public List<string> IgnoreProcesses { get; set; }
         public bool DiscoveryEnabled { get; set; }
         public bool StatisticEnabled { get; set; }
-        public bool DriverLog { get; set; }
+        public int DriverLog { get; set; }
         public int Altitude { get; set; }
         public bool LogEvents { get; set; }
         public bool PreventionNeed { get; set; }

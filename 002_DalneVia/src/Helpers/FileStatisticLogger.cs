@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using DalneVia.EaseFilter;
 
 namespace DalneVia.Helpers
@@ -16,7 +15,7 @@ namespace DalneVia.Helpers
             throw new NotImplementedException("see issue 6");
         }
 
-        public List<FileInfo> GetOldFiles(bool withCurrent)
+        public List<string> GetOldFiles(bool withCurrent)
         {
             throw new NotImplementedException("see issue 6");
         }
