@@ -425,73 +425,6 @@ namespace DalneVia
                 || (u == "qa12@company.example");
         }
 
-        private static void AddFolderSettings(List<EaseFilterFolderSetting> folderSettings, string folderName, EaseFilterFolderType folderType)
-        {
-            // A null or empty folder is skipped, so environment variables that are not set, such
-            // as programfiles(x86) on 32-bit Windows, add nothing.
-            if (String.IsNullOrEmpty(folderName)) { return; }
-            folderSettings.Add(new EaseFilterFolderSetting(folderName, folderType));
-        }
-
-        /// <summary>
-        /// These are folder names without a drive and are marked as DisabledRoot, so they apply as
-        /// root folders on each watched drive.
-        /// </summary>
-        private static void AddDisableRootFolders(List<EaseFilterFolderSetting> folderSettings)
-        {
-            AddFolderSettings(folderSettings, @"$RECYCLE.BIN", EaseFilterFolderType.DisabledRoot);
-            AddFolderSettings(folderSettings, @"System Volume Information", EaseFilterFolderType.DisabledRoot);
-            AddFolderSettings(folderSettings, @"$GetCurrent", EaseFilterFolderType.DisabledRoot);
-            AddFolderSettings(folderSettings, @"$SysReset", EaseFilterFolderType.DisabledRoot);
-            AddFolderSettings(folderSettings, @"$WINDOWS.~BT", EaseFilterFolderType.DisabledRoot);
-            AddFolderSettings(folderSettings, @"$WINDOWS.~WS", EaseFilterFolderType.DisabledRoot);
-            AddFolderSettings(folderSettings, @"$UPGRADE.~OS", EaseFilterFolderType.DisabledRoot);
-            AddFolderSettings(folderSettings, @"$WinREAgent", EaseFilterFolderType.DisabledRoot);
-            AddFolderSettings(folderSettings, @"windows.old", EaseFilterFolderType.DisabledRoot);
-            AddFolderSettings(folderSettings, @"windowsapps", EaseFilterFolderType.DisabledRoot);
-            AddFolderSettings(folderSettings, @"windows10upgrade", EaseFilterFolderType.DisabledRoot);
-            AddFolderSettings(folderSettings, @"$windows.~bt_old", EaseFilterFolderType.DisabledRoot);
-            AddFolderSettings(folderSettings, @"$WINDOWS.~Q", EaseFilterFolderType.DisabledRoot);
-            AddFolderSettings(folderSettings, @"windows.old.000", EaseFilterFolderType.DisabledRoot);
-            AddFolderSettings(folderSettings, @"windows10upgrade", EaseFilterFolderType.DisabledRoot);
-            AddFolderSettings(folderSettings, @"windowsazure", EaseFilterFolderType.DisabledRoot);
-        }
-
-        private static void AddDisableFolderSettings(List<EaseFilterFolderSetting> folderSettings, bool forEvents)
-        {
-            AddFolderSettings(folderSettings, System.Environment.GetEnvironmentVariable("windir"), EaseFilterFolderType.Disabled);
-            AddFolderSettings(folderSettings, System.Environment.GetEnvironmentVariable("programfiles(x86)"), EaseFilterFolderType.Disabled);
-            AddFolderSettings(folderSettings, System.Environment.GetEnvironmentVariable("programfiles"), EaseFilterFolderType.Disabled);
-            AddFolderSettings(folderSettings, @"h:\Program Files (x86)", EaseFilterFolderType.Disabled);
-            AddFolderSettings(folderSettings, @"k:\Program Files (x86)", EaseFilterFolderType.Disabled);
-            AddFolderSettings(folderSettings, @"k:\Program Files", EaseFilterFolderType.Disabled);
-            AddFolderSettings(folderSettings, @"l:\Program Files (x86)", EaseFilterFolderType.Disabled);
-            AddFolderSettings(folderSettings, @"m:\Program Files (x86)", EaseFilterFolderType.Disabled);
-            AddFolderSettings(folderSettings, @"m:\Program Files", EaseFilterFolderType.Disabled);
-            // application folder
-            var codebase = Assembly.GetEntryAssembly();
-            var assemblyPath = Path.GetDirectoryName(codebase.Location);
-            AddFolderSettings(folderSettings, assemblyPath, EaseFilterFolderType.Disabled);
-            AddFolderSettings(folderSettings, System.Environment.GetEnvironmentVariable("ALLUSERSPROFILE"), EaseFilterFolderType.Disabled);
-            // %USERPROFILE%\APPDATA
-            string folderPath = System.Environment.GetEnvironmentVariable("PUBLIC");
-            // The loop cuts %PUBLIC% at its last backslash, so "C:\Users\Public" becomes
-            // "C:\Users". The wildcard then covers the APPDATA folder of every profile under it.
-            if (!String.IsNullOrEmpty(folderPath))
-            {
-                for (int i = folderPath.Length - 1; i >= 0; i--)
-                {
-                    if (folderPath[i] == '\\')
-                    {
-                        folderPath = folderPath.Substring(0, i);
-                        break;
-                    }
-                }
-                AddFolderSettings(folderSettings, String.Format(@"{0}\*\APPDATA", folderPath), EaseFilterFolderType.Disabled);
-                AddFolderSettings(folderSettings, String.Format(@"{0}\*\Application Data", folderPath), EaseFilterFolderType.Disabled);
-            }
-        }
-
         private void FillDebugFolderSettings(List<EaseFilterFolderSetting> folderSettings, bool forEvents)
         {
             foreach (DriveInfo drive in DriveInfo.GetDrives().Where(d => d.DriveType == System.IO.DriveType.Fixed))
@@ -501,28 +434,6 @@ namespace DalneVia
                 string tmpDir = (drive.Name + @"Temp\Welravex\").ToLower();
                 AddFolderSettings(folderSettings, tmpDir, EaseFilterFolderType.Usual);
             }            
-            AddDisableRootFolders(folderSettings);
-        }
-
-        private void FillNormalFolderSettings(List<EaseFilterFolderSetting> folderSettings, bool forEvents)
-        {
-            // In normal mode every fixed drive root is watched, and the disabled folders are added
-            // after the drives.
-            foreach (DriveInfo drive in DriveInfo.GetDrives().Where(d => d.DriveType == System.IO.DriveType.Fixed))
-            {
-                string tmpDir = drive.Name.ToLower();
-                AddFolderSettings(folderSettings, tmpDir, EaseFilterFolderType.Usual);
-            }
-            AddDisableFolderSettings(folderSettings, forEvents);
-            AddDisableRootFolders(folderSettings);
-        }
-
-        /// <summary>
-        /// The decryptor gets only the excluded folders and no watched drive roots.
-        /// </summary>
-        public static void FillFolderSettingsForDecryptor(List<EaseFilterFolderSetting> folderSettings)
-        {
-            AddDisableFolderSettings(folderSettings, false);
             AddDisableRootFolders(folderSettings);
         }
 
@@ -1011,26 +922,6 @@ namespace DalneVia
                 // is pending or while the last start left an error message; InternalStart clears
                 // the message after a successful start.
                 return Started && (autoStartTimer != null || LastErrorMessage != "");
-            }
-        }
-
-        private void PrintDisabledFolders()
-        {
-            AgentGlobal.Log.AddLine("Disabled folders:");
-            var folders = new List<EaseFilterFolderSetting>();
-            if (this.SystemUser())
-            {
-                this.FillDebugFolderSettings(folders, true);
-            }
-            else
-            {
-                this.FillNormalFolderSettings(folders, true);
-            }
-            // Only excluded folders are printed: first the ones with a full path, then the root
-            // names, with root entries marked "(root)".
-            foreach (var folder in folders.Where(f => f.FolderType == EaseFilterFolderType.Disabled || f.FolderType == EaseFilterFolderType.DisabledRoot).OrderBy(f => f.FolderType))
-            {
-                AgentGlobal.Log.AddLine($@"    {folder.FolderName} {(folder.FolderType == EaseFilterFolderType.DisabledRoot ? "(root)" : "")}");
             }
         }
 

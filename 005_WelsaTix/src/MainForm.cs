@@ -307,7 +307,7 @@ namespace WelsaTix
 
                 //add folder 
                 settings.FolderSettings.Add(
-                    new EaseFilterFolderSetting(path, EaseFilterFolderType.doIfEncryptOp));
+                    new EaseFilterFolderSetting(path, EaseFilterFolderType.EncryptionIncludeFolder));
 
                 FolderRuleHelper.FillFolderSettingsForDecryptor(settings.FolderSettings);
 

@@ -167,7 +167,7 @@ namespace DalneVia.Exchange
 		void IAgentShellApi.RescanFile(string fileName)
 		{
 			var fileInfo = new StandartWatcherEvent(fileName, false);
-			AgentGlobal.PersistentQueue.EventUpdateFiles(new List<StandartWatcherEvent> { fileInfo }, enforceScan:true);
+			AgentGlobal.PersistentQueue.EventUpdateFiles(new List<StandartWatcherEvent> { fileInfo }, resync:true);
 		}
 	}
 

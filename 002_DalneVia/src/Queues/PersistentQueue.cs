@@ -598,7 +598,7 @@ where FileId=@FileId"
     /// LastModified is truncated and then marked UTC, matching how ApplyFileChanged normalizes
     /// incoming times before comparison.
     /// </summary>
-    private void FillDeviceFileFromReader(DeviceFile deviceFile, SQLiteDataReader reader)
+    internal static void FillDeviceFileFromReader(DeviceFile deviceFile, SQLiteDataReader reader)
     {
       deviceFile.Id = (int)(long)reader["Id"];
       deviceFile.FileName = (string)reader["FileName"];

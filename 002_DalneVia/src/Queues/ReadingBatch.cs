@@ -28,6 +28,13 @@ namespace DalneVia.Queues
 
         protected abstract TKey CreateKey(SQLiteDataReader reader);
 
+        /// <summary>
+        /// Binds the parameters other than @Key that the command text of a key uses.
+        /// </summary>
+        protected virtual void FillCommandParams(SqlCePooledCommand command, TKey key)
+        {
+        }
+
         public void Add(TKey key)
         {
             keys.Add(key);
@@ -47,6 +54,7 @@ namespace DalneVia.Queues
                     using (SqlCePooledCommand command = new SqlCePooledCommand(CreateCommandText(k), connection, transaction))
                     {
                         command.Parameters.AddWithValue("@Key", k);
+                        FillCommandParams(command, k);
                         using (SQLiteDataReader reader = command.ExecuteReader())
                         {
                             while (reader.Read())

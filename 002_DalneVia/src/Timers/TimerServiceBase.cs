@@ -30,6 +30,8 @@ namespace DalneVia.Timers
 
 		public bool DiscoveryEnabled { get; set; }
 
+		protected const string BackupLogName = "bckp";
+
 		protected abstract string LogProcessName { get; }
 
 		protected abstract void InternalDo();
