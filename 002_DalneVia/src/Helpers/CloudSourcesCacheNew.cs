@@ -93,7 +93,7 @@ namespace DalneVia.Helpers
 			catch (Exception ex)
 			{
 				privilegesEnabled = false;
-				AgentGlobal.Log.PublishErrorMessage(string.Format("EnablePrivilege failed: {0}", ex.Message), true);
+				AgentGlobal.Log?.PublishErrorMessage(string.Format("EnablePrivilege failed: {0}", ex.Message), true);
 			}
 		}
 
