@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using Newtonsoft.Json;
@@ -29,14 +30,24 @@ namespace Backend
         }
     }
 
-    public class BackendServer
+    [AttributeUsage(AttributeTargets.Method, AllowMultiple = true)]
+    public class EndpointAttribute : Attribute
     {
-        private readonly JObject data;
+        public EndpointAttribute(string path) { Path = path; }
+        public string Path { get; }
+    }
+
+    /// <summary>
+    /// The endpoints are the methods marked [Endpoint], each job's in its own file of this partial class.
+    /// </summary>
+    public partial class BackendServer
+    {
+        protected readonly JObject data;
         private readonly string postedFolder;
         private readonly Dictionary<string, JObject> tokens = new Dictionary<string, JObject>();
         private readonly Dictionary<string, Func<JObject, JObject, object>> handlers;
 
-        private class ValidationException : Exception
+        public class ValidationException : Exception
         {
             public ValidationException(string message) : base(message) { }
         }
@@ -46,18 +57,24 @@ namespace Backend
             this.data = data;
             this.postedFolder = postedFolder;
             Directory.CreateDirectory(postedFolder);
-            // Each handler gets the posted body and the tenant of the Bearer token (null when none).
-            handlers = new Dictionary<string, Func<JObject, JObject, object>>(StringComparer.OrdinalIgnoreCase)
-            {
-                ["api/Login/token/byAgentKey"] = (body, tenant) =>
-                    Token(Tenants.FirstOrDefault(t => SameKey(t["AgentKey"], body["AgentKey"]))),
-                ["api/Login/token/byTempKey"] = (body, tenant) =>
-                {
-                    var tempKey = ((JArray)data["TempKeys"]).FirstOrDefault(k => SameKey(k["TempKey"], body["TempKey"]));
-                    return Token(tempKey == null ? null : Tenants.FirstOrDefault(t => (int)t["Id"] == (int)tempKey["TenantId"]));
-                },
-                ["api/Agent/setupCustomerWhileAgentInstallation"] = (body, tenant) => SetupCustomer(body),
-            };
+            // Each endpoint method gets the posted body and the tenant of the Bearer token (null when none).
+            handlers = new Dictionary<string, Func<JObject, JObject, object>>(StringComparer.OrdinalIgnoreCase);
+            foreach (var method in GetType().GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public))
+                foreach (EndpointAttribute endpoint in method.GetCustomAttributes(typeof(EndpointAttribute), false))
+                    handlers[endpoint.Path] = (Func<JObject, JObject, object>)Delegate.CreateDelegate(typeof(Func<JObject, JObject, object>), this, method);
+        }
+
+        [Endpoint("api/Login/token/byAgentKey")]
+        private object TokenByAgentKey(JObject body, JObject tenant)
+        {
+            return Token(Tenants.FirstOrDefault(t => SameKey(t["AgentKey"], body["AgentKey"])));
+        }
+
+        [Endpoint("api/Login/token/byTempKey")]
+        private object TokenByTempKey(JObject body, JObject tenant)
+        {
+            var tempKey = ((JArray)data["TempKeys"]).FirstOrDefault(k => SameKey(k["TempKey"], body["TempKey"]));
+            return Token(tempKey == null ? null : Tenants.FirstOrDefault(t => (int)t["Id"] == (int)tempKey["TenantId"]));
         }
 
         private IEnumerable<JObject> Tenants
@@ -79,7 +96,8 @@ namespace Backend
             return new { Token = token, AccessToken = token };
         }
 
-        private object SetupCustomer(JObject body)
+        [Endpoint("api/Agent/setupCustomerWhileAgentInstallation")]
+        private object SetupCustomer(JObject body, JObject caller)
         {
             if (!((JArray)data["PartnerKeys"]).Any(k => SameKey(k, body["PartnerKey"])))
                 throw new ValidationException("Partner key is not valid");
