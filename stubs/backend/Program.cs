@@ -43,6 +43,10 @@ namespace Backend
     public partial class BackendServer
     {
         protected readonly JObject data;
+
+        public JObject Data { get { return data; } }
+
+        public string PostedFolder { get { return postedFolder; } }
         private readonly string postedFolder;
         private readonly Dictionary<string, JObject> tokens = new Dictionary<string, JObject>();
         private readonly Dictionary<string, Func<JObject, JObject, object>> handlers;

@@ -10,6 +10,7 @@ using Xunit;
 
 namespace Security.Tests
 {
+    [Collection("Engine")]
     public class DatabaseTests
     {
         private static readonly string[] Tables =
@@ -25,13 +26,7 @@ namespace Security.Tests
         [Fact]
         public void FreshDatabaseHasEveryTableAndPooledCommandRoundTripsRow()
         {
-            string dbFile = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db3");
-            File.WriteAllText(AppDomain.CurrentDomain.BaseDirectory + "MySetting.xml",
-                $"<configuration><appSettings><add key=\"DatabaseFileName\" value=\"{dbFile}\" /></appSettings></configuration>");
-            AgentGlobal.Log = new EmptyAgentLog();
-
-            DatabaseUpdater.CheckDatabaseVersion();
-            DatabaseUpdater.UpdateDatabase();
+            TestEnvironment.Ensure();
 
             var tables = new List<string>();
             DateTime lastModified = new DateTime(2024, 5, 6, 7, 8, 9, DateTimeKind.Utc);
@@ -70,9 +65,6 @@ namespace Security.Tests
                 }
                 transaction.Commit();
             }
-            SqlCePool.FreePool();
-            foreach (string file in Directory.GetFiles(Path.GetDirectoryName(dbFile), Path.GetFileName(dbFile) + "*"))
-                File.Delete(file);
 
             Assert.Equal(Tables.OrderBy(t => t, StringComparer.Ordinal), tables.OrderBy(t => t, StringComparer.Ordinal));
         }
