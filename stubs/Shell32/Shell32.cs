@@ -5,6 +5,18 @@ using System.IO;
 namespace Shell32
 {
     /// <summary>
+    /// The Shell.Application object: gives the folder for a path.
+    /// </summary>
+    [System.Runtime.InteropServices.ProgId("Shell.Application")]
+    public class Shell
+    {
+        public Folder NameSpace(object path)
+        {
+            return Directory.Exists(path as string) ? new Folder((string)path) : null;
+        }
+    }
+
+    /// <summary>
     /// A file-system folder, as the shell's NameSpace gives it.
     /// </summary>
     public class Folder

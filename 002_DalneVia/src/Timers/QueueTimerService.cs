@@ -25,9 +25,9 @@ namespace DalneVia.Timers
 
         public QueueTimerService() : base()
         {
-           // The Shell.Application COM object is created once per service and reused for every
+           // The Shell.Application object (Shell32.Shell) is created once per service and reused for every
            // author lookup through late binding.
-           shellAppType = Type.GetTypeFromProgID("Shell.Application");
+           shellAppType = typeof(Shell32.Shell);
             shell = Activator.CreateInstance(shellAppType);
             sendLogObject = new object();
             commitLogObject = new object();

@@ -7,9 +7,11 @@ namespace DalneVia.Timers
     /// </summary>
     public class StatisticTimerService : TimerServiceBase
     {
+        private string folder;
+
         public StatisticTimerService(string folder)
         {
-            throw new NotImplementedException("see issue 6");
+            this.folder = folder;
         }
 
         protected override string LogProcessName
