@@ -40,6 +40,31 @@ namespace AFAgentServiceCommon.Classes
         }
 
         /// <summary>
+        /// The footer at the end of the file; throws when the file is not encrypted, and
+        /// EEncrDyDiffCustomerException when another tenant encrypted it.
+        /// </summary>
+        public IEncryptionFooter LoadFooter(string fileName, int tenantId)
+        {
+            using (var stream = new FileStream(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
+                return kernel.LoadFooter(fileName, stream, tenantId);
+        }
+
+        /// <summary>
+        /// Replaces the file's content by its cipher text followed by the footer (the content
+        /// filters found in it, the content hash and the tenant). Unless updateFileTimes is set,
+        /// the file keeps its times.
+        /// </summary>
+        public void EncryptFileInplace(string fileName, List<int> filters, int tenantId, bool updateFileTimes)
+        {
+            byte[] content = File.ReadAllBytes(fileName);
+            byte[] hash = Utils.CalculateChecksum(new MemoryStream(content), 0, content.Length);
+            var encrypted = new MemoryStream();
+            kernel.EncryptStream(new MemoryStream(content), content.Length, encrypted);
+            kernel.StoreFooter(encrypted, content.Length, filters, hash, tenantId);
+            WriteContent(fileName, encrypted.ToArray(), updateFileTimes);
+        }
+
+        /// <summary>
         /// Replaces the file's content by its decrypted content. Unless updateFileTimes is set,
         /// the file keeps its times.
         /// </summary>
