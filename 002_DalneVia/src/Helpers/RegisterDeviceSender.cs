@@ -1,26 +1,38 @@
-using System;
 using AFAgentServiceCommon.Classes;
+using DalneVia.Common;
+using Entities;
 
 namespace DalneVia.Helpers
 {
     /// <summary>
-    /// Sends the device's data to the backend when the agent registers.
+    /// Registers the device with the backend at sign-in and sends its information (system, user,
+    /// agent version, filter drivers) when it changed.
     /// </summary>
     public class RegisterDeviceSender
     {
+        private ConfigFile configFile;
+        private DeviceInfoSender deviceInfoSender = new DeviceInfoSender();
+
         public void SetConfigFile(ConfigFile configFile)
         {
-            throw new NotImplementedException("see issue 10");
+            this.configFile = configFile;
         }
 
         public void ExecuteFltmc()
         {
-            throw new NotImplementedException("see issue 10");
+            deviceInfoSender.LoadFltmcData();
         }
 
         public void Send()
         {
-            throw new NotImplementedException("see issue 10");
+            ServerApi.RegisterDevice(new AgentRegisterDeviceRequest
+            {
+                Identifier = AgentGlobal.DeviceIdentifier,
+                Name = configFile.DeviceName,
+                DeviceType = OtherFunc.GetDeviceType(),
+                MacAddress = configFile.MacAddress
+            });
+            deviceInfoSender.CheckAndSend();
         }
     }
 }
