@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
 using System.Runtime.Remoting;
-using System.Runtime.Remoting.Channels;
 using System.Text;
 using AFAgentServiceCommon.Classes;
 using AFAgentServiceCommon.Exchange;
@@ -36,6 +35,7 @@ namespace AFAgentServiceKernel
         private AgentEngine engine;
         private EncryptionExecutor executor;
         private IPCServiceServer ipcServer;
+        private ServiceExchangeHandler exchangeHandler;
 
         public ConfigFile ConfigFile { get; private set; }
 
@@ -51,7 +51,8 @@ namespace AFAgentServiceKernel
 
             executor = new EncryptionExecutor(AgentGlobal.EncryptionKernel);
             ipcServer = new IPCServiceServer(this);
-            RemotingServices.Marshal(new ServiceExchangeHandler(this), "ServiceExchange", typeof(ServiceExchangeHandler));
+            exchangeHandler = new ServiceExchangeHandler(this);
+            RemotingServices.Marshal(exchangeHandler, "ServiceExchange", typeof(ServiceExchangeHandler));
 
             engine = new AgentEngine(this);
             engine.OnShowPreventionMessage += ShowPreventionMessage;
@@ -184,9 +185,7 @@ namespace AFAgentServiceKernel
         public void Dispose()
         {
             engine.Stop();
-            IChannel channel = ChannelServices.GetChannel("WelravexIPCServer");
-            if (channel != null)
-                ChannelServices.UnregisterChannel(channel);
+            RemotingServices.Disconnect(exchangeHandler);
             (AgentGlobal.Log as IDisposable)?.Dispose();
         }
 
