@@ -4,6 +4,7 @@ using System.Drawing;
 using System.Windows.Forms;
 using LanveVanClient;
 using DalneVia.Common;
+using AFAgentServiceCommon.Classes;
 using AFAgentServiceCommon.Exchange;
 
 namespace PriviMex
