@@ -30,6 +30,8 @@ namespace Entities
 
         public static AgentChannelKey FromString(string value)
         {
+            if (value == null)
+                return null;
             var result = new AgentChannelKey();
             var splitValue = value.Split(',');
             if (splitValue.Length != 0)

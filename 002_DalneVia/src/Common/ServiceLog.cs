@@ -312,7 +312,7 @@ namespace DalneVia.Common
 		private object encryptionLock;
 		private string GetEncryptionFileName()
 		{
-			return filePrefix + "Encr" + curDate.Year.ToString() + curDate.Month.ToString().PadLeft(2, '0') + curDate.Day.ToString().PadLeft(2, '0') + "." + fileExt;
+			return filePrefix + "Encr" + curEncryptionDate.Year.ToString() + curEncryptionDate.Month.ToString().PadLeft(2, '0') + curEncryptionDate.Day.ToString().PadLeft(2, '0') + "." + fileExt;
 		}
 		private void InitNewEncryptionFile(DateTime newDate, bool clear)
 		{

@@ -51,7 +51,7 @@ namespace DalneVia.Helpers
         /// Nothing is recorded unless the filter is marked changed or FullMode is on. Extensions
         /// and folders are stored in lowercase so the path matching below ignores case.
         /// </summary>
-        public void AddFilter(AgentV2Classifier filter, bool changed)
+        public void AddFilter(AgentClassifier filter, bool changed)
         {
             if (changed || FullMode)
             {

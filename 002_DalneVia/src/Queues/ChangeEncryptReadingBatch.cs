@@ -22,7 +22,7 @@ namespace DalneVia.Queues
         {
             // IsEncrypted is read as a boxed int; a column returned as long would make this cast
             // throw.
-            int isEncrypted = (int)reader["IsEncrypted"];
+            int? isEncrypted = (int?)SQLLiteHelper.GetFieldNullableValue(reader["IsEncrypted"]);
 
             if (isEncrypted == 1)
                 return true;

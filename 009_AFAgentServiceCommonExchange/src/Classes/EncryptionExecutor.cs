@@ -95,7 +95,7 @@ namespace AFAgentServiceCommon.Classes
             return true;
         }
 
-        private byte[] Decrypt(string fileName, Stream stream, int tenantId, bool checkHash)
+        public byte[] Decrypt(string fileName, Stream stream, int tenantId, bool checkHash)
         {
             IEncryptionFooter footer = kernel.LoadFooter(fileName, stream, tenantId);
             using (var decrypted = new MemoryStream())
