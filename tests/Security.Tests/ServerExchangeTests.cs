@@ -32,6 +32,7 @@ namespace Security.Tests
                 string requestBody = new StreamReader(context.Request.InputStream).ReadToEnd();
                 string auth = context.Request.Headers["Authorization"];
                 context.Response.StatusCode = status;
+                context.Response.KeepAlive = false;
                 if (retryAfter != null)
                     context.Response.AddHeader("Retry-After", retryAfter);
                 byte[] bytes = Encoding.UTF8.GetBytes(body);
