@@ -30,6 +30,9 @@ namespace Entities
 
         public static AgentChannelKey FromString(string value)
         {
+            // A filter without a channel stores no key, and reads back without one.
+            if (value == null)
+                return null;
             var result = new AgentChannelKey();
             var splitValue = value.Split(',');
             if (splitValue.Length != 0)

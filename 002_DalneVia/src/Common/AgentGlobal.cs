@@ -276,7 +276,7 @@ namespace DalneVia.Common
         /// </summary>
         public static int BlackListSize
         {
-            get { return UserHelper.ProcessBlackList(); }
+            get { return ContentCrashesHelper.ProcessContentCrashes(); }
         }
 
         /// <summary>

@@ -11,9 +11,12 @@ namespace DalneVia.Common
 		/// <summary>
 		/// Paths starting with two backslashes (UNC and already-prefixed paths) pass unchanged. Any
 		/// other path gets the long-path prefix.
+		/// Where '/' separates folders the prefix means nothing, and paths pass unchanged.
 		/// </summary>
 		public static string LongPath(string path)
 		{
+			if (Path.DirectorySeparatorChar == '/')
+				return path;
 			if (path.StartsWith(netPrefix))
 				return path;
 			else if(!path.StartsWith(longPrefix))

@@ -26,7 +26,8 @@ create table DeviceFiles (
     Extension text,
     IsEncrypted int,
     ParseResult int not null default 0,
-    BrokenDescription text
+    BrokenDescription text,
+    ExtractedTextSize int
 );
 create index IX_DeviceFiles_FileNameHash on DeviceFiles(FileNameHash);
 
@@ -48,7 +49,9 @@ create table ContentSearchQueue (
 
 create table ContentUploadQueue (
     FileId int not null primary key references DeviceFiles(Id) on delete cascade,
-    PutTime datetime
+    PutTime datetime,
+    SendTime datetime,
+    AskingCount int not null default 0
 );
 
 create table ContentEntries (

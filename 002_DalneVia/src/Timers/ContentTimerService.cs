@@ -33,8 +33,8 @@ namespace DalneVia.Timers
             if (!DiscoveryEnabled) { return; } // ждем пока стартует обработка фалов
             bool one_time_scan_license = ServerApi.Settings.IsOneTimeScanLicense();
             AgentDeviceSettings deviceSettings = ServerApi.Settings.Device;
-            // A one-time-scan license that already has a scan date skips all content work, and the
-            // loop only keeps reporting zero pending until Active turns false.
+            // A one-time-scan license that already has a scan date skips all content work and
+            // only reports zero pending.
             bool scanLicenseDone = one_time_scan_license && deviceSettings.LastScanDate != null; // проверка перед процессом онлайн, т.к. при нормальной работе просто прерывается - потребляет ресурсы
             bool fastScan = scanLicenseDone;
             if ( !fastScan)
@@ -91,7 +91,10 @@ namespace DalneVia.Timers
                     }
                 }
                 else
+                {
                     AgentGlobal.ProgressSender.SetContentPendingCount(0);
+                    break;
+                }
             }
 
         }
