@@ -41,6 +41,9 @@ namespace Security.Tests
                 ServerApi.Settings = new AgentSettings();
                 ServerApi.Settings.ParseDeviceSettings();
             }
+            // The engine prepares the kernel at sign-in; files are read through it.
+            if (!AgentGlobal.EncryptionKernel.IsPrepared())
+                AgentGlobal.EncryptionKernel.Prepare((string)Tenant["EncryptionKey"]);
             Sql("delete from ContentSearchQueue; delete from ContentUploadQueue; delete from ContentCrashes; delete from ContentEntries");
         }
 
@@ -103,7 +106,7 @@ namespace Security.Tests
             Assert.Equal(0, AgentGlobal.ContentSearchQueue.UploadPendingCount);
         }
 
-        [Fact(Skip = "EventsFilterSearcher opens files through DecryptFileStream, which lands with issue 9")]
+        [Fact]
         public void SearchCountsKeywordAndMissesFileWithoutIt()
         {
             Prepare();

@@ -25,7 +25,7 @@ namespace Security.Tests
     {
         private const int FilterId = 9101;
         private readonly string folder = Path.Combine(Path.GetTempPath(), "encryption-" + Guid.NewGuid().ToString("N"));
-        private readonly EncryptionExecutor executor = new EncryptionExecutor(AgentGlobal.EncryptionKernel);
+        private readonly EncryptionExecutor executor;
         private readonly IAgentShellApi api = new AgentDataApi(null);
         private readonly EncryptionQueue queue;
         private readonly IAgentLog previousLog;
@@ -33,6 +33,7 @@ namespace Security.Tests
         public EncryptionQueueTests()
         {
             TestEnvironment.Ensure();
+            executor = new EncryptionExecutor(AgentGlobal.EncryptionKernel);
             Directory.CreateDirectory(folder);
             previousLog = AgentGlobal.Log;
             AgentGlobal.Log = new ServiceLog(folder + "/Log/", "AFLog", "txt", 10);

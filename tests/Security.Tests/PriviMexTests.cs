@@ -53,7 +53,7 @@ namespace Security.Tests
             }, null, 500, 500);
             try
             {
-                DalneVia.Common.AgentGlobal.Log = new DalneVia.Common.EmptyAgentLog();
+                TestEnvironment.Ensure();
                 form = new LoginForm();
                 form.SilentRun(new Owner(), new ServiceExchange(), userName, password, installKey);
                 return agent;
