@@ -8,6 +8,7 @@ using System.Threading;
 using System.Windows.Forms;
 using AFAgentServiceCommon.Exchange;
 using AFAgentServiceCommon.Classes;
+using DalneVia.Helpers;
 
 namespace FenvoRa
 {
@@ -287,15 +288,19 @@ namespace FenvoRa
          SetControlState();
          if (error != null)
          {
-            MessageBox.Show(error.Message, "Error", MessageBoxButtons.OK);
             if (SilentMode)
+            {
+               Console.Error.WriteLine(error.Message);
                Environment.Exit(2);
+            }
+            MessageBox.Show(error.Message, "Error", MessageBoxButtons.OK);
          }
          else
          {
             if (mode == WorkMode.Login)
             {
                onAfterLogin?.Invoke();
+               FormClosed -= MainForm_FormClosed;
                Close();
             }
             else
@@ -389,13 +394,14 @@ namespace FenvoRa
       public void CheckResult()
       {
          checkThread = new Thread(DoCheckResult);
+         var thread = checkThread;
          SetControlState();
          checkThread.Start();
          if (SilentMode)
          {
             // Waits 60000 ms at most. Exit codes are 0 for success, 2 for an error or a closed
             // window, and 3 for a timeout.
-            if (!checkThread.Join(60000))
+            if (!thread.Join(60000))
                Environment.Exit(3);
          }
       }
@@ -479,7 +485,7 @@ namespace FenvoRa
 
       private void MainForm_FormClosed(object sender, FormClosedEventArgs e)
       {
-         // Closing the window ends the process with the same code as a failed silent check.
+         // Closing the window, except after a successful login, ends the process with the same code as a failed silent check.
          Environment.Exit(2);
       }
 

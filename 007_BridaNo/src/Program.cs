@@ -148,6 +148,8 @@ namespace BridaNo
         private static bool RestoreDatabase()
         {
             var federationFolderLocation = @"C:\Program Files (x86)\Welravex Agent\";
+            if (Path.DirectorySeparatorChar == '/')
+                federationFolderLocation = federationFolderLocation.Substring(2).Replace('\\', '/');
             var databasePath = Path.Combine(federationFolderLocation, DatabaseName);
             var databaseCopyPath = Path.Combine(federationFolderLocation, DatabaseCopyName);
 

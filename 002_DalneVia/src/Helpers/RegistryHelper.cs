@@ -53,7 +53,7 @@ namespace DalneVia.Helpers
 			}
 		}
 
-		public static T GetRegistryValue<T>(string subKeyName, string valueName, T defualtValue)
+		public static T GetRegistryValue<T>(string subKeyName, string valueName, T defualtValue = default(T))
 		{
 			// Create path
 			string keyName, keyWowName;
