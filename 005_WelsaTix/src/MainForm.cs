@@ -13,6 +13,7 @@ using System.Linq;
 using AFAgentServiceCommon.Exchange;
 using Entities;
 using DalneVia.Helpers;
+using DalneVia.Common;
 using TaldaLin;
 
 namespace WelsaTix

@@ -22,7 +22,7 @@ namespace WelsaTix
             // after this handler returns.
             AppDomain.CurrentDomain.UnhandledException += Application_UnhandledException;
 
-            Application.Run(new MainForm());
+            Application.Run(new MainForm(true));
         }
 
         private static void Application_ThreadException(object sender, System.Threading.ThreadExceptionEventArgs e)
