@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace AFExtensionMenu
 {
     public class ExtensionLogger 
@@ -15,7 +17,13 @@ namespace AFExtensionMenu
         /// </summary>
         public static void WriteEntry(string message)
         {
-
+            try
+            {
+                EventLog.WriteEntry(eventSource, message, EventLogEntryType.Error);
+            }
+            catch
+            {
+            }
         }
     }
 }

@@ -1,6 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Runtime.Remoting;
+using System.Text;
+using System.Xml.Serialization;
+using AFAgentServiceCommon.Exchange;
 
 namespace TaldaLin
 {
@@ -17,14 +22,14 @@ namespace TaldaLin
         // binding to the RPC port
         string clientId;
         private IPCDetectorClient client;
-        private IAgentDataApi api;
+        private IAgentShellApi api;
 
         public ExtensionModel(string id)
         {
             clientId = id;
         }
 
-        private IAgentDataApi GetApi()
+        private IAgentShellApi GetApi()
         {
             // The null test runs outside the lock, so two threads can both reach ReinitApi. That
             // only replaces the proxy with an equivalent one.
@@ -71,16 +76,16 @@ namespace TaldaLin
             // a remoting error.
             int portNumber = 9190;
             //Control to access our service remotely
-            api = (IAgentDataApi)Activator.GetObject(typeof(IAgentDataApi), string.Format("ipc://local:{0}/AgentDataApi", portNumber));
+            api = (IAgentShellApi)Activator.GetObject(typeof(IAgentShellApi), string.Format("ipc://local:{0}/AgentDataApi", portNumber));
         }
 
         public bool IsFileEncrypted(string path)
         {
             // The local shadows the field so a concurrent reconnect can't swap the proxy between
             // the null check and the call.
-            IAgentDataApi api = GetApi();
+            IAgentShellApi api = GetApi();
             return api != null &&
-                api.IsFileEncrypted(path, Process.GetCurrentProcess().SessionId);
+                api.GetFileState(Encoding.UTF8.GetBytes(path), Process.GetCurrentProcess().SessionId) == (int)EAgentDataIconState.eAppState_FileEncrypted;
         }
 
         public void DecryptFile(string fileName, int seconds)
@@ -88,6 +93,36 @@ namespace TaldaLin
             // Unlike IsFileEncrypted, no null guard, so any remoting failure propagates to the
             // caller.
             GetApi().DecryptForTime(fileName, seconds, Process.GetCurrentProcess().SessionId);
+        }
+
+        public EAgentDataIconState GetIconState(string path, ShellIconInfo iconInfo)
+        {
+            iconInfo.FileName = path;
+            iconInfo.State = (EAgentDataIconState)GetApi().GetFileState(Encoding.UTF8.GetBytes(path), Process.GetCurrentProcess().SessionId);
+            return iconInfo.State;
+        }
+
+        public HashSet<string> GetFileTypes()
+        {
+            return GetApi().GetFileTypes();
+        }
+
+        public int GetAllowedDecryptCount()
+        {
+            return GetApi().GetAllowedDecryptCount();
+        }
+
+        public AgentDataFileInfo GetFileInfo(string fileName)
+        {
+            using (StringReader reader = new StringReader(GetApi().GetFileInfo(fileName)))
+            {
+                return (AgentDataFileInfo)new XmlSerializer(typeof(AgentDataFileInfo)).Deserialize(reader);
+            }
+        }
+
+        public void RescanFile(string fileName)
+        {
+            GetApi().RescanFile(fileName);
         }
 
   }

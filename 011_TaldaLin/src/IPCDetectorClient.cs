@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Ipc;
@@ -24,9 +25,9 @@ namespace TaldaLin
             if (ChannelServices.GetChannel(channelName + clientId) == null)
             {
                 //IpcClientChannel: Ipc channel for client side  
-                //1. first param: name of the channel
+                //1. first param: channel properties (its name)
                 //2. second param: sink provider (default)
-                IpcClientChannel ipcclientControlChannel = new IpcClientChannel(channelName + clientId
+                IpcClientChannel ipcclientControlChannel = new IpcClientChannel(new Hashtable { { "name", channelName + clientId } }
                     , null);
                 // The false argument turns off channel security.
                 ChannelServices.RegisterChannel(ipcclientControlChannel, false);

@@ -474,6 +474,19 @@ namespace DalneVia.Queues
             }
         }
 
+        /// <summary>
+        /// The time left of a file decrypted for time, zero when none.
+        /// </summary>
+        public TimeSpan GetDecryptForTimeLeft(string fileName)
+        {
+            lock (decryptedFiles)
+            {
+                EncryptionQueueFile file;
+                DateTime now = DateTime.UtcNow;
+                return decryptedFiles.TryGetValue(fileName, out file) && file.PutTime > now ? file.PutTime - now : TimeSpan.Zero;
+            }
+        }
+
         private bool IsDecryptedForTime(string fileName)
         {
             lock (decryptedFiles)
