@@ -410,6 +410,12 @@ namespace DalneVia.Helpers
             serverExchange.SendJsonRequest<AgentEmptyResponse>("api/Agent/updateDeviceCurrentState", request);
         }
 
+        public static void SendCpuUsageRequest(AgentSendCpuUsageRequest request)
+        {
+            request.DeviceId = DeviceId;
+            serverExchange.SendJsonRequest<AgentEmptyResponse>("api/Agent/sendCpuUsage", request);
+        }
+
         public static void SendFailedCommit(AgentSendFailedCommitRequest request)
         {
             // DeviceId is filled in here, overwriting any value the caller set.

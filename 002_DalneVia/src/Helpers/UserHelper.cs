@@ -1901,13 +1901,6 @@ namespace DalneVia.Helpers
             return SendJsonRequest<List<AgentStatisticChannel>>("api/Agent/getStatisticChannels", request, true);
         }
 
-        public static void SendCpuUsageRequestV2(AgentSendCpuUsageRequest request)
-        {
-            request.DeviceId = DeviceId;
-            
-            SendJsonRequest<AgentResponseMessage>("api/Agent/sendCpuUsage", request, true);
-        }
-
 
         public static Dictionary<string, List<int>> GetAllFileOnFlyEntriesV2()
         {
