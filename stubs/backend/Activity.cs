@@ -1,6 +1,7 @@
 // Stand-in endpoints for the agent's heartbeat (ping, device state, CPU usage, security info) and
-// for the backend's data requests: "DataRequests" in the data file are served to every device until
-// that device has sent a result for them; results are kept, unzipped, in "DataRequestResults".
+// for the backend's data requests, each for a signed-in caller: "DataRequests" in the data file are
+// served to every device until that device has sent a result for them; results are kept, unzipped,
+// in "DataRequestResults".
 using System;
 using System.IO;
 using System.IO.Compression;
@@ -17,6 +18,7 @@ namespace Backend
         [Endpoint("api/Agent/updateAgentSecurityInfo")]
         private object ActivityReceived(JObject body, JObject tenant)
         {
+            Signed(tenant);
             return new { };
         }
 
@@ -30,6 +32,7 @@ namespace Backend
         [Endpoint("api/Agent/getDataRequests")]
         private object GetDataRequests(JObject body, JObject tenant)
         {
+            Signed(tenant);
             var answered = DataArray("DataRequestResults").Where(r => (int)r["DeviceId"] == (int)body["DeviceId"]).Select(r => (int)r["RequestId"]).ToList();
             return new JArray(DataArray("DataRequests").Where(r => !answered.Contains((int)r["Id"])));
         }
@@ -37,6 +40,7 @@ namespace Backend
         [Endpoint("api/Agent/sendDataRequestsResult")]
         private object SendDataRequestsResult(JObject body, JObject tenant)
         {
+            Signed(tenant);
             foreach (JObject result in body["Results"])
             {
                 string text = null;

@@ -32,6 +32,7 @@ namespace Security.Tests
             });
             try
             {
+                ServerApi.Authenticate("AAAA-1111-BBBB-2222");
                 new ServerRequestProcessor().Execute();
             }
             finally
