@@ -7,26 +7,9 @@ using Backend;
 using DalneVia.Common;
 using DalneVia.Helpers;
 using Newtonsoft.Json.Linq;
-using Xunit;
 
 namespace Security.Tests
 {
-    /// <summary>
-    /// Readies the environment before any test class of the "Engine" collection is built, so no
-    /// field or constructor reaches AgentGlobal before MySetting.xml names this run's backend.
-    /// </summary>
-    [CollectionDefinition("Engine")]
-    public class EngineCollection : ICollectionFixture<EngineCollection.Fixture>
-    {
-        public class Fixture
-        {
-            public Fixture()
-            {
-                TestEnvironment.Ensure();
-            }
-        }
-    }
-
     /// <summary>
     /// One engine environment per test run: the backend stand-in in this process on a free port and
     /// a fresh database, both named in MySetting.xml before AgentGlobal and ServerApi first read it.
