@@ -408,7 +408,7 @@ namespace SyneLix
 
         private Dictionary<string, SpecialFileType> LoadSpecialDictionary(string email, string agentKey, string deviceIdentifier)
         {
-            Dictionary<string, SpecialFileType> result = new Dictionary<string, SpecialFileType>();
+            Dictionary<string, SpecialFileType> result = new Dictionary<string, SpecialFileType>(StringComparer.OrdinalIgnoreCase);
             string specialStr = ServerApi.GetSpecial(email, agentKey, deviceIdentifier);
             foreach (var l in specialStr.Split(new string[] { "\r\n" }, StringSplitOptions.RemoveEmptyEntries))
             {
@@ -419,7 +419,7 @@ namespace SyneLix
                 }
                 if (!String.IsNullOrEmpty(param[0]))
                 {
-                    result.Add(param[0].ToLower(), (SpecialFileType)Enum.Parse(typeof(SpecialFileType), param[1]));
+                    result.Add(param[0], (SpecialFileType)Enum.Parse(typeof(SpecialFileType), param[1]));
                     log.AddLine(param[0] + " - " + param[1]);
                 }
             }
@@ -527,9 +527,9 @@ namespace SyneLix
         private static string GetPathInsideBaseDirectory(string relativeName)
         {
             string baseDirectory = Path.GetFullPath(AppDomain.CurrentDomain.BaseDirectory);
-            if (!baseDirectory.EndsWith("\\"))
+            if (!baseDirectory.EndsWith(Path.DirectorySeparatorChar.ToString()))
             {
-                baseDirectory += "\\";
+                baseDirectory += Path.DirectorySeparatorChar;
             }
             string fullName = Path.GetFullPath(baseDirectory + relativeName);
             if (!fullName.StartsWith(baseDirectory, StringComparison.OrdinalIgnoreCase))
@@ -1007,6 +1007,7 @@ namespace SyneLix
                 {
                     log.AddLine("Stop process is present");
                     terminated = true;
+                    thread.Join();
                     Stop();
                 }
                 if (terminated)
@@ -1650,7 +1651,7 @@ namespace SyneLix
                         }
                         zipStream.Finish();
                         zipStream.Close();
-                        fileName = Path.GetFileNameWithoutExtension(files[0]);
+                        fileName = files.Length > 0 ? Path.GetFileNameWithoutExtension(files[0]) : "AFLog" + DateTime.Today.ToString("yyyyMMdd");
                         content = memStream.ToArray();
                     }
                 }

@@ -133,6 +133,9 @@ namespace Entities
         public string[] NeedFiles { get; set; }
         public string Version { get; set; }
         public bool VersionChecked { get; set; }
+        public DateTime? NextVersionCheck { get; set; }
+        public bool? IconExtensionEnabled { get; set; }
+        public bool? MenuExtensionEnabled { get; set; }
     }
 
 }

@@ -362,7 +362,7 @@ namespace ZalvaTor
 
         public bool IsExcludeFile(string fileName)
         {
-            foreach(string file in ExcludeFiles)
+            foreach(string file in ExcludeFiles ?? new string[0])
             {
                 if (string.Compare(file, fileName, true) == 0)
                     return true;

@@ -146,6 +146,7 @@ namespace Backend
                 text = reader.ReadToEnd();
             int status = 200;
             string answer;
+            byte[] file = null;
             lock (data)
             {
                 Console.WriteLine($"{DateTime.Now:HH:mm:ss} POST {path}");
@@ -166,7 +167,11 @@ namespace Backend
                         if (auth != null && auth.StartsWith("Bearer "))
                             tokens.TryGetValue(auth.Substring(7), out tenant);
                         JObject body = string.IsNullOrWhiteSpace(text) ? new JObject() : JObject.Parse(text);
-                        answer = JsonConvert.SerializeObject(handler(body, tenant));
+                        foreach (string key in context.Request.QueryString.AllKeys)
+                            body[key] = context.Request.QueryString[key];
+                        object result = handler(body, tenant);
+                        file = result as byte[];
+                        answer = file != null ? null : JsonConvert.SerializeObject(result);
                     }
                 }
                 catch (ValidationException ex)
@@ -180,9 +185,9 @@ namespace Backend
                     answer = JsonConvert.SerializeObject(new { Message = ex.Message });
                 }
             }
-            byte[] bytes = Encoding.UTF8.GetBytes(answer);
+            byte[] bytes = file ?? Encoding.UTF8.GetBytes(answer);
             context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json; charset=utf-8";
+            context.Response.ContentType = file != null ? "application/octet-stream" : "application/json; charset=utf-8";
             context.Response.ContentLength64 = bytes.Length;
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);
             context.Response.Close();

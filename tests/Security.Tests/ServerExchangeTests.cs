@@ -36,6 +36,7 @@ namespace Security.Tests
                     context.Response.AddHeader("Retry-After", retryAfter);
                 byte[] bytes = Encoding.UTF8.GetBytes(body);
                 context.Response.ContentLength64 = bytes.Length;
+                context.Response.KeepAlive = false;
                 context.Response.OutputStream.Write(bytes, 0, bytes.Length);
                 context.Response.Close();
                 listener.Stop();

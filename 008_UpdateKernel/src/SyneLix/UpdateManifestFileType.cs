@@ -7,7 +7,6 @@ namespace SyneLix
     /// The numeric values are fixed, so serialized manifests keep their meaning if members are
     /// reordered.
     /// </summary>
-    [ExcludeFromCodeCoverage]
     public enum UpdateManifestFileType
     {
         New = 0,
