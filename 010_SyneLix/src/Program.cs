@@ -1,24 +1,16 @@
-using System;
-using System.IO;
-using System.Reflection;
 using System.ServiceProcess;
+using AFAgentServiceCommon.Classes;
 
 namespace SyneLix
 {
     /// <summary>
-    /// Runs the updater service. mono-service makes its working directory the application base
-    /// without the trailing separator that the code's BaseDirectory + "name" paths expect, so the
-    /// separator is added to the running domain's setup first.
+    /// Runs the updater service, its application base ending with a separator as the code expects.
     /// </summary>
     static class Program
     {
         static void Main()
         {
-            var setup = typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(AppDomain.CurrentDomain) as AppDomainSetup;
-            if (setup != null && !setup.ApplicationBase.EndsWith(Path.DirectorySeparatorChar.ToString()))
-            {
-                setup.ApplicationBase += Path.DirectorySeparatorChar;
-            }
+            SystemUtils.AddBaseDirectorySeparator();
             ServiceBase.Run(new WelravexUpdater());
         }
     }

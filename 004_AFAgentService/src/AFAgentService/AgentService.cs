@@ -98,7 +98,7 @@ namespace AFAgentService
                 return;
             }
 
-            AppDomain ad = AppDomain.CreateDomain("InstallUpdaterDomain");
+            AppDomain ad = AppDomain.CreateDomain("InstallUpdaterDomain", null, AppDomain.CurrentDomain.SetupInformation);
             try
             {
                 var loader = typeof(UpdaterInstaller);

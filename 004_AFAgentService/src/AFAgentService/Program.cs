@@ -1,4 +1,5 @@
 using System.ServiceProcess;
+using AFAgentServiceCommon.Classes;
 
 namespace AFAgentService
 {
@@ -6,6 +7,7 @@ namespace AFAgentService
     {
         static void Main()
         {
+            SystemUtils.AddBaseDirectorySeparator();
             ServiceBase[] ServicesToRun;
             ServicesToRun = new ServiceBase[]
             {

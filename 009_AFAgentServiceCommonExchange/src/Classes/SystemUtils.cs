@@ -10,6 +10,18 @@ namespace AFAgentServiceCommon.Classes
 {
     public static class SystemUtils
     {
+        /// <summary>
+        /// mono-service makes the service's folder the application base without the trailing
+        /// separator that the code's BaseDirectory + "name" paths expect; it is added to the running
+        /// domain's setup.
+        /// </summary>
+        public static void AddBaseDirectorySeparator()
+        {
+            var setup = typeof(AppDomain).GetProperty("SetupInformationNoCopy", BindingFlags.Instance | BindingFlags.NonPublic)?.GetValue(AppDomain.CurrentDomain) as AppDomainSetup;
+            if (setup != null && !setup.ApplicationBase.EndsWith(Path.DirectorySeparatorChar.ToString()))
+                setup.ApplicationBase += Path.DirectorySeparatorChar;
+        }
+
         public static void RunInThread(Action action)
         {
             new Thread(() => action()) { IsBackground = true }.Start();
