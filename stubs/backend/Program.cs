@@ -147,6 +147,7 @@ namespace Backend
             int status = 200;
             string answer;
             byte[] file = null;
+            Action<HttpListenerContext> reply = null;
             lock (data)
             {
                 Console.WriteLine($"{DateTime.Now:HH:mm:ss} POST {path}");
@@ -171,7 +172,8 @@ namespace Backend
                             body[key] = context.Request.QueryString[key];
                         object result = handler(body, tenant);
                         file = result as byte[];
-                        answer = file != null ? null : JsonConvert.SerializeObject(result);
+                        reply = result as Action<HttpListenerContext>;
+                        answer = file != null || reply != null ? null : JsonConvert.SerializeObject(result);
                     }
                 }
                 catch (ValidationException ex)
@@ -184,6 +186,11 @@ namespace Backend
                     status = 500;
                     answer = JsonConvert.SerializeObject(new { Message = ex.Message });
                 }
+            }
+            if (reply != null)
+            {
+                reply(context);
+                return;
             }
             byte[] bytes = file ?? Encoding.UTF8.GetBytes(answer);
             context.Response.StatusCode = status;

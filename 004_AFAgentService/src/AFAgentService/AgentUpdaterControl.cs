@@ -116,7 +116,7 @@ namespace AFAgentService
             catch (Exception e)
             {
                 AgentGlobal.Log.AddLine("ERROR Checking config files: " + e.Message, "main");
-                throw e;
+                throw;
             }
         }
 
@@ -157,14 +157,15 @@ namespace AFAgentService
                             break;
                         }
 
-                        if (string.Compare(entry.Name, AgentUpdaterFileName + ".config", true) == 0)
+                        if (entry.IsDirectory || string.Compare(entry.Name, AgentUpdaterFileName + ".config", true) == 0)
                         {
                             continue;
                         }
 
+                        Directory.CreateDirectory(Path.GetDirectoryName(GetPacketEntryPath(entry.Name)));
                         using (var file = new FileStream(GetPacketEntryPath(entry.Name), FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
                         {
-                            UpdateUtils.CopyStream(z, file, entry.Size);
+                            UpdateUtils.CopyStream(z, file, entry.Size < 0 ? long.MaxValue : entry.Size);
                         }
                     }
                 }
