@@ -729,6 +729,7 @@ namespace DalneVia
                 {
                     AgentGlobal.PersistentQueue.WriteFirstScanFinished();
                 }
+                AgentGlobal.ProgressSender.SetFirstScanFinished();
             };
 
             scanTask.OnFindDeletedFilesStarted += delegate (ScanTask scanTask)
@@ -773,9 +774,7 @@ namespace DalneVia
                 AgentGlobal.Log.AddIterationOperLine(logObject, false, $"Checking file for delete: {deviceFile.FileName}. Current count: {totalCount}", AgentGlobal.LogSCAN);
             };
 
-            // This handler is added to easeWatcher, not to scanTask, so StartEaseWatcher must run
-            // first or this line throws.
-            easeWatcher.OnException += delegate (EaseFilterWatcher watcher, Exception ex)
+            scanTask.OnException += delegate (ScanTask scanTask, Exception ex)
             {
                 AvtoRestartAfterError(ex, AgentGlobal.LogSCAN);
             };

@@ -182,6 +182,8 @@ namespace Backend
             }
             byte[] bytes = Encoding.UTF8.GetBytes(answer);
             context.Response.StatusCode = status;
+            // Mono's listener drops a kept-alive connection idle for 15 s, the period of the agent's upload timer.
+            context.Response.KeepAlive = false;
             context.Response.ContentType = "application/json; charset=utf-8";
             context.Response.ContentLength64 = bytes.Length;
             context.Response.OutputStream.Write(bytes, 0, bytes.Length);

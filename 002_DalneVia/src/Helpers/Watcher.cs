@@ -177,7 +177,7 @@ namespace DalneVia.Helpers
 
         private bool IsEventNeed(string name, string fullPath)
         {
-            AgentV2UserDevice device = UserHelper.GetCurrentDevice();
+            AgentDeviceSettings device = ServerApi.Settings.Device;
             // With both statistics and discovery off, no events are raised at all.
             if (!device.StatisticEnabled && !device.DiscoveryEnabled)
                 return false;

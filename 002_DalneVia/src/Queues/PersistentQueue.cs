@@ -70,7 +70,7 @@ namespace DalneVia.Queues
       while (currentId.HasValue)
       {
         AgentFolderInfo currentFolder = folders[currentId.Value];
-        result = currentFolder.Name + @"\" + result;
+        result = currentFolder.Name + Path.DirectorySeparatorChar + result;
 
         currentId = currentFolder.RootId;
       }

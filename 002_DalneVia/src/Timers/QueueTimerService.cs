@@ -125,7 +125,7 @@ namespace DalneVia.Timers
                             }
                             AgentFullFileInfo fileEntry = new AgentFullFileInfo()
                             {
-                                FileNameParts = queueFile.FileName.Split('\\').ToList(),
+                                FileNameParts = queueFile.FileName.Split(System.IO.Path.DirectorySeparatorChar).ToList(),
                                 Created = created,
                                 LastModified = queueFile.LastModified.ToUniversalTime(),
                                 Size = queueFile.Size,
