@@ -12,7 +12,7 @@ namespace EaseFilterApi
     /// <summary>
     /// Handles map to searches, processes and threads; a thread start address is known only for a main thread.
     /// </summary>
-    public static class EaseFilterApi
+    public static partial class EaseFilterApi
     {
         [Flags]
         public enum ProcessAccessFlags : uint

@@ -127,6 +127,7 @@ namespace DalneVia.Common
             ContentSearchQueue = new ContentSearchQueue();
             OnFlyFilterQueue = new OnFlyFilterQueue();
             RulesProcessor = new RulesProcessor();
+            StatisticLogger = new FileStatisticLogger(AppDomain.CurrentDomain.BaseDirectory + @"Log\");
             EncryptionKernel = new EncryptionKernel();
 
             EncryptionQueue = new EncryptionQueue();

@@ -129,7 +129,7 @@ namespace DalneVia.EaseFilter
         /// </summary>
         public bool IsDisabledFolder(string path)
         {
-            string lowerPath = path.ToLower();
+            string lowerPath = path.Replace('/', '\\').ToLower();
             return disabledFolders.Any(f => (f.Regex != null) ? f.Regex.IsMatch(lowerPath) : lowerPath.StartsWith(f.Name));
         }
 
@@ -141,7 +141,7 @@ namespace DalneVia.EaseFilter
         {
             return Extensions.Contains(extension.ToLower())
                 && !IsDisabledFolder(fullName)
-                && !ignoredFiles.Any(r => r.IsMatch(fullName));
+                && !ignoredFiles.Any(r => r.IsMatch(fullName.Replace('/', '\\')));
         }
 
         private static string GetDebugFolder(string root)
@@ -165,7 +165,7 @@ namespace DalneVia.EaseFilter
             var folders = new List<EaseFilterDisabledFolder>();
             foreach (EaseFilterFolderSetting folder in FolderSettings)
             {
-                string folderName = folder.FolderName.ToLower().TrimEnd('\\') + "\\";
+                string folderName = folder.FolderName.Replace('/', '\\').ToLower().TrimEnd('\\') + "\\";
                 if (folder.FolderType == EaseFilterFolderType.DisabledRoot)
                 {
                     folderName = @"*\" + folderName;

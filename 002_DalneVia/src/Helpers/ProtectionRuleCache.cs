@@ -184,20 +184,20 @@ namespace DalneVia.Helpers
                         userActions.Add(trigger.Trigger);
 
                         if (trigger.Trigger == EUserActionType.RemovableDeviceRead)
-                            BuildProcessesAndSubservice(trigger.UploadFileProcessesSelection, trigger.UploadFileProcesses,
+                            BuildProcessesAndSubservice(trigger.UploadFileProcessesSelection, trigger.UploadFileProcessObjects.Select(p => p.Name).ToList(),
                                 uploadProcesses, ref uploadSubserviceExist);
                         if (trigger.Trigger == EUserActionType.RemovableDeviceWrite)
-                            BuildProcessesAndSubservice(trigger.UploadFileProcessesSelection, trigger.UploadFileProcesses,
+                            BuildProcessesAndSubservice(trigger.UploadFileProcessesSelection, trigger.UploadFileProcessObjects.Select(p => p.Name).ToList(),
                                 downloadProcesses, ref downloadSubserviceExist);
 
                         if (trigger.Prevent)
                         {
                             preventUserActions.Add(trigger.Trigger);
                             if (trigger.Trigger == EUserActionType.RemovableDeviceRead)
-                                BuildProcessesAndSubservice(trigger.UploadFileProcessesSelection, trigger.UploadFileProcesses,
+                                BuildProcessesAndSubservice(trigger.UploadFileProcessesSelection, trigger.UploadFileProcessObjects.Select(p => p.Name).ToList(),
                                     preventUploadProcesses, ref preventUploadSubserviceExist);
                             if (trigger.Trigger == EUserActionType.RemovableDeviceWrite)
-                                BuildProcessesAndSubservice(trigger.UploadFileProcessesSelection, trigger.UploadFileProcesses,
+                                BuildProcessesAndSubservice(trigger.UploadFileProcessesSelection, trigger.UploadFileProcessObjects.Select(p => p.Name).ToList(),
                                     preventDownloadProcesses, ref preventDownloadSubserviceExist);
                         }
                     }
@@ -231,7 +231,7 @@ namespace DalneVia.Helpers
                         item.Processes.Add("!undefined!");
                         break;
                     case EIncludeType.Selected:
-                        foreach (string channelProcessName in trigger.UploadFileProcesses)
+                        foreach (string channelProcessName in trigger.UploadFileProcessObjects.Select(p => p.Name))
                         {
                             var c = channelProcessName.ToLower();
                             if (channelDictionary.ContainsKey(c))
@@ -244,7 +244,7 @@ namespace DalneVia.Helpers
                         foreach (var item1 in channelDictionary)
                         {
                             string processName = item1.Key;
-                            if (!trigger.UploadFileProcesses.Any(c => c.ToLower() == processName))
+                            if (!trigger.UploadFileProcessObjects.Any(c => c.Name.ToLower() == processName))
                                 item.Processes.Add(processName);
                            // This is added to handle undefined processes
                             item.Processes.Add("!undefined!");
@@ -826,7 +826,7 @@ namespace DalneVia.Helpers
             }            
             if (!result && rule.Folders.Count > 0)
             {
-                string fileName = IsOldFileNeed(rule) ? info.OldFileName.ToLower() : info.FileName.ToLower();
+                string fileName = (IsOldFileNeed(rule) ? info.OldFileName : info.FileName).Replace('/', '\\').ToLower();
                 foreach (ProtectionRuleFolder folder in rule.Folders)
                 {
                     // Folder filters apply only to the device this agent runs on. An empty folder
@@ -958,7 +958,7 @@ namespace DalneVia.Helpers
             } 
             else if (filter.FilterType == EMonitorFilterType.Folder)
             {
-                string fileName = IsOldFileNeed(info) ? info.OldFileName.ToLower() : info.FileName.ToLower();
+                string fileName = (IsOldFileNeed(info) ? info.OldFileName : info.FileName).Replace('/', '\\').ToLower();
                 if (filter.Folder.DeviceId == ServerApi.DeviceId && 
                     (String.IsNullOrEmpty(filter.Folder.FolderName) || fileName.StartsWith(filter.Folder.FolderName)))
                     return true;
