@@ -19,46 +19,64 @@ namespace Security.Tests
     [Collection("Engine")]
     public class LiveMonitoringTests
     {
-        private static readonly Lazy<string> WatchedFolder = new Lazy<string>(StoreRules);
+        private static readonly Lazy<string> WatchedFolder = new Lazy<string>(() =>
+            Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "live-" + Guid.NewGuid().ToString("N"))).FullName);
+
+        private static AgentRule Rule(int filterId, string name, params AgentRuleTrigger[] triggers)
+        {
+            return new AgentRule { ClassifierId = filterId, Name = name, Triggers = triggers.ToList() };
+        }
+
+        private static AgentRuleTrigger Trigger(int id, EUserActionType type, bool prevent)
+        {
+            var trigger = new AgentRuleTrigger { Id = id, Trigger = type, UploadFileProcessesSelection = EIncludeType.All, DevicesSelection = EIncludeType.Any };
+            if (prevent)
+                trigger.Actions.Add(ERuleTriggerAction.Prevent);
+            return trigger;
+        }
 
         /// <summary>
-        /// The rules as the agent stores them: a rule on the watched folder for writes by the
-        /// test's own process (a channel) and deletes, and a rule that prevents renaming .secret
-        /// files to another extension.
+        /// A filter with the defaults ServerApi.GetClassifiers gives.
         /// </summary>
-        private static string StoreRules()
+        private static AgentClassifier Filter(int id, EMonitorFilterType type, string folderName, params string[] extensions)
+        {
+            return new AgentClassifier
+            {
+                Id = id, Name = type.ToString(), Active = true, Type = type, FolderName = folderName, Extensions = extensions.ToList(),
+                RulesMatch = EMonitorFilterMatch.AllRules, FileSourceType = EFileSourceType.DropBox, ParseResultSelection = EIncludeType.Any
+            };
+        }
+
+        /// <summary>
+        /// The tenant has a channel for this test's process and two rules: one on the watched folder
+        /// for writes by a channel and for deletes, one that prevents renaming .secret files to another
+        /// extension. The agent stores the rules' filters as the content filter fetch does, then
+        /// fetches the channels and rules and prepares them.
+        /// </summary>
+        private static void GetRules()
         {
             TestEnvironment.Ensure();
-            string folder = Path.Combine(Path.GetTempPath(), "live-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
+            JObject tenant = (JObject)TestEnvironment.Backend.Data["Tenants"][0];
+            tenant["StatisticChannels"] = JArray.FromObject(new[]
+            {
+                new AgentStatisticChannel { HumanName = "Tests", ProcessName = Process.GetCurrentProcess().ProcessName, ProcessType = (int)EProcessType.Transport }
+            });
+            tenant["Rules"] = JArray.FromObject(new[]
+            {
+                Rule(9101, "Watched folder", Trigger(1, EUserActionType.RemovableDeviceWrite, false), Trigger(2, EUserActionType.ProtectFolderContentFromDeletion, false)),
+                Rule(9102, "Secret files", Trigger(3, EUserActionType.ModifyExtension, true))
+            });
             SqlCePooledConnection connection = SqlCePool.GetConnection();
             using (SqlCePooledTransaction transaction = connection.BeginTransaction(IsolationLevel.ReadCommitted))
             {
-                RulesHelper.UpdateChannel(connection, transaction, new AgentStatisticChannel
-                {
-                    HumanName = "Tests", ProcessName = Process.GetCurrentProcess().ProcessName, ProcessType = (int)EProcessType.Transport
-                });
-                Execute(connection, transaction, "insert into ContentFilters(Id, Name, FilterType, SourceType, Match, DeviceId, FolderName, SensitiveType, Active) " +
-                    "values (9101, 'Watched', 3, 0, 0, @p0, @p1, 2, 1), (9102, 'Secret', 2, 0, 0, @p0, null, 2, 1)", ServerApi.DeviceId, folder.Replace('/', '\\') + "\\");
-                Execute(connection, transaction, "insert into ContentFilterExtensions(FilterId, Extension) values (9102, '.secret')");
-                Execute(connection, transaction, "insert into Rules(Id, FilterId, Name, EncryptionIsEnabled, EncryptionDelayDays, OverrideOtherEncryptionRules) " +
-                    "values (9101, 9101, 'Watched folder', 0, 0, 0), (9102, 9102, 'Secret files', 0, 0, 0)");
-                Execute(connection, transaction, "insert into RuleTriggers(RuleId, ServerId, TriggerType, UploadFileProcessesSelection, Prevent, Active) " +
-                    "values (9101, 1, 2, 1, 0, 1), (9101, 2, 7, null, 0, 1), (9102, 3, 5, null, 1, 1)");
+                ContentFilterHelperNew.UpdateFilter(connection, transaction, Filter(9101, EMonitorFilterType.Folder, WatchedFolder.Value.Replace('/', '\\') + "\\"));
+                ContentFilterHelperNew.UpdateFilter(connection, transaction, Filter(9102, EMonitorFilterType.Extension, null, ".secret"));
                 transaction.Commit();
             }
+            ServerApi.DoAuthenticate((string)tenant["AgentKey"]);
+            AgentGlobal.RulesProcessor.GetChannels();
+            AgentGlobal.RulesProcessor.GetRules();
             AgentGlobal.RulesProcessor.Prepare();
-            return folder;
-        }
-
-        private static void Execute(SqlCePooledConnection connection, SqlCePooledTransaction transaction, string sql, params object[] values)
-        {
-            using (var command = new SqlCePooledCommand(sql, connection, transaction))
-            {
-                for (int i = 0; i < values.Length; i++)
-                    command.SetParamValue("@p" + i, values[i]);
-                command.ExecuteNonQuery();
-            }
         }
 
         /// <summary>
@@ -106,6 +124,7 @@ namespace Security.Tests
         [Fact]
         public void CreatedFileReachesOnEventAsCreateWithItsRule()
         {
+            GetRules();
             var events = new BlockingCollection<EaseFilterEventInfo>();
             EaseFilterWatcher watcher = StartWatcher(events, new List<bool>());
             try
@@ -134,6 +153,7 @@ namespace Security.Tests
         [Fact]
         public void RenameIsReportedWithBothNamesAndPreventionRuleBlocksExtensionChange()
         {
+            GetRules();
             var events = new BlockingCollection<EaseFilterEventInfo>();
             var preventAnswers = new List<bool>();
             EaseFilterWatcher watcher = StartWatcher(events, preventAnswers);
@@ -168,8 +188,10 @@ namespace Security.Tests
         [Fact]
         public void StatisticFileIsUploadedToTheBackendAndRemoved()
         {
+            TestEnvironment.Ensure();
             string folder = WatchedFolder.Value;
             ServerApi.DoAuthenticate("AAAA-1111-BBBB-2222");
+            AgentGlobal.StatisticLogger = new FileStatisticLogger();
             AgentGlobal.StatisticLogger.AddWatcherEvent(new EaseFilterEventInfo
                 {
                     EventKind = EaseFilterEventKind.Delete, FileName = Path.Combine(folder, "gone.txt"), TransactionTime = DateTime.Now,

@@ -127,7 +127,6 @@ namespace DalneVia.Common
             ContentSearchQueue = new ContentSearchQueue();
             OnFlyFilterQueue = new OnFlyFilterQueue();
             RulesProcessor = new RulesProcessor();
-            StatisticLogger = new FileStatisticLogger(AppDomain.CurrentDomain.BaseDirectory + @"Log\");
             EncryptionKernel = new EncryptionKernel();
 
             EncryptionQueue = new EncryptionQueue();
@@ -277,7 +276,7 @@ namespace DalneVia.Common
         /// </summary>
         public static int BlackListSize
         {
-            get { return UserHelper.ProcessBlackList(); }
+            get { return ContentCrashesHelper.ProcessContentCrashes(); }
         }
 
         /// <summary>

@@ -445,7 +445,7 @@ namespace DalneVia.EaseFilter
                     return value;
                 }
             }
-            value = OnGetSubservice(this, info.ProcessName, info.SessionId) ?? "";
+            value = OnGetSubservice(this, info.ProcessName, (int)info.ProcessId) ?? "";
             lock (cacheLock)
             {
                 subserviceCache.UpdateSubservice(info.ProcessName, info.SessionId, value);
@@ -587,7 +587,7 @@ namespace DalneVia.EaseFilter
             {
                 int sessionId;
                 string processName = GetProcessName(message.ProcessId, message.ProcessName, out sessionId);
-                saveAsCache.Update(processName, sessionId, OnGetProcessHandles(this, processName, sessionId), message.FileName);
+                saveAsCache.Update(processName, sessionId, OnGetProcessHandles(this, processName, (int)message.ProcessId), message.FileName);
             }
         }
 
@@ -705,7 +705,7 @@ namespace DalneVia.EaseFilter
             }
             int sessionId;
             string processName = GetProcessName(message.ProcessId, message.ProcessName, out sessionId);
-            Dictionary<IntPtr, string> handles = OnGetProcessHandles(this, processName, sessionId);
+            Dictionary<IntPtr, string> handles = OnGetProcessHandles(this, processName, (int)message.ProcessId);
             Dictionary<IntPtr, EaseFilterSaveAsCacheItem> oldHandles;
             bool known = saveAsCache.GetHandles(processName, sessionId, out oldHandles);
             saveAsCache.Update(processName, sessionId, handles, fileName);

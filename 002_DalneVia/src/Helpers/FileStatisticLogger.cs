@@ -11,9 +11,9 @@ using Entities;
 namespace DalneVia.Helpers
 {
     /// <summary>
-    /// Writes the watcher events that count as statistics to the statistic files in the log
-    /// folder, one binary record per event; a file is closed when it is taken for upload or holds
-    /// MaxRecords records.
+    /// Writes the watcher events that count as statistics to the statistic files in the log folder
+    /// beside the program, one binary record per event; a file is closed when it is taken for upload
+    /// or holds MaxRecords records.
     /// </summary>
     public class FileStatisticLogger
     {
@@ -26,9 +26,9 @@ namespace DalneVia.Helpers
         private string currentFile;
         private int recordCount;
 
-        public FileStatisticLogger(string folder)
+        public FileStatisticLogger()
         {
-            this.folder = folder;
+            folder = AppDomain.CurrentDomain.BaseDirectory + @"Log\";
         }
 
         /// <summary>
