@@ -41,10 +41,12 @@ namespace Security.Tests
                 new Thread(() => backend.Run(port)) { IsBackground = true }.Start();
                 ServerUrl = $"http://127.0.0.1:{port}/";
                 DatabaseFile = Path.Combine(posted, "Database.db3");
-                // Written where AgentConfigurationManager looks for it: BaseDirectory + "MySetting.xml".
-                File.WriteAllText(dir + "MySetting.xml",
-                    $"<configuration><appSettings><add key=\"ServerURL\" value=\"{ServerUrl}\" />" +
-                    $"<add key=\"DatabaseFileName\" value=\"{DatabaseFile}\" /></appSettings></configuration>");
+                // Written where AgentConfigurationManager looks for it: BaseDirectory + "MySetting.xml" in
+                // this host (whose base has no trailing separator), and beside the programs the tests start.
+                string settings = $"<configuration><appSettings><add key=\"ServerURL\" value=\"{ServerUrl}\" />" +
+                    $"<add key=\"DatabaseFileName\" value=\"{DatabaseFile}\" /></appSettings></configuration>";
+                File.WriteAllText(dir + "MySetting.xml", settings);
+                File.WriteAllText(Path.Combine(dir, "MySetting.xml"), settings);
                 AgentGlobal.Log = new EmptyAgentLog();
                 DatabaseUpdater.CheckDatabaseVersion();
                 DatabaseUpdater.UpdateDatabase();
