@@ -18,6 +18,14 @@ namespace DalneVia.Queues
     {
         private const int DefaultBatchSize = 10;
         private const int DefaultRequestSize = 100;
+
+        /// <summary>
+        /// Files per upload or commit request: the device's StoreFileRequestSize, else the default.
+        /// </summary>
+        private static int RequestSize
+        {
+            get { return ServerApi.Settings.Device.StoreFileRequestSize > 0 ? ServerApi.Settings.Device.StoreFileRequestSize : DefaultRequestSize; }
+        }
         private const int SearchTimeout = 5 * 60 * 1000;
 
         private const string UploadableFiles =
@@ -574,7 +582,6 @@ namespace DalneVia.Queues
         {
             lock (duringUploadIds)
                 duringUploadIds.Clear();
-            int requestSize = ServerApi.Settings.Device.StoreFileRequestSize > 0 ? ServerApi.Settings.Device.StoreFileRequestSize : DefaultRequestSize;
 
             List<AgentSendContentEntry> result = new List<AgentSendContentEntry>();
             SqlCePooledConnection connection = SqlCePool.GetConnection();
@@ -582,7 +589,7 @@ namespace DalneVia.Queues
             {
                 using (SqlCePooledCommand command = new SqlCePooledCommand(
                     "select f.Id, coalesce(f.AmazonId, u.AmazonId) AmazonId, f.ParseResult, f.BrokenDescription, f.ExtractedTextSize " +
-                    UploadableFiles + " and q.SendTime is null order by q.PutTime limit " + requestSize.ToString(), connection, transaction))
+                    UploadableFiles + " and q.SendTime is null order by q.PutTime limit " + RequestSize.ToString(), connection, transaction))
                 using (SQLiteDataReader reader = command.ExecuteReader())
                 {
                     while (reader.Read())
@@ -643,7 +650,6 @@ namespace DalneVia.Queues
         {
             lock (duringUploadIds)
                 duringUploadIds.Clear();
-            int requestSize = ServerApi.Settings.Device.StoreFileRequestSize > 0 ? ServerApi.Settings.Device.StoreFileRequestSize : DefaultRequestSize;
 
             List<PersistentQueueFile> result = new List<PersistentQueueFile>();
             SqlCePooledConnection connection = SqlCePool.GetConnection();
@@ -651,7 +657,7 @@ namespace DalneVia.Queues
             {
                 using (SqlCePooledCommand command = new SqlCePooledCommand(
                     "select f.Id, f.FileName, f.Size, f.LastModified, coalesce(f.AmazonId, u.AmazonId) AmazonId, f.Deleted, q.SendTime, q.AskingCount " +
-                    UploadableFiles + " and q.SendTime is not null and q.SendTime<@SendTime order by q.SendTime limit " + requestSize.ToString(),
+                    UploadableFiles + " and q.SendTime is not null and q.SendTime<@SendTime order by q.SendTime limit " + RequestSize.ToString(),
                     connection, transaction))
                 {
                     command.SetParamValue("@SendTime", DateTime.UtcNow.AddSeconds(-PersistentQueue.AskingDelay));
