@@ -393,6 +393,7 @@ namespace DalneVia
                 RegistryHelper.SetRegistryValue(String.Empty, "ProtectTampering", ServerApi.Settings.Tenant.ProtectTampering, false);
                 AgentGlobal.EncryptionKernel.Prepare(ServerApi.Settings.Tenant.EncryptPassword);
 
+                AgentGlobal.EncryptionQueue.OnIsFileEncrypted = OnIsFileEncrypted;
                 ServerRequestProcessor req = new ServerRequestProcessor();
                 req.Execute();
 
@@ -564,6 +565,7 @@ namespace DalneVia
             easeWatcher.OnEvent += delegate (EaseFilterWatcher watcher, EaseFilterEventInfo info)
             {
                 AgentGlobal.EventCount++;
+                AgentGlobal.CountProcessEvent(info.ProcessName, info.FileName, info.Extension);
 
                 // A rule is looked up only for events the driver has not already blocked; for a
                 // blocked event, OnCheckPrevent has already set PreventionInfo.

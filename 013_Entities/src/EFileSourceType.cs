@@ -9,6 +9,8 @@ namespace Entities
         DropBox,
         SharePoint,
         GoogleDrive,
+        Automation,
+        OriginalExternal,
         OneDriveConsumer = OneDrive,
         OneDriveTeams = SharePoint
     }

@@ -83,7 +83,7 @@ namespace Security.Tests
 
         private static string NewFolder()
         {
-            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "welsatix-" + Guid.NewGuid().ToString("N"))).FullName;
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "WelsaTix-" + Guid.NewGuid().ToString("N"))).FullName;
         }
 
         [Fact]

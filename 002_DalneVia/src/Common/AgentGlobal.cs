@@ -297,5 +297,21 @@ namespace DalneVia.Common
         {
             return AgentConfigurationManager.GetAppSetting("ServerURLV2") ?? "";
         }
+
+        /// <summary>
+        /// Counts a driver event for the CPU report: by process, by folder and by extension.
+        /// </summary>
+        public static void CountProcessEvent(string processName, string fileName, string extension)
+        {
+            lock (ProcessCounts)
+            {
+                ProcessCount count;
+                if (!ProcessCounts.TryGetValue(processName ?? "", out count))
+                    ProcessCounts[processName ?? ""] = count = new ProcessCount { ProcessName = processName ?? "" };
+                string folder = Path.GetDirectoryName(fileName) ?? "";
+                count.Folders[folder] = (count.Folders.TryGetValue(folder, out int inFolder) ? inFolder : 0) + 1;
+                count.Extensions[extension ?? ""] = (count.Extensions.TryGetValue(extension ?? "", out int withExtension) ? withExtension : 0) + 1;
+            }
+        }
     }
 }

@@ -92,9 +92,9 @@ namespace DalneVia.EaseFilter
             foreach (EaseFilterFolderSetting folder in FolderSettings.Where(f => f.FolderType == EaseFilterFolderType.Usual
                 || f.FolderType == EaseFilterFolderType.Recursive || f.FolderType == EaseFilterFolderType.EncryptionIncludeFolder))
             {
-                string folderName = folder.FolderName.ToLower().TrimEnd('\\') + "\\";
+                string folderName = folder.FolderName.TrimEnd('\\') + "\\";
                 string root = Path.GetPathRoot(folderName).ToLower();
-                if (debugMode && (folderName == root))
+                if (debugMode && (folderName.ToLower() == root))
                 {
                     folderName = GetDebugFolder(root);
                 }

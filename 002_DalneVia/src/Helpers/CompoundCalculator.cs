@@ -91,7 +91,7 @@ namespace DalneVia.Helpers
                     // An empty folder matches every file. Otherwise the match is a
                     // case-insensitive path prefix, so a folder without a trailing separator also
                     // matches sibling names that share the prefix.
-                    return string.IsNullOrEmpty(filter.FolderName) || fileName.ToLower().StartsWith(filter.FolderName.ToLower());
+                    return string.IsNullOrEmpty(filter.FolderName) || fileName.Replace('/', '\\').ToLower().StartsWith(filter.FolderName.ToLower());
 
                 case EMonitorFilterType.FileParseResult:
                     return OtherFunc.IsParseResultFilterMatched(filter, parseResult);
@@ -105,8 +105,6 @@ namespace DalneVia.Helpers
             switch (filter.Type)
             {
                 case EMonitorFilterType.ByContent:
-                case EMonitorFilterType.ByChannels:
-                case EMonitorFilterType.ByRemovableDevice:
                     // Any entry row counts as a match, whatever its count. Only the first row for
                     // the filter is used.
                     AgentFileContentEntry contentEntry = allEntries.Where(e => e.FilterId == filter.Id).FirstOrDefault();

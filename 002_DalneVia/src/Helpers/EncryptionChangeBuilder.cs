@@ -58,8 +58,6 @@ namespace DalneVia.Helpers
                 switch (filter.Type)
                 {
                     case EMonitorFilterType.ByContent:
-                    case EMonitorFilterType.ByChannels:
-                    case EMonitorFilterType.ByRemovableDevice:
                         byContentFilters.Add(filter.Id);
                         break;
                     case EMonitorFilterType.Extension:
@@ -133,7 +131,7 @@ namespace DalneVia.Helpers
                     while (reader.Read())
                     {
                         string fileName = (string)reader["FileName"];
-                        fileName = fileName.ToLower();
+                        fileName = fileName.Replace('/', '\\').ToLower();
 
                         bool included = false;
                         if (!included && extensions.Count > 0)

@@ -299,9 +299,7 @@ namespace DalneVia.Helpers
                         string folderName = (string)(SQLLiteHelper.GetFieldNullableValue(reader["FolderName"]));
                         switch (filterType)
                         {
-                            case EMonitorFilterType.ByRemovableDevice:
                             case EMonitorFilterType.Compound:
-                            case EMonitorFilterType.ByChannels:
                             case EMonitorFilterType.ByContent:
                                 item.ContentFilters.Add(rule.ClassifierId);
                                 break;

@@ -544,7 +544,7 @@ namespace DalneVia.Helpers
                     classifier.FolderName = classifier.FolderPath != null ? string.Join("\\", classifier.FolderPath.Reverse()) + "\\" : null;
 
                 if (classifier.FileSourceType == null)
-                    classifier.FileSourceType = EFileSourceType.DropBox;
+                    classifier.FileSourceType = EFileSourceType.Automation;
 
                 if (classifier.RulesMatch == null)
                     classifier.RulesMatch = EMonitorFilterMatch.AllRules;

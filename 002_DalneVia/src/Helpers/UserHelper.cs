@@ -1803,7 +1803,7 @@ namespace DalneVia.Helpers
                 // Fields the server left null are given defaults here, so later code can iterate
                 // the collections without null checks.
                 if (filter.FileSourceType == null)
-                    filter.FileSourceType = EFileSourceType.DropBox;
+                    filter.FileSourceType = EFileSourceType.OriginalExternal;
                 
                 if (filter.RulesMatch == null)
                     filter.RulesMatch = EMonitorFilterMatch.AnyRule;

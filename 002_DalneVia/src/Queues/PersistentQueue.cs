@@ -1188,6 +1188,7 @@ where FileId=@FileId"
             else
             {
               UpdateFileInUploadQueue(connection, transaction, queueFile.Id, DateTime.UtcNow, false, null, null, queueFile.AskingCount + 1);
+              pendingActual = false;
             }
           }
         }

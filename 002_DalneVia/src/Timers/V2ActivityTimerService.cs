@@ -160,7 +160,8 @@ namespace DalneVia.Timers
 
       if (tickCounter == 6)
       {
-        WriteEventCounts();
+        lock (AgentGlobal.ProcessCounts)
+          WriteEventCounts();
       }
       #endregion
 

@@ -31,10 +31,12 @@ namespace AFAgentServiceCommon.Classes
 
         /// <summary>
         /// True when the file ends with a footer the kernel recognises; its filter ids are added
-        /// to filters.
+        /// to filters. A file that is not there holds no encrypted data.
         /// </summary>
         public bool IsFileEncrypted(string fileName, ref List<int> filters, bool updateLastAccess)
         {
+            if (!File.Exists(fileName))
+                return false;
             using (var stream = SystemUtils.CreateReadableFileStream(fileName, FileShare.ReadWrite, updateLastAccess))
                 return kernel.IsEncrypted(stream, ref filters);
         }
