@@ -1,9 +1,12 @@
 using System;
+using System.Collections.Generic;
 using System.Data.SQLite;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using AFAgentServiceCommon.Classes;
+using Entities;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -61,15 +64,60 @@ namespace Security.Tests
         [Fact]
         public void InstalledAgentSignsInAndStoresThePolicy()
         {
-            string log = InstallAndStart(() => { }, l => l.Contains("Start executed Ok"), out string folder);
-
-            Assert.Contains("Registering device Ok", log);
-            Assert.Contains("Start executed Ok", log);
-            using (var connection = new SQLiteConnection($"Data Source={folder}/Database.db3"))
+            TestEnvironment.Ensure();
+            string encrypted = Path.GetTempFileName();
+            File.WriteAllText(encrypted, "quarterly figures");
+            var kernel = new EncryptionKernel();
+            kernel.Prepare((string)TestEnvironment.Backend.Data["Tenants"][0]["EncryptionKey"]);
+            new EncryptionExecutor(kernel).EncryptFileInplace(encrypted, new List<int>(), 1, false);
+            var requests = (JArray)TestEnvironment.Backend.Data["DataRequests"];
+            var request = JObject.FromObject(new { Id = 190, RequestType = EServerRequestType.EncryptionState, Text = encrypted });
+            requests.Add(request);
+            try
             {
-                connection.Open();
-                Assert.NotEqual(0L, (long)new SQLiteCommand("select count(*) from Rules", connection).ExecuteScalar());
+                string log = InstallAndStart(() => { }, l => l.Contains("Start executed Ok"), out string folder);
+
+                Assert.Contains("Registering device Ok", log);
+                Assert.Contains("Start executed Ok", log);
+                using (var connection = new SQLiteConnection($"Data Source={folder}/Database.db3"))
+                {
+                    connection.Open();
+                    Assert.NotEqual(0L, (long)new SQLiteCommand("select count(*) from Rules", connection).ExecuteScalar());
+                }
+                string state = (string)TestEnvironment.Backend.Data["DataRequestResults"].Last(r => (int)r["RequestId"] == 190)["Text"];
+                Assert.Contains("\"RealEncrypted\": true", state);
             }
+            finally
+            {
+                request.Remove();
+                File.Delete(encrypted);
+            }
+        }
+
+        [Fact]
+        public void EventForAFileGoneBeforeItIsHandledLeavesTheEngineStarted()
+        {
+            string watched = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "gone-" + Guid.NewGuid().ToString("N"))).FullName;
+            string marker = Path.Combine(watched, "marker.txt");
+            DateTime? done = null;
+            string log = InstallAndStart(() => { }, l =>
+            {
+                if (done == null && l.Contains("Start executed Ok"))
+                {
+                    for (int i = 0; i < 5; i++)
+                    {
+                        string gone = Path.Combine(watched, $"gone{i}.txt");
+                        File.WriteAllText(gone, "short-lived");
+                        File.Delete(gone);
+                    }
+                    File.WriteAllText(marker, "kept");
+                    done = DateTime.Now.AddSeconds(5);
+                }
+                return done != null && (DateTime.Now > done && l.Contains(marker) || l.Contains("attempt to restart"));
+            }, out string folder);
+
+            Assert.Contains(Path.Combine(watched, "gone0.txt"), log);
+            Assert.DoesNotContain("attempt to restart", log);
         }
 
         [Fact]

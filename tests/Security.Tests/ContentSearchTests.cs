@@ -153,6 +153,53 @@ namespace Security.Tests
         }
 
         [Fact]
+        public void CompoundCountsContentFiltersOnlyAndASourceFilterSentWithoutSourceMatchesNoCloudFile()
+        {
+            Prepare();
+            TenantFilters();
+            var classifiers = (JArray)Tenant["Classifiers"];
+            var added = new[]
+            {
+                JObject.FromObject(new { Id = 451, Name = "Printing", Active = true, Type = EMonitorFilterType.ByChannels }),
+                JObject.FromObject(new { Id = 452, Name = "Any source", Active = true, Type = EMonitorFilterType.ByFileSource }),
+            };
+            List<FileSourceFolderDeviceInfo> cloudFolders = AgentGlobal.CloudSourcesCache.GetCloudSources();
+            try
+            {
+                foreach (JObject classifier in added)
+                    classifiers.Add(classifier);
+                ServerApi.Authenticate((string)Tenant["AgentKey"]);
+                foreach (AgentClassifier filter in ServerApi.GetClassifiers())
+                    AgentGlobal.ContentFilters[filter.Id] = filter;
+                AgentGlobal.CloudSourcesCache.BuildFoldersDictionary(new List<FileSourceFolderDeviceInfo>
+                {
+                    new FileSourceFolderDeviceInfo { FileSourceType = EFileSourceType.DropBox, FolderName = "/cloud/Dropbox/" }
+                });
+                var file = new DeviceFile { Id = 900011, FileName = "/cloud/Dropbox/memo.txt" };
+                var found = new[] { 101, 451 }.Select(id => new AgentFileContentEntry { FileId = file.Id, FilterId = id, EntryCount = 2, UniqueEntryCount = 1 }).ToList();
+                List<AgentClassifier> compounds = new[] { 101, 451, 452 }.Select(id => new AgentClassifier
+                {
+                    Id = 9000 + id, Type = EMonitorFilterType.Compound, CompoundRootLogicalOperator = ECompoundLogicalOperator.And,
+                    CompoundGroups = { new AgentClassifierCompoundGroup { LogicalOperator = ECompoundLogicalOperator.And, ClassifierIds = { id } } }
+                }).ToList();
+
+                List<AgentFileContentEntry> entries = new CompoundCalculator().Calculate(new List<DeviceFile> { file }, compounds,
+                    new List<AgentClassifier> { AgentGlobal.ContentFilters[101] }, null, found);
+
+                Assert.Equal(new[] { 9101 }, entries.Select(e => e.FilterId));
+            }
+            finally
+            {
+                foreach (JObject classifier in added)
+                    classifier.Remove();
+                AgentGlobal.ContentFilters.Remove(451);
+                AgentGlobal.ContentFilters.Remove(452);
+                TenantFilters();
+                AgentGlobal.CloudSourcesCache.BuildFoldersDictionary(cloudFolders);
+            }
+        }
+
+        [Fact]
         public void FileThatCrashedTheParserIsKeptOutOfTheNextPass()
         {
             Prepare();

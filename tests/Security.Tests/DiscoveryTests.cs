@@ -180,6 +180,11 @@ namespace Security.Tests
             var queueTimer = new QueueTimerService { Creds = AgentGlobal.PersistentQueue.Creds, DiscoveryEnabled = true };
             Tick(queueTimer, () => (long)Execute("select count(*) from UploadQueue where SendTime is not null") == 1);
 
+            // Asked once and not confirmed: queued again and sent in the next pass.
+            Execute("update UploadQueue set SendTime=@SendTime, AskingCount=@AskingCount", DateTime.UtcNow.AddDays(-1), 0);
+            Tick(queueTimer, () => (long)Execute("select count(*) from UploadQueue where SendTime is null and AskingCount=1") == 1);
+            Tick(queueTimer, () => (long)Execute("select count(*) from UploadQueue where SendTime is not null and AskingCount=1") == 1);
+
             Execute("update UploadQueue set SendTime=@SendTime, AskingCount=@AskingCount", DateTime.UtcNow.AddDays(-1), PersistentQueue.MaxAskingCount);
             Tick(queueTimer, () => AgentGlobal.FailedCommitUploadQueue.PendingCount == 1);
             AgentGlobal.InitializationPlace = AgentInitializationPlace.Initialized;

@@ -24,6 +24,7 @@ namespace Security.Tests
     public class EncryptionQueueTests : IDisposable
     {
         private const int FilterId = 9101;
+        private const int FolderFilterId = 9102;
         private readonly string folder = Path.Combine(Path.GetTempPath(), "encryption-" + Guid.NewGuid().ToString("N"));
         private readonly EncryptionExecutor executor;
         private readonly IAgentShellApi api = new AgentDataApi(null);
@@ -64,6 +65,17 @@ namespace Security.Tests
                 {
                     ClassifierId = FilterId, Name = "Encrypt secret files", EncryptionSettings = new AgentRuleEncryptionSettings()
                 });
+                // As getClassifiers stores a folder: its parts joined by backslashes.
+                ContentFilterHelperNew.UpdateFilter(connection, transaction, new AgentClassifier
+                {
+                    Id = FolderFilterId, Name = "Vault folder", Active = true, Type = EMonitorFilterType.Folder,
+                    FolderName = Path.Combine(folder, "Vault").Replace('/', '\\') + "\\", RulesMatch = EMonitorFilterMatch.AnyRule,
+                    FileSourceType = EFileSourceType.DropBox, ParseResultSelection = EIncludeType.All
+                });
+                RulesHelper.UpdateRule(connection, transaction, new AgentRule
+                {
+                    ClassifierId = FolderFilterId, Name = "Encrypt the vault", EncryptionSettings = new AgentRuleEncryptionSettings()
+                });
                 transaction.Commit();
             }
             queue.ApplyEncryptionChangeBuilder();
@@ -80,7 +92,9 @@ namespace Security.Tests
         [Fact]
         public void DroppedFilesOfTheRuleAreEncryptedInPlaceAndLoggedOthersLeft()
         {
-            string[] names = { Write("a.secret", "first secret of the quarter"), Write("b.secret", "second secret of the quarter"), Write("c.txt", "plain notes for the meeting") };
+            Directory.CreateDirectory(Path.Combine(folder, "Vault"));
+            string[] names = { Write("a.secret", "first secret of the quarter"), Write("b.secret", "second secret of the quarter"), Write("c.txt", "plain notes for the meeting"),
+                Write("Vault/d.txt", "notes kept in the vault") };
             int[] ids = new int[names.Length];
             SqlCePooledConnection connection = SqlCePool.GetConnection();
             queue.StartFileChanged();
@@ -103,13 +117,14 @@ namespace Security.Tests
             }
             AgentGlobal.PersistentQueue.Prepare();
 
-            RunEncryptTimer(() => Convert.ToInt32(Scalar(null, "select count(*) from DeviceFiles where IsEncrypted is not null and Id>=@p0", ids[0])) == 3);
+            RunEncryptTimer(() => Convert.ToInt32(Scalar(null, "select count(*) from DeviceFiles where IsEncrypted is not null and Id>=@p0", ids[0])) == 4);
 
             Assert.DoesNotContain("secret", File.ReadAllText(names[0]) + File.ReadAllText(names[1]));
             Assert.Equal("first secret of the quarter", Decrypt(names[0]));
             Assert.Equal("second secret of the quarter", Decrypt(names[1]));
             Assert.Equal("plain notes for the meeting", File.ReadAllText(names[2]));
-            Assert.Equal(new long[] { 1, 1, 0 }, ids.Select(id => Convert.ToInt64(Scalar(null, "select IsEncrypted from DeviceFiles where Id=@p0", id))));
+            Assert.Equal("notes kept in the vault", Decrypt(names[3]));
+            Assert.Equal(new long[] { 1, 1, 0, 1 }, ids.Select(id => Convert.ToInt64(Scalar(null, "select IsEncrypted from DeviceFiles where Id=@p0", id))));
             Assert.Equal(2L, Scalar(null, "select count(*) from UploadQueue where FileId in (@p0, @p1)", ids[0], ids[1]));
             string[] lines = LogLines();
             Assert.Contains(lines, l => l.EndsWith("," + names[0] + ",Encrypt,,Ok"));
