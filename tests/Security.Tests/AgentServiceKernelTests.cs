@@ -115,6 +115,7 @@ namespace Security.Tests
                 }
                 return done != null && (DateTime.Now > done && l.Contains(marker) || l.Contains("attempt to restart"));
             }, out string folder);
+            Directory.Delete(watched, true);
 
             Assert.Contains(Path.Combine(watched, "gone0.txt"), log);
             Assert.DoesNotContain("attempt to restart", log);
