@@ -303,14 +303,16 @@ namespace DalneVia.Common
         /// </summary>
         public static void CountProcessEvent(string processName, string fileName, string extension)
         {
+            string name = processName ?? "";
+            string folder = Path.GetDirectoryName(fileName) ?? "";
+            string ext = extension ?? "";
             lock (ProcessCounts)
             {
                 ProcessCount count;
-                if (!ProcessCounts.TryGetValue(processName ?? "", out count))
-                    ProcessCounts[processName ?? ""] = count = new ProcessCount { ProcessName = processName ?? "" };
-                string folder = Path.GetDirectoryName(fileName) ?? "";
+                if (!ProcessCounts.TryGetValue(name, out count))
+                    ProcessCounts[name] = count = new ProcessCount { ProcessName = name };
                 count.Folders[folder] = (count.Folders.TryGetValue(folder, out int inFolder) ? inFolder : 0) + 1;
-                count.Extensions[extension ?? ""] = (count.Extensions.TryGetValue(extension ?? "", out int withExtension) ? withExtension : 0) + 1;
+                count.Extensions[ext] = (count.Extensions.TryGetValue(ext, out int withExtension) ? withExtension : 0) + 1;
             }
         }
     }
