@@ -524,12 +524,8 @@ namespace DalneVia.Helpers
 
             public void Touch(DeviceFile file, Entities.EFileParseResult parseResult, string brokenDescription, long extractDuration, int extractedTextSize)
             {
-                // Touching the same file twice would reach zero early, and the second
-                // ParseResults.Add would then throw on the duplicate key.
-                Interlocked.Decrement(ref processedCount);
-                if (processedCount <= 0)
-                    handle.Set();
-
+                // Touching the same file twice would make the second ParseResults.Add throw on
+                // the duplicate key.
                 lock (ParseResults)
                 {
                     ParseResults.Add(file.Id, new FileParseResult
@@ -543,6 +539,10 @@ namespace DalneVia.Helpers
 
                 lock (Files)
                     Files.Remove(file.Id);
+
+                Interlocked.Decrement(ref processedCount);
+                if (processedCount <= 0)
+                    handle.Set();
             }
 
             public bool Wait(int timeout)
@@ -738,6 +738,7 @@ namespace DalneVia.Helpers
             }
             finally
             {
+                StopCrashThread();
                 foreach (var gcHandle in gcHandles)
                     gcHandle.Free();
             }
