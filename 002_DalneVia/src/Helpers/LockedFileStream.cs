@@ -20,15 +20,31 @@ namespace DalneVia.Helpers
         }
         public static LockedFileStream Create(string path, FileMode mode, FileAccess access, string comment)
         {
-            // The lock is taken before the file is opened. If the open throws, the lock is not
+            // The lock is taken before the file is opened. If the open throws, the lock is
             // released here.
             AgentGlobal.FileLocker.Lock(path, access, comment);
-            return new LockedFileStream(path, mode, access);
+            try
+            {
+                return new LockedFileStream(path, mode, access);
+            }
+            catch
+            {
+                AgentGlobal.FileLocker.Unlock(path);
+                throw;
+            }
         }
         public static LockedFileStream Create(string path, FileMode mode, FileAccess access, FileShare share, string comment)
         {
             AgentGlobal.FileLocker.Lock(path, access, comment);
-            return new LockedFileStream(path, mode, access, share);
+            try
+            {
+                return new LockedFileStream(path, mode, access, share);
+            }
+            catch
+            {
+                AgentGlobal.FileLocker.Unlock(path);
+                throw;
+            }
         }
         /// <summary>
         /// Unlock is called after base disposal, and only when disposing, so a finalizer never
