@@ -847,14 +847,12 @@ namespace DalneVia.Helpers
                 }
             }
  
-            // For copies between drives with no content filters, the set is empty but not null, so
-            // CheckFileOnContentFilters decides. That matches only when the empty set contains -1,
-            // so it cannot match here.
+            // For copies between drives under a rule with no filter at all, every file matches.
             if (!result && (rule.UserActionType == EUserActionType.SaveAs ||
                 rule.UserActionType == EUserActionType.SaveAsCtrlS))
             {
                 string fileName = IsOldFileNeed(rule) ? info.OldFileName.ToLower() : info.FileName.ToLower();
-                if (rule.ContentFilters == null || CheckFileOnContentFilters(fileName, rule.ContentFilters))
+                if ((rule.ContentFilters.Count == 0 && rule.Extensions.Count == 0 && rule.Folders.Count == 0) || CheckFileOnContentFilters(fileName, rule.ContentFilters))
                 {
                     reason = "Removable Device";
                     result = true;
