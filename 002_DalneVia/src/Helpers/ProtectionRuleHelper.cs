@@ -57,7 +57,7 @@ namespace DalneVia.Helpers
         {
             AgentStatisticChannel channel = null;
             deleted = false;
-            using (var selectCommand = new SqlCePooledCommand("select HumanName, ProcessType, ProcessName, SubServicePattern, DecryptPattern, DataUploadPermission, Deleted " +
+            using (var selectCommand = new SqlCePooledCommand("select HumanName, ProcessType, ProcessName, SubServicePattern, IsSharedService, DecryptPattern, DataUploadPermission, Deleted " +
                 "from StatisticChannels where IsSubservice=@IsSubservice and ServerId=@ServerId", connection, transaction))
             {
                 // Booleans are stored as 0/1 integers and are read back through a bool cast.
@@ -75,6 +75,7 @@ namespace DalneVia.Helpers
                         channel.IsSubService = (string)SQLLiteHelper.GetFieldNullableValue(reader["SubServicePattern"]) == "1";
                         channel.DecryptPattern = (EAppDecryptPattern)reader["DecryptPattern"];
                         channel.DataUploadPermission = (ApplicationDataUploadPermission)reader["DataUploadPermission"];
+                        channel.IsSharedService = (bool)reader["IsSharedService"];
                         deleted = (bool)reader["Deleted"];
                     }
             }
@@ -178,7 +179,7 @@ namespace DalneVia.Helpers
                     // reappears on the server is revived rather than inserted twice.
                     if (dbChannel.HumanName != channel.HumanName || dbChannel.ProcessType != channel.ProcessType || dbChannel.ProcessName != channel.ProcessName ||
                             dbChannel.IsSubService != channel.IsSubService || dbChannel.DecryptPattern != channel.DecryptPattern ||
-                            dbChannel.DataUploadPermission != channel.DataUploadPermission || deleted)
+                            dbChannel.DataUploadPermission != channel.DataUploadPermission || dbChannel.IsSharedService != channel.IsSharedService || deleted)
                         UpdateChannel(connection, transaction, channel);
                 }
                 else
