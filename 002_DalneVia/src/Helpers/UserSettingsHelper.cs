@@ -9,6 +9,7 @@ using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
 using DalneVia.Common;
+using Microsoft.Win32;
 
 namespace DalneVia.Helpers
 {
@@ -224,10 +225,12 @@ namespace DalneVia.Helpers
 
         private static bool IconExtensionRegistered()
         {
-            // Registration is attempted only when the icon shell extension class is found under
-            // its CLSID with the expected type name.
-            var type = Type.GetTypeFromCLSID(TaldaLin.FileClassRegistration.IconExtensionGuid);
-            return type != null && type.Name.ToLower().Contains("welravex");
+            // Registration is attempted only when the icon shell extension class is registered
+            // under its CLSID.
+            using (var key = Registry.ClassesRoot.OpenSubKey(@"CLSID\" + TaldaLin.FileClassRegistration.IconExtensionGuid.ToString("B")))
+            {
+                return key != null;
+            }
         }
 
         /// <summary>
