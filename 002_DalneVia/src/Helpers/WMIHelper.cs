@@ -126,7 +126,7 @@ namespace DalneVia.Helpers
         }
 
         /// <summary>
-        /// Keys are lower-cased drive names, so a name repeated across sessions makes Add throw.
+        /// Keys are lower-cased drive names, so a name repeated across sessions keeps the last entry.
         /// </summary>
         public static Dictionary<string, WMIMappedLogicalDisk> GetMappedLogicalDisks()
         {
@@ -145,10 +145,10 @@ namespace DalneVia.Helpers
                     rec.FileSystem = (string)managementObj["FileSystem"];
                     rec.ProviderName = (string)managementObj["ProviderName"];
                     rec.SystemName = (string)managementObj["SystemName"];
-                    // A null Size or FreeSpace, as for a disconnected drive, throws on unboxing.
-                    rec.Size = (UInt64)managementObj["Size"];
-                    rec.FreeSpace = (UInt64)managementObj["FreeSpace"];
-                    dict.Add(rec.Name.ToLower(), rec);
+                    // A null Size or FreeSpace, as for a disconnected drive, is recorded as 0.
+                    rec.Size = (UInt64)(managementObj["Size"] ?? 0UL);
+                    rec.FreeSpace = (UInt64)(managementObj["FreeSpace"] ?? 0UL);
+                    dict[rec.Name.ToLower()] = rec;
                 }
             }
             return dict;
