@@ -306,6 +306,7 @@ namespace DalneVia
             {
                 m_service.Handle(messagePtr);
             };
+            offlineWatcher.Start();
             AgentGlobal.InitializationPlace = AgentInitializationPlace.Initialized;
         }
 
@@ -401,6 +402,7 @@ namespace DalneVia
             catch (Exception ex)
             {
                 AgentGlobal.Log.AddLine("ServiceEngine exception: " + ex.ToString());
+                this.AvtoRestartAfterError(ex, "start");
             }
         }
 
