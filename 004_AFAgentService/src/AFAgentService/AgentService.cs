@@ -28,6 +28,7 @@ namespace AFAgentService
             SignalFile.Delete("uninstall.signal", true);
 
             CanStop = !RegistryHelper.GetRegistryValue<bool>("", "ProtectTampering", false);
+            CanHandleSessionChangeEvent = true;
         }
 
         private bool IsUpdaterServiceInstalled()
