@@ -160,9 +160,14 @@ namespace UpdateKernel
                     readCount = (int)size;
                 }
 
-                source.Read(buf, 0, readCount);
-                destination.Write(buf, 0, readCount);
-                size -= readCount;
+                var bytesRead = source.Read(buf, 0, readCount);
+                if (bytesRead == 0)
+                {
+                    break;
+                }
+
+                destination.Write(buf, 0, bytesRead);
+                size -= bytesRead;
                 iterationCount++;
 
             } while (size > 0);
