@@ -127,7 +127,10 @@ namespace WelsaTix
         private void SetControlStates()
         {
             decryptButton.Text = (decryptThread != null) ? "Break" : "Decrypt";
-            decryptButton.Enabled = (decryptThread == null);
+            if (decryptThread != null)
+                decryptButton.Enabled = true;
+            else
+                CheckDecryptEnabled();
         }
 
         private bool RestorableExtension(string fileName)
@@ -347,7 +350,7 @@ namespace WelsaTix
                 RemoveLastLogLine();
 
             // Cleared before DecryptionFinished so SetControlStates puts the button back to
-            // "Decrypt" and enables it.
+            // "Decrypt" and enables it when the fields are filled in.
             decryptThread = null;
             DecryptionFinished();
         }
@@ -532,9 +535,9 @@ namespace WelsaTix
 
         private void CheckDecryptEnabled()
         {
-            // Only emptiness is checked, so whitespace-only text counts as filled in.
+            // Whitespace-only folder text counts as empty; other fields only need to be non-empty.
             bool locationReady = radioButtonFolder.Checked ?
-                folderEdit.Text.Length != 0 : fileEdit.Text.Length != 0;
+                folderEdit.Text.Trim().Length != 0 : fileEdit.Text.Length != 0;
 
             if (radioButtonInstallKey.Checked)
             {
