@@ -62,6 +62,13 @@ namespace UpdateKernel
                                     {
                                         break;
                                     }
+                                    // A matching element directly after this one is moved on its
+                                    // own, so this one stays put.
+                                    var next = node.NextNode as XElement;
+                                    if (next != null && next.Name == node.Name && next.FirstAttribute != null && next.FirstAttribute.Name.LocalName.ToLower() == "version" && next.FirstAttribute.Value.ToLower().Contains("v2.0"))
+                                    {
+                                        continue;
+                                    }
                                     // A copy is added after the next sibling and the original is
                                     // removed. The net effect swaps the element one place toward
                                     // the end.
