@@ -73,7 +73,8 @@ namespace UpdateKernel
                 // or starting returns false.
                 if (!(sc.Status == ServiceControllerStatus.Running || sc.Status == ServiceControllerStatus.StartPending))
                 {
-                    if (sc.Status != ServiceControllerStatus.StartPending) sc.Start();
+                    if (sc.Status == ServiceControllerStatus.Paused) sc.Continue();
+                    else if (sc.Status != ServiceControllerStatus.StartPending) sc.Start();
                     sc.WaitForStatus(ServiceControllerStatus.Running, new TimeSpan(0, 0, 10));
                     if (afterStart != null) afterStart(sc);
                     return true;
