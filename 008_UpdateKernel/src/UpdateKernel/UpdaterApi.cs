@@ -657,7 +657,7 @@ namespace UpdateKernel
                         return false;
                     }
                 }
-                while (count < contentLength);
+                while (contentLength.HasValue ? count < contentLength : len > 0);
                 ok = true;
             }
 
