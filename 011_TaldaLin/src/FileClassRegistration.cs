@@ -235,7 +235,7 @@ namespace TaldaLin
                     }
                     else
                     {
-                        // Restores the backed-up handler, or removes ShellEx entirely when there
+                        // Restores the backed-up handler, or removes the IconHandler key when there
                         // was none to restore.
                         if (exists & isRegistered)
                         {
@@ -248,7 +248,7 @@ namespace TaldaLin
                             else
                             {
                                 // We added the IconHandler, delete it
-                                classesKey.DeleteSubKeyTree(fileClass+"\\ShellEx");
+                                classesKey.DeleteSubKeyTree(fileClass+"\\ShellEx\\IconHandler");
                             }
                         }
                     }
