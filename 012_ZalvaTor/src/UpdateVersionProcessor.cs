@@ -340,6 +340,7 @@ namespace ZalvaTor
 				catch
 				{
 					File.Delete(MakeSorcFileName(tempName));
+					throw;
 				}
 			}
 			foreach (DirectoryInfo subDir in dir.GetDirectories())
@@ -359,6 +360,7 @@ namespace ZalvaTor
 						catch
 						{
 							File.Delete(MakeSorcFileName(tempName));
+							throw;
 						}
 					}
 				}
