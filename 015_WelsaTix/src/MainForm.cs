@@ -114,7 +114,7 @@ namespace WelsaTix
         private void SetControlStates()
         {
             decryptButton.Text = decryptThread != null ? "Break" : "Decrypt";
-            decryptButton.Enabled = decryptThread == null;
+            decryptButton.Enabled = true;
         }
 
         private void ProcessFile(string fileName, int totalCount)
