@@ -26,7 +26,7 @@ namespace DalneVia.Helpers
             deleted = false;
 
             using (var command = new SqlCePooledCommand(
-@"select HumanName, ProcessType, SubServicePattern, DecryptPattern, DataUploadPermission, IgnoreEvents, Deleted from StatisticChannels
+@"select HumanName, ProcessType, SubServicePattern, IsSharedService, DecryptPattern, DataUploadPermission, IgnoreEvents, Deleted from StatisticChannels
  where IsSubservice=@IsSubservice and ProcessName=@ProcessName", connection, transaction))
             {
                 command.SetParamValue("@IsSubservice", isSubService ? 1 : 0);
@@ -50,6 +50,7 @@ namespace DalneVia.Helpers
                         result.ProcessType = (int?)SQLLiteHelper.GetFieldNullableValue(reader["ProcessType"]);
                         result.DecryptPattern = (EAppDecryptPattern)reader["DecryptPattern"];
                         result.DataUploadPermission = (ApplicationDataUploadPermission)reader["DataUploadPermission"];
+                        result.IsSharedService = (bool)reader["IsSharedService"];
                         result.IgnoreEvents = (bool)reader["IgnoreEvents"];
                         deleted = (bool)reader["Deleted"];
                     }
@@ -123,13 +124,12 @@ namespace DalneVia.Helpers
             var oldChannel = FindChannel(connection, transaction, channel.IsSubService, channel.ProcessName, out isDeleted);
             if (oldChannel != null)
             {
-                // IsSharedService is written but not compared here, so changing only that flag
-                // leaves the stored row as it was.
                 if (oldChannel.HumanName != channel.HumanName
                     || oldChannel.ProcessType != channel.ProcessType
                     || oldChannel.DecryptPattern != channel.DecryptPattern
                     || oldChannel.DataUploadPermission != channel.DataUploadPermission
                     || oldChannel.IgnoreEvents != channel.IgnoreEvents
+                    || oldChannel.IsSharedService != channel.IsSharedService
                     || isDeleted)
                 {
                     DoUpdateChannel(connection, transaction, channel);
