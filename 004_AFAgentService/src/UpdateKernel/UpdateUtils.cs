@@ -67,7 +67,11 @@ namespace UpdateKernel
 
                 if (sc.Status != ServiceControllerStatus.Running && sc.Status != ServiceControllerStatus.StartPending)
                 {
-                    if (sc.Status != ServiceControllerStatus.StartPending)
+                    if (sc.Status == ServiceControllerStatus.Paused)
+                    {
+                        sc.Continue();
+                    }
+                    else if (sc.Status != ServiceControllerStatus.StartPending)
                     {
                         sc.Start();
                     }
