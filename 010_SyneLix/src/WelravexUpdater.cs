@@ -437,9 +437,13 @@ namespace SyneLix
                 {
                     readSize = (int)size;
                 }
-                source.Read(buffer, 0, readSize);
-                destination.Write(buffer, 0, readSize);
-                size -= readSize;
+                int bytesRead = source.Read(buffer, 0, readSize);
+                if (bytesRead == 0)
+                {
+                    break;
+                }
+                destination.Write(buffer, 0, bytesRead);
+                size -= bytesRead;
                 part++;
             }
             while (size > 0);
@@ -1039,7 +1043,11 @@ namespace SyneLix
             }
             if (service.Status != ServiceControllerStatus.Running && service.Status != ServiceControllerStatus.StartPending)
             {
-                if (service.Status != ServiceControllerStatus.StartPending)
+                if (service.Status == ServiceControllerStatus.Paused)
+                {
+                    service.Continue();
+                }
+                else if (service.Status != ServiceControllerStatus.StartPending)
                 {
                     service.Start();
                 }

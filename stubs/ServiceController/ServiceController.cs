@@ -2,7 +2,7 @@
 // updater's ServiceController names it: Mono's controller implements no Status, Start or Stop. Here
 // a service is its program in the updater's folder run by mono-service with the lock file
 // <program>.lock beside it, which holds the process id while the service runs; Stop sends SIGTERM,
-// on which mono-service calls OnStop.
+// on which mono-service calls OnStop, and Continue SIGUSR2, on which it calls OnContinue.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -60,9 +60,19 @@ namespace SyneLix
 
         public void Stop()
         {
+            Signal("TERM");
+        }
+
+        public void Continue()
+        {
+            Signal("USR2");
+        }
+
+        private void Signal(string name)
+        {
             int id = ProcessId();
             if (id != 0)
-                Process.Start(new ProcessStartInfo("kill", "-TERM " + id) { UseShellExecute = false }).WaitForExit();
+                Process.Start(new ProcessStartInfo("kill", "-" + name + " " + id) { UseShellExecute = false }).WaitForExit();
         }
 
         public void WaitForStatus(ServiceControllerStatus desiredStatus, TimeSpan timeout)
