@@ -388,6 +388,7 @@ namespace ZalvaTor
                     catch
                     {
                         File.Delete(MakeSorcFileName(fileName));
+                        throw;
                     }
                 }
             }
@@ -409,6 +410,7 @@ namespace ZalvaTor
                         catch
                         {
                             File.Delete(MakeSorcFileName(fileName));
+                            throw;
                         }
                     }
                 }
