@@ -382,9 +382,9 @@ namespace WelsaTix
 
         private void CheckDecryptEnabled()
         {
-            // Only checks that the fields are non-empty. Path, tenant id and key are not validated
-            // until the run starts.
-            bool locationEntered = radioButtonFolder.Checked ? folderEdit.Text.Length > 0 : fileEdit.Text.Length > 0;
+            // Only checks that the fields are non-empty, the folder without its spaces. Path, tenant
+            // id and key are not validated until the run starts.
+            bool locationEntered = radioButtonFolder.Checked ? folderEdit.Text.Trim().Length > 0 : fileEdit.Text.Length > 0;
 
             if (radioButtonInstallKey.Checked)
                 decryptButton.Enabled = installKeyEdit.Text.Length > 0 && locationEntered;
