@@ -44,6 +44,13 @@ namespace UpdateKernel
                                     {
                                         break;
                                     }
+                                    // A matching element directly after this one is moved on its
+                                    // own, so this one stays put.
+                                    var next = el.NextNode as XElement;
+                                    if (next != null && next.Name == el.Name && next.FirstAttribute != null && next.FirstAttribute.Name.LocalName.ToLower() == "version" && next.FirstAttribute.Value.ToLower().Contains("v2.0"))
+                                    {
+                                        continue;
+                                    }
 
                                     el.NextNode.AddAfterSelf(el);
                                     el.Remove();
