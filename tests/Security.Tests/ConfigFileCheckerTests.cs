@@ -1,6 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Xml.Linq;
 using UpdateKernel;
 using Xunit;
 
@@ -24,6 +27,19 @@ namespace Security.Tests
             Assert.Equal("<configuration><good /></configuration>", File.ReadAllText(dir + withBackup));
             Assert.Equal(DefaultConfig, File.ReadAllText(dir + withoutBackup + ".back"));
             Assert.Equal(DefaultConfig, File.ReadAllText(dir + withoutBackup));
+        }
+
+        [Fact]
+        public void TwoAdjacentV2RuntimesEndBehindTheOthers()
+        {
+            string dir = AppDomain.CurrentDomain.BaseDirectory, name = Guid.NewGuid() + ".config";
+            File.WriteAllText(dir + name, "<configuration><startup><supportedRuntime version=\"v2.0.50727\" /><supportedRuntime version=\"v2.0\" />" +
+                "<supportedRuntime version=\"v4.0\" /></startup></configuration>");
+
+            Assert.True(Task.Run(() => new ConfigFileChecker(DefaultConfig).Check(new List<string> { name })).Wait(TimeSpan.FromSeconds(10)));
+
+            Assert.Equal(new[] { "v4.0", "v2.0.50727", "v2.0" },
+                XDocument.Load(dir + name).Descendants("supportedRuntime").Select(e => (string)e.Attribute("version")));
         }
     }
 }

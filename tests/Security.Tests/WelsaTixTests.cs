@@ -39,11 +39,17 @@ namespace Security.Tests
             return (T)typeof(MainForm).GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
         }
 
+        private static List<string> Decrypt(string folder, string extensions, bool restore)
+        {
+            return Decrypt(folder, extensions, restore, false, out _);
+        }
+
         /// <summary>
         /// Starts the program (its Main, on its own thread), fills the form for tenant 1, clicks
-        /// Decrypt and returns the log once the run is over.
+        /// Decrypt, with breakOff clicks Break at once, and returns the log once the run is over.
+        /// enabledForSpaces tells whether Decrypt was enabled while the folder held only spaces.
         /// </summary>
-        private static List<string> Decrypt(string folder, string extensions, bool restore)
+        private static List<string> Decrypt(string folder, string extensions, bool restore, bool breakOff, out bool enabledForSpaces)
         {
             var program = new Thread(() => AppDomain.CurrentDomain.ExecuteAssembly(typeof(MainForm).Assembly.Location));
             program.SetApartmentState(ApartmentState.STA);
@@ -56,20 +62,26 @@ namespace Security.Tests
             }
             var button = Field<Button>(form, "decryptButton");
             var list = Field<ListBox>(form, "logListBox");
+            bool spaces = false;
             form.Invoke(new MethodInvoker(() =>
             {
-                Field<TextBox>(form, "folderEdit").Text = folder;
+                Field<TextBox>(form, "folderEdit").Text = "   ";
                 Field<TextBox>(form, "extensionsEdit").Text = extensions;
                 Field<TextBox>(form, "tenantIdEdit").Text = "1";
                 Field<TextBox>(form, "passwordEdit").Text = Password;
                 Field<CheckBox>(form, "restoreCheckBox").Checked = restore;
+                spaces = button.Enabled;
+                Field<TextBox>(form, "folderEdit").Text = folder;
                 button.PerformClick();
+                if (breakOff)
+                    button.PerformClick();
             }));
+            enabledForSpaces = spaces;
             bool done = false;
             for (int i = 0; i < 3000 && !done; i++)
             {
                 Thread.Sleep(10);
-                form.Invoke(new MethodInvoker(() => done = button.Enabled && list.Items.Cast<string>().Any(l => l.StartsWith("Decrypted:"))));
+                form.Invoke(new MethodInvoker(() => done = button.Text == "Decrypt" && list.Items.Cast<string>().Any(l => l.StartsWith("Decrypted:") || l == "Decryption terminated")));
             }
             List<string> log = null;
             form.Invoke(new MethodInvoker(() =>
@@ -123,6 +135,20 @@ namespace Security.Tests
             Assert.Equal("Decrypted: 1, Errors: 0", log.Last());
             Assert.Equal(Docx, File.ReadAllBytes(docx));
             Assert.Equal(txtBefore, File.ReadAllBytes(txt));
+        }
+
+        [Fact]
+        public void BreakEndsARunAndAFolderOfSpacesCannotStartOne()
+        {
+            string folder = NewFolder();
+            Write(folder, "a.docx", Password, 1);
+            Write(folder, Path.Combine("sub", "b.docx"), Password, 1);
+
+            bool enabledForSpaces;
+            List<string> log = Decrypt(folder, "docx", false, true, out enabledForSpaces);
+
+            Assert.False(enabledForSpaces);
+            Assert.Equal("Decryption terminated", log.Last());
         }
     }
 }
