@@ -477,7 +477,7 @@ namespace DalneVia
                 failedCommitTimerService.Run(10);
 
                 // update icon
-                WinImport.SHChangeNotify(0x08000000 /*SHCNE_ASSOCCHANGED*/, 0x0000 /*SHCNF_IDLIST*/, null, null);
+                WinImport.SHChangeNotify(WinImport.SHCNE_ASSOCCHANGED, WinImport.SHCNF_IDLIST, null, null);
 
                 AgentGlobal.Log.AddLine("Start executed Ok", AgentGlobal.LogMainTag);
 
