@@ -15,6 +15,12 @@ namespace UpdateKernel
             this.defaultConfig = defaultConfig;
         }
 
+        private static bool IsV2Version(XAttribute attr)
+        {
+            return attr.Name != null && (attr.Name.LocalName != null && attr.Name.LocalName.ToLower() == "version") &&
+                (attr.Value != null && attr.Value.ToLower().Contains("v2.0"));
+        }
+
         // удаляет некорректные записи startup из файлов .config
         private void RemoveConfigStartupNode(string fileName)
         {
@@ -36,9 +42,7 @@ namespace UpdateKernel
                             var colRuntimes = colStartup.Elements("supportedRuntime");
                             foreach (var el in colRuntimes)
                             {
-                                var attr = el.FirstAttribute;
-                                if (attr.Name != null && (attr.Name.LocalName != null && attr.Name.LocalName.ToLower() == "version") &&
-                                    (attr.Value != null && attr.Value.ToLower().Contains("v2.0")))
+                                if (IsV2Version(el.FirstAttribute))
                                 {
                                     if (el.NextNode == null)
                                     {
@@ -47,7 +51,7 @@ namespace UpdateKernel
                                     // A matching element directly after this one is moved on its
                                     // own, so this one stays put.
                                     var next = el.NextNode as XElement;
-                                    if (next != null && next.Name == el.Name && next.FirstAttribute != null && next.FirstAttribute.Name.LocalName.ToLower() == "version" && next.FirstAttribute.Value.ToLower().Contains("v2.0"))
+                                    if (next != null && next.Name == el.Name && next.FirstAttribute != null && IsV2Version(next.FirstAttribute))
                                     {
                                         continue;
                                     }

@@ -24,6 +24,11 @@ namespace UpdateKernel
             this.defaultConfig = defaultConfig;
         }
 
+        private static bool IsV2Version(XAttribute attr)
+        {
+            return attr.Name != null && attr.Name.LocalName != null && attr.Name.LocalName.ToLower() == "version" && attr.Value != null && attr.Value.ToLower().Contains("v2.0");
+        }
+
         /// <summary>
         /// Moves every supportedRuntime element whose first attribute is a version containing
         /// "v2.0" past its next sibling, so it ends up after the other entries. The file is
@@ -52,8 +57,7 @@ namespace UpdateKernel
                             {
                                 // Only the first attribute is examined. An element whose version
                                 // attribute is not first is left where it is.
-                                var attr = node.FirstAttribute;
-                                if (attr.Name != null && attr.Name.LocalName != null && attr.Name.LocalName.ToLower() == "version" && attr.Value != null && attr.Value.ToLower().Contains("v2.0"))
+                                if (IsV2Version(node.FirstAttribute))
                                 {
                                     // The element is already last, so there is nothing to move
                                     // past. This ends the pass without setting ok, which also
@@ -65,7 +69,7 @@ namespace UpdateKernel
                                     // A matching element directly after this one is moved on its
                                     // own, so this one stays put.
                                     var next = node.NextNode as XElement;
-                                    if (next != null && next.Name == node.Name && next.FirstAttribute != null && next.FirstAttribute.Name.LocalName.ToLower() == "version" && next.FirstAttribute.Value.ToLower().Contains("v2.0"))
+                                    if (next != null && next.Name == node.Name && next.FirstAttribute != null && IsV2Version(next.FirstAttribute))
                                     {
                                         continue;
                                     }
