@@ -8,11 +8,6 @@ namespace DalneVia.Helpers
     /// </summary>
     public class LockedFileStream : FileStream
     {
-        private LockedFileStream(string path, FileMode mode, FileAccess access)
-            : base(path, mode, access)
-        {
-
-        }
         private LockedFileStream(string path, FileMode mode, FileAccess access, FileShare share)
             : base(path, mode, access, share)
         {
@@ -20,21 +15,13 @@ namespace DalneVia.Helpers
         }
         public static LockedFileStream Create(string path, FileMode mode, FileAccess access, string comment)
         {
-            // The lock is taken before the file is opened. If the open throws, the lock is
-            // released here.
-            AgentGlobal.FileLocker.Lock(path, access, comment);
-            try
-            {
-                return new LockedFileStream(path, mode, access);
-            }
-            catch
-            {
-                AgentGlobal.FileLocker.Unlock(path);
-                throw;
-            }
+            // FileShare.Read is what FileStream shares without one.
+            return Create(path, mode, access, FileShare.Read, comment);
         }
         public static LockedFileStream Create(string path, FileMode mode, FileAccess access, FileShare share, string comment)
         {
+            // The lock is taken before the file is opened. If the open throws, the lock is
+            // released here.
             AgentGlobal.FileLocker.Lock(path, access, comment);
             try
             {
