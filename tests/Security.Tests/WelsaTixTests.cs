@@ -12,6 +12,9 @@ using Xunit;
 
 namespace Security.Tests
 {
+    // In the collection of the other tests that open forms: their timers close or answer every
+    // open form, so none may run beside this one.
+    [Collection("Engine")]
     public class WelsaTixTests
     {
         private const string Password = "demo-tenant-encryption-password";
