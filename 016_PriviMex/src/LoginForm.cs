@@ -42,9 +42,9 @@ namespace PriviMex
                 }
             }
 
-            // The password is written as a mask so it never reaches the log.
+            // The password and the installation key are written as masks so they never reach the log.
             AgentGlobal.Log.AddLine($"Run. userName: {configFile.UserName}, password: ***, " +
-                                    $"aseAgentKey: {configFile.UseAgentkey}, installKey: {configFile.AgentKey}", "main");
+                                    $"aseAgentKey: {configFile.UseAgentkey}, installKey: ***", "main");
             LoadControlValuesFromConfig();
             SetControlState();
 

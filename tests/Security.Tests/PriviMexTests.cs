@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
@@ -9,6 +10,7 @@ using System.Threading;
 using System.Windows.Forms;
 using AFAgentServiceCommon.Classes;
 using AFAgentServiceCommon.Exchange;
+using DalneVia.Common;
 using LanveVanClient;
 using PriviMex;
 using Xunit;
@@ -28,7 +30,7 @@ namespace Security.Tests
             public object ProcessRequest(object request)
             {
                 Requests.Add(request);
-                return request is ConfigRequest ? new ConfigAnswer { ConfigFile = new ConfigFile() } : null;
+                return request is ConfigRequest ? new ConfigAnswer { ConfigFile = new ConfigFile { AgentKey = "AAAA-1111" } } : null;
             }
         }
 
@@ -79,13 +81,31 @@ namespace Security.Tests
         }
 
         [Fact]
-        public void UserNameWithoutPasswordFallsBackToTheWindow()
+        public void UserNameWithoutPasswordFallsBackToTheWindowWhoseLogHoldsNoKey()
         {
-            RecordingAgent agent = SignIn("user@example.org", "", null, out LoginForm form);
+            TestEnvironment.Ensure();
+            string folder = Path.Combine(Path.GetTempPath(), "privimex-" + Guid.NewGuid().ToString("N")) + "/";
+            IAgentLog previousLog = AgentGlobal.Log;
+            var log = new ServiceLog(folder, "PriviMexLog", "txt", 10);
+            AgentGlobal.Log = log;
+            RecordingAgent agent;
+            LoginForm form;
+            try
+            {
+                agent = SignIn("user@example.org", "", null, out form);
+            }
+            finally
+            {
+                AgentGlobal.Log = previousLog;
+                log.Dispose();
+            }
 
             Assert.DoesNotContain(agent.Requests, r => r is LogInRequest);
             Assert.True(form.Visible);
             form.Close();
+            string text = File.ReadAllText(Directory.GetFiles(folder).Single());
+            Assert.Contains("Run. userName:", text);
+            Assert.DoesNotContain("AAAA-1111", text);
         }
     }
 }
