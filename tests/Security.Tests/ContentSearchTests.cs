@@ -7,6 +7,7 @@ using DalneVia.Common;
 using DalneVia.Helpers;
 using DalneVia.Queues;
 using Entities;
+using Microsoft.Win32;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -196,6 +197,40 @@ namespace Security.Tests
                 AgentGlobal.ContentFilters.Remove(452);
                 TenantFilters();
                 AgentGlobal.CloudSourcesCache.BuildFoldersDictionary(cloudFolders);
+            }
+        }
+
+        [Fact]
+        public void CloudScanGoesOnPastAUserWhoseDropboxInfoIsBroken()
+        {
+            Prepare();
+            const string profileList = @"SOFTWARE\Microsoft\Windows NT\CurrentVersion\ProfileList\S-1-5-21-900-1";
+            string profile = Path.Combine(Path.GetTempPath(), "profile-" + Guid.NewGuid().ToString("N"));
+            string oneDrive = Path.Combine(Path.GetTempPath(), "onedrive-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(oneDrive);
+            Directory.CreateDirectory(profile + "/AppData/Local/Dropbox");
+            File.WriteAllText(profile + "/AppData/Local/Dropbox/info.json", "{ \"personal\": { \"path\": ");
+            using (RegistryKey machine = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64))
+            using (RegistryKey users = RegistryKey.OpenBaseKey(RegistryHive.Users, RegistryView.Registry64))
+            {
+                try
+                {
+                    // A signed-in user with a profile and a broken info.json, then a hive without a profile.
+                    machine.CreateSubKey(profileList).SetValue("ProfileImagePath", profile);
+                    users.CreateSubKey(@"S-1-5-21-900-1\Software").Dispose();
+                    users.CreateSubKey(@"S-1-5-21-900-2\Software\SyncEngines\Providers\OneDrive\g1").SetValue("MountPoint", oneDrive);
+
+                    AgentGlobal.CloudSourcesCache.ApplyCloudSources(first: false);
+
+                    Assert.Equal(new[] { oneDrive.Replace('/', '\\') + @"\" }, AgentGlobal.CloudSourcesCache.GetOneDriveFolders());
+                }
+                finally
+                {
+                    machine.DeleteSubKeyTree(profileList, false);
+                    users.DeleteSubKeyTree("S-1-5-21-900-1", false);
+                    users.DeleteSubKeyTree("S-1-5-21-900-2", false);
+                    AgentGlobal.CloudSourcesCache.ApplyCloudSources(first: false);
+                }
             }
         }
 

@@ -462,6 +462,11 @@ namespace DalneVia.Helpers
 					this.AddOneDriveAccountScopes(scopes, usersKey, userKeyName, profilePath);
 					AddDropBoxScopes(scopes, profilePath);
 				}
+				catch (Exception ex)
+				{
+					// One user's unreadable settings skip that user alone; the scan goes on.
+					AgentGlobal.Log.PublishErrorMessage(string.Format("Error getting Cloud scopes: {0}", ex), false);
+				}
 				finally
 				{
 					// Only hives loaded here are unloaded; unloading a logged-on user's own hive
@@ -491,8 +496,15 @@ namespace DalneVia.Helpers
 
 				// An empty profile path makes NormalizeFolderName drop any path that uses
 				// "%UserProfile%".
-				this.AddOneDriveProviderScopes(scopes, usersKey, userKeyName, "");
-				this.AddOneDriveAccountScopes(scopes, usersKey, userKeyName, "");
+				try
+				{
+					this.AddOneDriveProviderScopes(scopes, usersKey, userKeyName, "");
+					this.AddOneDriveAccountScopes(scopes, usersKey, userKeyName, "");
+				}
+				catch (Exception ex)
+				{
+					AgentGlobal.Log.PublishErrorMessage(string.Format("Error getting Cloud scopes: {0}", ex), false);
+				}
 			}
 		}
 
